@@ -21,7 +21,7 @@ namespace Dradelor.CloudPAT.Utils.Utils
         /// <summary>
         /// Array.Copy throws if index plus length runs past the end of data.
         /// </summary>
-        public static T[] SubArray<T>(T[] data, int index, int length)
+        public static T[] SubArray<T>(this T[] data, int index, int length)
         {
             T[] result = new T[length];
             Array.Copy(data, index, result, 0, length);

@@ -227,7 +227,7 @@ namespace Dradelor.CloudPAT.Utils.Wp.Files
         {
             // Reads fields in on-disk order. Every ReadBytes width and pad skip must match the
             // file layout exactly, or all later fields shift.
-            var decodeBinary = new Utils.DecodeBinary();
+            var decodeBinary = new DecodeBinary();
 
             // Any read failure, including a short or null buffer, is swallowed. Fields read before
             // the failure keep their new values, and the rest keep their old ones.
@@ -353,7 +353,7 @@ namespace Dradelor.CloudPAT.Utils.Wp.Files
             {
                 if (PatientDat != null)
                 {
-                    var decode = new Utils.DecodeBinary();
+                    var decode = new DecodeBinary();
                     // The offsets match the layout read by the full parser. The ID starts at 8,
                     // after four 2-byte header WORDs, and 8 + 17 = 25 starts FirstName.
                     Id = decode.EncTran(PatientDat.SubArray(8, 17));
