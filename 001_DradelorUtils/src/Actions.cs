@@ -12,8 +12,9 @@ namespace Dradelor.Utils
     public enum Actions
     {
         None,
-        Initialize,
-        Upload
+        InitializeStudy,
+        UploadStudy,
+        ViewStudy
 
     };
 }

@@ -28,7 +28,8 @@ namespace Dradelor.Utils
         event EventHandler TokenExpire;
         event EventHandler<SuccessEventArgs> Success;
         /// <summary>
-        /// Carries no details; error text goes through Exit or Notify.
+        /// Carries a ControllerEventArgs with the exception; error text with a return code goes
+        /// through Exit.
         /// </summary>
         event EventHandler Error;
         event EventHandler<ReturnEventArgs> Exit;

@@ -75,14 +75,16 @@ namespace Dradelor.Utils
         }
 
         /// <summary>
-        /// Extracting from an archive is not supported
+        /// Extracts every entry of the archive into the given directory, overwriting files there
         /// </summary>
         /// <param name="archiveStream"></param>
         /// <param name="saveDirectory"></param>
         public void ExtractItems(Stream archiveStream, string saveDirectory)
         {
-            // Every call throws, so callers must not rely on extraction.
-            throw new NotSupportedException();
+            using (ZipFile zipFile = ZipFile.Read(archiveStream))
+            {
+                zipFile.ExtractAll(saveDirectory, ExtractExistingFileAction.OverwriteSilently);
+            }
         }
         #endregion
     }

@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -76,8 +77,7 @@ namespace Dradelor.UI
 
             try
             {
-                // mock parameters:
-                var queryStr = "token=" + Guid.NewGuid() + "&Label=OS&Firstcheck=G&Readyfile=loaddone&Zerofile=Sleep.dat&Zeronumber=512&Files=https://www.you.com/usr/user.dat&Destinations=/Temp/Usr/user.dat&IsOverwriteFiles=Yes&Copyfiles=/Temp/Usr/*.dat&IsDebug=Yes&action=Initialize";
+                var queryStr = ParametersHelper.QueryString;
                 
                 var mngr = new UIManager();
                 mngr.InformResponseView = new InformResponseForm();

@@ -35,6 +35,11 @@ namespace Dradelor.CloudPAT.Utils.Helpers
                     process.WaitForExit();
                     exitCode = process.ExitCode;
                 }
+                // A Unix exit status is one byte: sign-extend it so that negative codes come back.
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                {
+                    exitCode = (sbyte)exitCode;
+                }
             }
             catch (Exception)
             {
