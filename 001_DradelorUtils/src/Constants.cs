@@ -3,36 +3,17 @@ using System.Configuration;
 namespace Dradelor.Utils
 {
     /// <summary>
-    /// The client's settings, read from the program's configuration file.
+    /// The client's settings, read once from the program's configuration file.
     /// </summary>
     public static class Constants
     {
         /// <summary>
         /// The web server as host[:port], without the scheme.
         /// </summary>
-        public static string ServerUrl
-        {
-            get { return ConfigurationManager.AppSettings["ServerUrl"]; }
-        }
-
-        public static string Protocol
-        {
-            get { return ConfigurationManager.AppSettings["Protocol"]; }
-        }
-
-        public static string ProductVersion
-        {
-            get { return ConfigurationManager.AppSettings["ProductVersion"]; }
-        }
-
-        public static string InputDirectory
-        {
-            get { return ConfigurationManager.AppSettings["InputDirectory"]; }
-        }
-
-        public static string OutputDirectory
-        {
-            get { return ConfigurationManager.AppSettings["OutputDirectory"]; }
-        }
+        public static readonly string ServerUrl = ConfigurationManager.AppSettings["ServerUrl"];
+        public static readonly string Protocol = ConfigurationManager.AppSettings["Protocol"];
+        public static readonly string ProductVersion = ConfigurationManager.AppSettings["ProductVersion"];
+        public static readonly string InputDirectory = ConfigurationManager.AppSettings["InputDirectory"];
+        public static readonly string OutputDirectory = ConfigurationManager.AppSettings["OutputDirectory"];
     }
 }

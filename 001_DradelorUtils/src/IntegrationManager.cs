@@ -736,6 +736,8 @@ namespace Dradelor.Utils
 
                 StreamReader sr = new StreamReader(((HttpWebResponse)wresp).GetResponseStream());
                 var errResult = JsonConvert.DeserializeObject<HttpErrorResult>(sr.ReadToEnd());
+                // Frees the connection for the next request.
+                wresp.Close();
                 // The server reports a business error in the body with HTTP success. A nonzero
                 // ReturnCode is turned into an exception that carries errorResult in its Data.
                 if (errResult.ReturnCode != 0)
@@ -819,6 +821,8 @@ namespace Dradelor.Utils
                 WebResponse wresp = wr.GetResponse();
                 StreamReader sr = new StreamReader(((HttpWebResponse)wresp).GetResponseStream());
                 var errResult = JsonConvert.DeserializeObject<HttpErrorResult>(sr.ReadToEnd());
+                // Frees the connection for the next request.
+                wresp.Close();
 
                 if (errResult.ReturnCode == 2)
                 {

@@ -1,0 +1,78 @@
+using System.IO;
+using System.Linq;
+using Dradelor.Utils;
+using Xunit;
+
+namespace Client.Tests
+{
+    [Collection("client")]
+    public class LaunchTests
+    {
+        private readonly ClientFixture server;
+
+        public LaunchTests(ClientFixture server)
+        {
+            this.server = server;
+            server.Reset();
+        }
+
+        [Fact]
+        public void LaunchChecksReadTheStudyStatusAndReportToTheLaunchingHost()
+        {
+            server.Put("tokens/T1/status.txt", "Timed Out\r\n");
+            var otherEnvironment = Path.Combine(server.Data, "other");
+            var otherServer = new CloudPatServer.CloudPatServer("http://127.0.0.1:18781/", otherEnvironment);
+            otherServer.Start();
+
+            Assert.Equal("timed out", IntegrationManager.GetStudyStatus("T1", "initialize").ToLower());
+            Assert.Equal("", IntegrationManager.GetStudyStatus("T1", "openinviewer"));
+            Assert.Equal(0, IntegrationManager.UpdateIntermittentStatusForHost("T1", "failed", "initmidstatus", "127.0.0.1:18781").ReturnCode);
+            otherServer.Stop();
+            Assert.Equal(0, IntegrationManager.UpdateIntermittentStatus("T1", "app opened", "uplmidstatus").ReturnCode);
+
+            var requests = server.Requests();
+            Assert.Contains("GET /ServeFile.aspx?_act=getstudystatus&token=T1&studyAction=initialize", requests);
+            Assert.Contains("GET /ServeFile.aspx?_act=initmidstatus&_tok=T1&_status=failed&_pv=5.2", File.ReadAllLines(Path.Combine(otherEnvironment, "received", "requests.log")));
+            Assert.Contains("GET /ServeFile.aspx?_act=uplmidstatus&_tok=T1&_status=app%20opened&_pv=5.2", requests);
+        }
+
+        [Fact]
+        public void SelfUpdateDownloadsTheInstallerWhenThisVersionIsNotCompatible()
+        {
+            server.Put("versions.txt", "5.3|5.3,5.1");
+            server.Put("RPATSetup.exe", new byte[] { 77, 90, 1, 2 });
+
+            Assert.DoesNotContain(Constants.ProductVersion, IntegrationManager.GetCompatibleUiVersions());
+            var installer = new Run("").Controller.DownloadLatestInstaller();
+
+            Assert.Equal(new byte[] { 77, 90, 1, 2 }, File.ReadAllBytes(installer));
+        }
+
+        [Fact]
+        public void CompatibleVersionsAreTheListAfterThePipe()
+        {
+            server.Put("versions.txt", "5.2|5.1,5.0\n");
+            Assert.Equal(new[] { "5.1", "5.0" }, IntegrationManager.GetCompatibleUiVersions());
+            Assert.Equal("5.2", IntegrationManager.GetLatestUiVersion());
+
+            server.Put("versions.txt", "5.2");
+            Assert.Empty(IntegrationManager.GetCompatibleUiVersions());
+        }
+
+        [Fact]
+        public void MissingInstallerGivesNoPath()
+        {
+            Assert.Equal("", new Run("").Controller.DownloadLatestInstaller());
+        }
+
+        [Fact]
+        public void ServerRefusalOfTheParametersRaisesErrorWithItsText()
+        {
+            var run = new Run("token=NOPE&action=Initialize");
+            run.Controller.InitializeDevice("NOPE");
+
+            Assert.Equal(new[] { "InitializingDevice", "Error" }, run.Events);
+            Assert.Equal("Unknown token", run.Error.Message);
+        }
+    }
+}
