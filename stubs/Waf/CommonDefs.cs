@@ -1,5 +1,5 @@
 // Stand-in for the product's web framework (WAF), a host program to be had nowhere. It holds only
-// the types and members this project's code calls.
+// the types and members this project's code calls: here the framework's exception and text helpers.
 using System;
 using System.Text;
 
@@ -11,12 +11,27 @@ namespace WAFdbComponents
         {
         }
     }
-}
 
-namespace CommonObjects
-{
     public static class CommonDefs
     {
+        /// <summary>
+        /// True for "1", "true", "yes", "on" and "-1" in any letter case; false otherwise.
+        /// </summary>
+        public static bool StringToBoolean(string value)
+        {
+            switch ((value ?? string.Empty).Trim().ToLowerInvariant())
+            {
+                case "1":
+                case "-1":
+                case "true":
+                case "yes":
+                case "on":
+                    return true;
+                default:
+                    return false;
+            }
+        }
+
         /// <summary>
         /// Replaces every occurrence of oldValue, compared as comparison says.
         /// </summary>

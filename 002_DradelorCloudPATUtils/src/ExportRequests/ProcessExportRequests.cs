@@ -228,7 +228,7 @@ namespace Dradelor.CloudPAT.Utils.ExportRequests
             var connectionString = GetConnectionString();
             patients = new List<PatientInfo>();
 
-            const string selectQuery =
+            string selectQuery =
                 @"SELECT Patient.Patient
                     , Patient.ChartID
                     , Patient.CreateDate ""PtCreateDate""

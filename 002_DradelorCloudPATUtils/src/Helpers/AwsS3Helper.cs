@@ -72,13 +72,13 @@ namespace Dradelor.CloudPAT.Utils.Helpers
                     Key = key,
                     InputStream = stream,
                     PartSize = 10240000,   // once chunk size is 10.24M, AWS will use multipart upload.
-                    Timeout = new TimeSpan(100, 0, 0),
                     ServerSideEncryptionMethod = ServerSideEncryptionMethod.AES256  // <-- Here's where we enable encryption
                 };
 
                 if (traceUploadEvents) tuRequest.UploadProgressEvent += TuRequest_UploadProgressEvent;
 
-                var tu = new TransferUtility(awsSetting.AWSAccessKey, awsSetting.AWSSecretKey, RegionEndpoint.GetBySystemName(GetS3Region()));
+                // The served AWSSDK has no timeout on the upload request, so the client carries it.
+                var tu = new TransferUtility(new AmazonS3Client(awsSetting.AWSAccessKey, awsSetting.AWSSecretKey, new AmazonS3Config { RegionEndpoint = RegionEndpoint.GetBySystemName(GetS3Region()), Timeout = new TimeSpan(100, 0, 0) }));
                 tu.Upload(tuRequest);
 
             }

@@ -9,7 +9,7 @@ using System.Data;
 using System.Collections.Generic;
 using System.Linq;
 using WAFdbComponents;
-using WAFdbComponents.ConfigValues;
+using static WAFdbComponents.ConfigValues;
 
 namespace Dradelor.CloudPAT.Utils.Notification
 {

@@ -28,8 +28,8 @@ namespace Dradelor.CloudPAT.Utils.Rules
 		    // the order check.
 		    if (record.Fields["IPRangeDisplay"].IsModified() || record.Fields["IPRangeToDisplay"].IsModified())
 		    {
-				rangeFrom = string.IsNullOrEmpty( record.Fields["IPRangeDisplay"].Value ) ? 0 : IPAddress.IP2Long( record.Fields["IPRangeDisplay"].Value );
-				rangeTo = string.IsNullOrEmpty( record.Fields["IPRangeToDisplay"].Value ) ? 0 : IPAddress.IP2Long( record.Fields["IPRangeToDisplay"].Value );
+				rangeFrom = string.IsNullOrEmpty( record.Fields["IPRangeDisplay"].Value ) ? 0 : Utils.IPAddress.IP2Long( record.Fields["IPRangeDisplay"].Value );
+				rangeTo = string.IsNullOrEmpty( record.Fields["IPRangeToDisplay"].Value ) ? 0 : Utils.IPAddress.IP2Long( record.Fields["IPRangeToDisplay"].Value );
 		    }
 
 			// errors on one of the fields
@@ -59,7 +59,7 @@ namespace Dradelor.CloudPAT.Utils.Rules
 					record.Fields["IPRangeTo"].Value = string.Empty;
 				else
 				{
-					record.Fields["IPRangeTo"].Value = IPAddress.IP2Long(record.Fields["IPRangeToDisplay"].Value).ToString();
+					record.Fields["IPRangeTo"].Value = Utils.IPAddress.IP2Long(record.Fields["IPRangeToDisplay"].Value).ToString();
 				}
 
 				// keep display so that there won't be rounding

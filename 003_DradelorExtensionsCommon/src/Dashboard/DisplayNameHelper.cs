@@ -178,6 +178,13 @@ namespace Dradelor.Extensions.Common.Dashboard
         [Display(Name = "Residual AHI<=10")]
         PatientsCarePathway_ResidualAhiLessThanTen = 27,
         [Display(Name = "Residual AHI>10")]
-        PatientsCarePathway_ResidualAhiGreaterThanTen = 28
+        PatientsCarePathway_ResidualAhiGreaterThanTen = 28,
+        // Names the patient search uses for the widgets that offer the non-compliance e-mail.
+        [Display(Name = "< 4h of use/night")]
+        PatientsNotInCompliance = Compliance_LessThanFourHours,
+        [Display(Name = "CPAP not complying")]
+        PatientsNotInComplianceWithProviderPrefix = PatientsCarePathway_NotComplying,
+        [Display(Name = "CPAP under 30 days")]
+        NewPatients = PatientsCarePathway_Under30Days
     }
 }

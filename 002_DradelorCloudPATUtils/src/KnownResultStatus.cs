@@ -1,0 +1,11 @@
+namespace Dradelor.CloudPAT.Utils
+{
+    /// <summary>
+    /// ResultStatus keys that the code names.
+    /// </summary>
+    public enum KnownResultStatus
+    {
+        New = 1,
+        WaitingForDispatch = 3
+    }
+}
