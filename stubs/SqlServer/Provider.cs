@@ -1,12 +1,13 @@
 // Stand-in for SQL Server, which no machine here has and no package replaces: an ADO.NET provider
 // (registered with DbProviderFactories under the invariant name SqlServerStandIn) whose commands are
 // answered from a script and written to a log, as Script.cs describes. Connection string:
-// "Script=path of the script;Log=path of the log".
+// "Script=path of the script;Log=path of the log", relative paths from the program's folder.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.IO;
 using System.Linq;
 
 namespace SqlServerStandIn
@@ -37,7 +38,8 @@ namespace SqlServerStandIn
         {
             var builder = new DbConnectionStringBuilder { ConnectionString = ConnectionString ?? string.Empty };
             object value;
-            return builder.TryGetValue(key, out value) ? value.ToString() : null;
+            // A relative path is taken from the program's folder.
+            return builder.TryGetValue(key, out value) ? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, value.ToString()) : null;
         }
 
         public override void Open() { state = ConnectionState.Open; }

@@ -10,7 +10,8 @@
 //   = 3                        the count a non-query reports (the number of rows when not given)
 // A command takes the first rule that matches it and was not used yet, or else the last rule that
 // matches it; a command no rule matches gets no rows and a count of 0.
-// Log file (connection string key Log): each command's text and parameters, then what it was given.
+// Log file (connection string key Log): each command's text and parameters, then what it was given,
+// and the transactions begun, committed and rolled back; a blank line ends each entry.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -68,7 +69,7 @@ namespace SqlServerStandIn
             {
                 lock (sync)
                 {
-                    File.AppendAllText(logPath, entry + Environment.NewLine);
+                    File.AppendAllText(logPath, entry.TrimEnd() + Environment.NewLine + Environment.NewLine);
                 }
             }
         }

@@ -1,5 +1,6 @@
 // Stand-in for the product's web framework (WAF), a host program to be had nowhere: access to the
-// current web request (HttpContext.Current, which the host sets) and its mail sending, done with
+// current web request (HttpContext.Current, or the request a host outside ASP.NET hands it) and its
+// mail sending, done with
 // System.Net.Mail as the application's system.net/mailSettings configure it.
 using System;
 using System.Collections.Generic;
@@ -86,9 +87,15 @@ namespace WAFdbComponents
 
     public static class CurrentRequest
     {
+        /// <summary>
+        /// The request being served by a host that runs outside ASP.NET, where HttpContext.Current
+        /// is not set.
+        /// </summary>
+        public static HttpRequest Request { get; set; }
+
         public static HttpRequest GetCurrentRequest()
         {
-            return HttpContext.Current == null ? null : HttpContext.Current.Request;
+            return HttpContext.Current == null ? Request : HttpContext.Current.Request;
         }
     }
 

@@ -1,5 +1,5 @@
 using System.Configuration;
-using System.Web;
+using WAFdbComponents;
 
 namespace Dradelor.CloudPAT.Utils.Helpers
 {
@@ -12,9 +12,9 @@ namespace Dradelor.CloudPAT.Utils.Helpers
         public static string BaseUrl()
         {
             var baseUrl = ConfigurationManager.AppSettings["baseUrl"];
-            if (string.IsNullOrEmpty(baseUrl) && HttpContext.Current != null)
+            if (string.IsNullOrEmpty(baseUrl) && CurrentRequest.GetCurrentRequest() != null)
             {
-                baseUrl = HttpContext.Current.Request.Url.GetLeftPart(System.UriPartial.Authority);
+                baseUrl = CurrentRequest.GetCurrentRequest().Url.GetLeftPart(System.UriPartial.Authority);
             }
             return (baseUrl ?? string.Empty).TrimEnd('/') + "/";
         }

@@ -1,4 +1,4 @@
-using System.Web;
+using WAFdbComponents;
 
 namespace Dradelor.CloudPAT.Utils.Utils
 {
@@ -22,7 +22,7 @@ namespace Dradelor.CloudPAT.Utils.Utils
         /// </summary>
         public static string GetIPv4Address()
         {
-            var address = System.Net.IPAddress.Parse(HttpContext.Current.Request.UserHostAddress);
+            var address = System.Net.IPAddress.Parse(CurrentRequest.GetCurrentRequest().UserHostAddress);
             if (System.Net.IPAddress.IPv6Loopback.Equals(address))
             {
                 return System.Net.IPAddress.Loopback.ToString();
