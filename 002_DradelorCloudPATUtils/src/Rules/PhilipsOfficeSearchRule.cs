@@ -22,7 +22,7 @@ namespace Dradelor.CloudPAT.Utils.Rules
             if (string.IsNullOrEmpty(philipsCompanyID.Trim()) == false && long.TryParse(philipsCompanyID.Trim(), out companyNumber))
             {
                 Find.AdditionalWhereClause = string.IsNullOrEmpty(Find.AdditionalWhereClause) ? string.Format(" PhilipsCompany = {0}", companyNumber) :
-                                             string.Format(" AND PhilipsCompany = {0}", companyNumber);
+                                             Find.AdditionalWhereClause + string.Format(" AND PhilipsCompany = {0}", companyNumber);
 
                 //See if there is an access key available for the selected company
                 string sql = string.Format("SELECT TOP(1) AccessKey FROM PhilipsCompany WHERE PhilipsCompany = {0}", companyNumber);
