@@ -407,15 +407,19 @@ namespace Dradelor.UI
             SetControlPropertyThreadSafe(HeaderLbl, "Text", "Please wait while device is prepared for study.");
         }
 
+        // The controller raises these on the worker thread; the window is changed on its own thread.
         private void controller_Hide(object sender, EventArgs e)
         {
-            Hide();
+            Invoke((MethodInvoker)Hide);
         }
 
         private void controller_Show(object sender, EventArgs e)
         {
-            Show();
-            Activate();
+            Invoke((MethodInvoker)(() =>
+            {
+                Show();
+                Activate();
+            }));
         }
 
         private void controller_OnTokenExpire(object sender, EventArgs e)
@@ -425,7 +429,7 @@ namespace Dradelor.UI
 
         private void ShowTokenExpiredDialog()
         {
-            Show();
+            Invoke((MethodInvoker)Show);
             var frm = new InformResponseForm();
             frm.Owner = this;
             frm.InformAndClose("Token has expired", "You are logged out of CloudPAT. Log back in to CloudPAT and click Retry to save your changes OR close the viewer to discard your changes.");
