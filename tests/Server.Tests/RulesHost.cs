@@ -37,7 +37,7 @@ namespace Server.Tests
             var system = field == null ? null : field.GetValue(null);
             AppDomain.CurrentDomain.SetData(".appPath", Dir);
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
-            Request("").QueryString.ToString();
+            Request("").Request.QueryString.ToString();
             if (system != null)
             {
                 field.SetValue(null, system);
@@ -47,9 +47,11 @@ namespace Server.Tests
         /// <summary>
         /// Serves a request with this query string from a client at this address.
         /// </summary>
-        public static HttpRequest Request(string query, string clientAddress = "127.0.0.1")
+        public static HttpContext Request(string query, string clientAddress = "127.0.0.1")
         {
-            return CurrentRequest.Request = new HttpContext(new Client(query, clientAddress)).Request;
+            var context = new HttpContext(new Client(query, clientAddress));
+            CurrentRequest.Request = context.Request;
+            return context;
         }
 
         /// <summary>
