@@ -8,6 +8,7 @@ using Dradelor.CloudPAT.Utils.Localization;
 using Dradelor.CloudPAT.Utils.Rules;
 using WAFdbComponents;
 using Xunit;
+using static Server.Tests.RulesTests;
 
 namespace Server.Tests
 {
@@ -59,7 +60,7 @@ namespace Server.Tests
 
             Assert.Equal(new[] { "EXEC sp_AssignResultInterpreterPoolLogin 900, 31, 7, 0", "SELECT COUNT(Study) FROM Study WHERE Study.Study=5001 AND Study.AnalysisFile IS NOT NULL",
                 "SELECT FullName,Email FROM Login Where Login = 12 AND Notify = 1" }, Waf.Sent(cs));
-            Assert.Equal("INFO_ASSIGN_RESULT_LOGIN_SUCCESS", record.Instruction);
+            Assert.Equal(M("INFO_ASSIGN_RESULT_LOGIN_SUCCESS"), record.Instruction);
             Assert.Null(record.ErrorText);
             Assert.Equal("31", record.PrimaryKeyValue);
             var pulled = record.LinkedRecords["ResultsForInterpreterPoolLoginDetails"];
@@ -69,7 +70,7 @@ namespace Server.Tests
             Assert.Equal("Result.Locked = 0 And Result.Review IS NULL", queue.WhereClause);
             Assert.Equal("InterpreterPool4", queue.ForeignKeyColumn + queue.ForeignKeyValue);
             Assert.Contains("('Specialist',167838211)", queue.Fields["IsAllowPtInfoForIp"].DBColumnName);
-            Assert.Contains("InterpreterPoolLogin.InterpreterPool = 4 AND InterpreterPoolLogin.Login = 7", RulesTests.Flat(record.Fields["IsManagerOrAdmin"].DBColumnName));
+            Assert.Contains("InterpreterPoolLogin.InterpreterPool = 4 AND InterpreterPoolLogin.Login = 7", Flat(record.Fields["IsManagerOrAdmin"].DBColumnName));
 
             Assert.Equal("/" + Row + "_pky=31&_msg=", Display(context, record));
         }
@@ -85,13 +86,13 @@ namespace Server.Tests
 
             Assert.Equal("EXEC sp_ReleaseResult 900, 7, 1", Waf.Sent(cs).Single());
             Assert.Null(record.Instruction);
-            Assert.Equal("/" + Row + "_pky=31&_msg=ERR_RELEASE_RESULT_LOGIN2", Display(context, record));
+            Assert.Equal("/" + Row + "_pky=31&_msg=" + M("ERR_RELEASE_RESULT_LOGIN2"), Display(context, record));
         }
 
         [Fact]
         public void OnlyManagersAndAdministratorsSeeThePoolLoginAndOnlyAdministratorsEditIt()
         {
-            var context = Waf.Request("_msg=ERR_RELEASE_RESULT_LOGIN2");
+            var context = Waf.Request("_msg=" + HttpUtility.UrlEncode(M("ERR_RELEASE_RESULT_LOGIN2")));
             var admin = PoolLogin(Waf.Db(), "Administrator");
             var manager = PoolLogin(Waf.Db(), "Specialist");
             var other = PoolLogin(Waf.Db(), "Specialist");
@@ -101,7 +102,7 @@ namespace Server.Tests
 
             Assert.Equal("(SELECT 1)", admin.Fields["IsManagerOrAdmin"].DBColumnName);
             Assert.Null(Display(context, admin) ?? Display(context, manager) ?? Display(context, other));
-            Assert.Equal("ERR_RELEASE_RESULT_LOGIN2", admin.ErrorText);
+            Assert.Equal(M("ERR_RELEASE_RESULT_LOGIN2"), admin.ErrorText);
             Assert.Equal(new[] { "Save", "Delete" }, admin.Actions.Select(a => a.Name));
             Assert.Empty(manager.Actions);
             Assert.Equal("You are not authorized to display this record", other.ErrorText);
@@ -179,7 +180,7 @@ namespace Server.Tests
             var vendor = record.Fields["DMEDeviceManufacturer"];
             Assert.Equal("1|Philips Respironics|1|", vendor.ValidValues + "|" + vendor.Value + "|" + vendor.OriginalValue);
             Assert.Equal("WafForm.aspx?_act=Open&_tab=Patient&_for=PatientDetails&_pky=501", record.Fields["ParentUrl"].Value);
-            Assert.Equal("INFO_PAP_ASSOCIATED_ALREADY", record.Instruction);
+            Assert.Equal(M("INFO_PAP_ASSOCIATED_ALREADY"), record.Instruction);
             Assert.Equal("Patient (IP-restricted)", record.Title);
             Assert.True(record.Fields["Office"].get_OptionSet(FieldOptions.hide));
             Assert.True(record.Fields["FirstName"].get_OptionSet(FieldOptions.show_graywhenrecordlocked));
@@ -187,7 +188,7 @@ namespace Server.Tests
             Assert.False(record.Fields["Patient"].get_OptionSet(FieldOptions.show_graywhenrecordlocked));
 
             Assert.False(rules.IsValid(ref record, true));
-            Assert.Equal("ERR_CPAP_ENTER_NAME_DOB_SN", record.ErrorText);
+            Assert.Equal(M("ERR_CPAP_ENTER_NAME_DOB_SN"), record.ErrorText);
         }
 
         [Fact]
@@ -209,14 +210,14 @@ namespace Server.Tests
 
             Assert.Equal(new[] { "1|Philips Respironics,2|BrasaVik AirView=1 back.aspx", "2|BrasaVik AirView=2 back.aspx", "= back.aspx" }, offered);
             Assert.False(rules.IsValid(ref device, true));
-            Assert.Equal("ERR_CPAP_ENTER_SN", device.ErrorText);
+            Assert.Equal(M("ERR_CPAP_ENTER_SN"), device.ErrorText);
             device.Fields["DMEDeviceSerialNumber"].Value = "23161234567";
             Assert.True(rules.IsValid(ref device, true));
             Assert.Equal(CanWriteEnum.cwError, rules.CanWrite(ref device, ref isNew));
             Assert.Equal("Please enter a valid date.", device.Fields["DOB"].ErrorText);
             device.Fields["DMEDeviceManufacturer"].Value = "";
             Assert.Equal(CanWriteEnum.cwError, rules.CanWrite(ref device, ref isNew));
-            Assert.Equal("ERR_CPAP_ENTER_MANUFACTURER", device.ErrorText);
+            Assert.Equal(M("ERR_CPAP_ENTER_MANUFACTURER"), device.ErrorText);
             Assert.Equal(6, Waf.Sent(cs).Length);
         }
 
@@ -273,8 +274,8 @@ namespace Server.Tests
                 return record.ErrorText;
             })).ToArray();
 
-            Assert.Equal(new[] { "ERR_IMPORT_CANNOT_FIND_FILE", "ERR_IMPORT_CANNOT_FIND_FILE", "No header was found on row 3 of the file.",
-                "ERR_IMPORT_CANNOT_FIND_FILE", "ERR_IMPORT_CANNOT_FIND_FILE", "Missing the following mandatory columns: date of birth" }, messages);
+            Assert.Equal(new[] { M("ERR_IMPORT_CANNOT_FIND_FILE"), M("ERR_IMPORT_CANNOT_FIND_FILE"), "No header was found on row 3 of the file.",
+                M("ERR_IMPORT_CANNOT_FIND_FILE"), M("ERR_IMPORT_CANNOT_FIND_FILE"), "Missing the following mandatory columns: date of birth" }, messages);
         }
 
         [Fact]
@@ -345,10 +346,11 @@ namespace Server.Tests
                 find.Actions["NonComplianceEmail"].Url);
             Assert.Equal("List of Patients 1 week, in All my offices, referred by Dr Jim Roe, < 4h of use/night", find.ResultTitle);
             Assert.Contains("DECLARE @FilteredPatients TABLE(Patient int)", find.PreparationSql);
-            Assert.Contains("_patients.Office IS NULL OR _patients.Office IN (", RulesTests.Flat(find.PreparationSql));
+            Assert.Contains("_patients.Office IS NULL OR _patients.Office IN (", Flat(find.PreparationSql));
             Assert.Equal("JOIN @FilteredPatients filtered ON filtered.Patient = Patient.Patient", find.AlternateJoin.Trim());
             Assert.Equal("wafForm.aspx?_act=Open&_tab=Patient&_back=wafForm.aspx%3F_act%3DQuery%26_sea%3DPatientByWidgetSearch", find.ResultNavigateURL);
-            Assert.Equal("INFO_NON_COMPLIANCE_EMAIL_RESULT | INFO_NON_COMPLIANCE_EMAIL_MISSING_PATIENT_DATA | INFO_NON_COMPLIANCE_EMAIL_NO_DATA", find.Instruction);
+            Assert.Equal(M("INFO_NON_COMPLIANCE_EMAIL_RESULT", "11", "5", null) + " | " + M("INFO_NON_COMPLIANCE_EMAIL_MISSING_PATIENT_DATA", "3", null) + " | "
+                + M("INFO_NON_COMPLIANCE_EMAIL_NO_DATA", "3", null), find.Instruction);
             Assert.True(find.ExpandableFilters && find.ExpandableFiltersExpanded);
             Assert.StartsWith("IIF(Patient.Office IN (SELECT Office FROM [dbo].[ufn_GetAllowedOfficesForIp]('customer service',167838211)),Patient.ChartID,",
                 find.Fields["ChartOrPatientID"].DBColumnName);
@@ -373,7 +375,7 @@ namespace Server.Tests
             Assert.Equal(10000, launch.FetchSize);
             Assert.False(launch.Fields["Email"].get_OptionSet(FieldOptions.SearchDisable) || launch.Fields["OfficeId"].get_OptionSet(FieldOptions.SearchDisable));
             Assert.Equal("12", launch.Fields["_office"].GetSearchValues().Single());
-            Assert.Equal("ERR_EMAILING_STOPPED", stopped.ErrorText);
+            Assert.Equal(M("ERR_EMAILING_STOPPED"), stopped.ErrorText);
             Assert.Null(stopped.Instruction);
             Assert.Equal(CanExecuteEnum.DoCancel, rules.CanExecute(ref bad));
             Assert.Equal("Invalid parameters", bad.ResultEmptyMessage);

@@ -15,6 +15,14 @@ namespace Server.Tests
     {
         private const string Allowed = "Patient.Office IN (SELECT Office FROM [dbo].[ufn_GetAllowedOfficesForIp]('Provider',167838211))";
 
+        /// <summary>
+        /// The metastore text of the key, filled with the arguments.
+        /// </summary>
+        internal static string M(string key, params object[] args)
+        {
+            return args.Length == 0 ? MetastoreStrings.GetMetastoreString(key) : MetastoreStrings.GetMetastoreStringFormat(key, args);
+        }
+
         internal static string Flat(string sql)
         {
             return Regex.Replace(sql, @"\s+", " ").Trim();
@@ -92,11 +100,32 @@ namespace Server.Tests
             Assert.True(find.Fields["Study.DateOfService"].get_OptionSet(FieldOptions.nodb));
             Assert.Equal(new[] { "SELECT dbo.ufn_IsAllowAnyPtInfoForIp('7','specialist',167838211)", "SELECT Office FROM Patient WHERE Patient = '501'",
                 "SELECT dbo.ufn_IsAllowPtInfoForIp('12',167838211,'specialist')" }, Waf.Sent(cs));
-            Assert.Equal("TITLE_PATIENT_IP_RESTRICTED", record.Title);
+            Assert.Equal(M("TITLE_PATIENT_IP_RESTRICTED", "501"), record.Title);
             Assert.False(record.Fields["Outcome"].get_OptionSet(FieldOptions.show_graywhenrecordlocked));
             Assert.True(record.Fields["Review1"].get_OptionSet(FieldOptions.show_graywhenrecordlocked));
             Assert.Equal(new[] { "Save", "ListStudies" }, record.Actions.Select(a => a.Name));
             Assert.Empty(record.LinkedRecords);
+        }
+
+        [Fact]
+        public void RestrictedPatientLabelsShowTheUid()
+        {
+            var cs = Waf.Db("> FROM PatientInitDevice", "| Office:int", "| 12", "> FROM Patient WHERE Patient = '9'", "| Office:int", "| NULL",
+                "> ufn_IsAllowPtInfoForIp", "| A:int", "| 0");
+            Waf.Request("", "10.1.2.3");
+            var device = Waf.Record(cs, "Provider", "Patient");
+            device.FormName = "PatientInitDeviceDetails";
+            device.PrimaryKeyValue = "77";
+            var visit = Waf.Record(cs, "Provider", "Patient");
+            visit.ForeignKeyValue = "9";
+
+            PatientDataRestriction.RestrictPatientFKLabelByIPAddress(ref device);
+            PatientDataRestriction.RestrictPatientFKLabelByIPAddress(ref visit);
+
+            Assert.Equal("'UID: '+CAST(Patient.Patient AS varchar)", device.Fields["Patient"].FK_PrimaryValueColName);
+            Assert.Null(visit.Fields["Patient"].FK_PrimaryValueColName);
+            Assert.Equal(new[] { "SELECT Office FROM Patient WHERE Patient = (SELECT Patient From PatientInitDevice WHERE PatientInitDevice = '77')",
+                "SELECT dbo.ufn_IsAllowPtInfoForIp('12',167838211,'provider')", "SELECT Office FROM Patient WHERE Patient = '9'" }, Waf.Sent(cs));
         }
 
         [Fact]
@@ -297,8 +326,8 @@ namespace Server.Tests
             Assert.Equal("ResultStatus.ResultStatus IN (2,3) OR ResultStatus.InterpreterPool = 4", record.Fields["Measure1StatusTo"].FK_AdditionalWhereClause);
 
             Assert.False(rules.IsValid(ref record, true));
-            Assert.Equal("ERR_INTERP_MAX_STUDIES", record.Fields["InterpMaxStudies"].ErrorText);
-            Assert.Equal("ERR_INTERP_NONE_OR_BOTH_MEASURES", record.Fields["Measure2StatusFrom"].ErrorText);
+            Assert.Equal(M("ERR_INTERP_MAX_STUDIES"), record.Fields["InterpMaxStudies"].ErrorText);
+            Assert.Equal(M("ERR_INTERP_NONE_OR_BOTH_MEASURES"), record.Fields["Measure2StatusFrom"].ErrorText);
             Assert.Null(record.Fields["Measure1StatusFrom"].ErrorText);
         }
 
