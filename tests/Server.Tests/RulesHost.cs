@@ -31,16 +31,16 @@ namespace Server.Tests
 
         static Waf()
         {
-            // Under Mono, starting System.Web swaps in its web configuration, which outside a web
-            // host reads machine.config only; the test's own configuration is put back.
-            var field = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
-            var system = field == null ? null : field.GetValue(null);
             AppDomain.CurrentDomain.SetData(".appPath", Dir);
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
             Request("").Request.QueryString.ToString();
-            if (system != null)
+            // Under Mono, starting System.Web swaps in its web configuration, which outside a web
+            // host reads machine.config only; the test's own configuration is put back.
+            var field = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            var client = typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem");
+            if (field != null && client != null && !client.IsInstanceOfType(field.GetValue(null)))
             {
-                field.SetValue(null, system);
+                field.SetValue(null, Activator.CreateInstance(client, true));
             }
         }
 
