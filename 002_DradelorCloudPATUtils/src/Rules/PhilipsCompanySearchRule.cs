@@ -19,12 +19,12 @@ namespace Dradelor.CloudPAT.Utils.Rules
                 if (companyResponse != null && companyResponse.Result.ToLower() == "success")
                 {
                     //Clear existing companies and insert new companies into PhilpsCompany
-                    string sqlQuery = "DELETE FROM PhilipsCompany DELETE FROM PhilipsOffice DECLARE @PhilipsCompany int";
+                    string sqlQuery = "DELETE FROM PhilipsCompany DELETE FROM PhilipsOffice";
 
                     foreach (Company currCompany in companyResponse.Companies)
                     {
                         sqlQuery += string.Format(" INSERT INTO PhilipsCompany(Name, CreateUpdatePatients, AccessKey) " +
-                                                                        "VALUES({0}, {1}, {2}) SET @PhilipsCompany = SCOPE_IDENTITY()",
+                                                                        "VALUES({0}, {1}, {2})",
                             CommonDb.PrepSQLNull(currCompany.Name),
                             currCompany.CreateUpdatePatients ? 1 : 0,
                             CommonDb.PrepSQLNull(currCompany.AccessKey));
@@ -50,7 +50,7 @@ namespace Dradelor.CloudPAT.Utils.Rules
                     foreach (Office currOffice in official.Offices)
                     {
                         sql += string.Format(" INSERT INTO PhilipsOffice(Name, Address1, Address2, City, State, PostalCode, ContactName, GUID, PhilipsCompany) " +
-                                                                      "VALUES({0}, {1}, {2}, {3}, {4}, {5}, {6}, {7}, @PhilipsCompany)",
+                                                                      "VALUES({0}, {1}, {2}, {3}, {4}, {5}, {6}, {7}, (SELECT SCOPE_IDENTITY()))",
                             CommonDb.PrepSQLNull(currOffice.OfficeName),
                             CommonDb.PrepSQLNull(currOffice.Address1),
                             CommonDb.PrepSQLNull(currOffice.Address2),
