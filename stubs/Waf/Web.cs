@@ -4,7 +4,9 @@
 // System.Net.Mail as the application's system.net/mailSettings configure it.
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
+using System.Net.Configuration;
 using System.Net.Mail;
 using System.Web;
 
@@ -68,8 +70,23 @@ namespace WAFdbComponents
                 }
                 using (var client = new SmtpClient())
                 {
+                    UsePickupDirectory(client);
                     client.Send(message);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Mono's SmtpClient does not read the delivery method from mailSettings; a pickup folder
+        /// configured there is used, a relative one from the program's folder.
+        /// </summary>
+        private static void UsePickupDirectory(SmtpClient client)
+        {
+            var smtp = (SmtpSection)ConfigurationManager.GetSection("system.net/mailSettings/smtp");
+            if (smtp != null && smtp.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
+            {
+                client.DeliveryMethod = smtp.DeliveryMethod;
+                client.PickupDirectoryLocation = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, smtp.SpecifiedPickupDirectory.PickupDirectoryLocation);
             }
         }
 

@@ -33,6 +33,22 @@ namespace Dradelor.CloudPAT.Utils.Helpers
             }
             return _s3Region;
         }
+
+        /// <summary>
+        /// The client settings: the region, or the endpoint of the "s3ServiceUrl" setting with
+        /// path-style addresses when that is given.
+        /// </summary>
+        internal static AmazonS3Config GetS3Config()
+        {
+            var config = new AmazonS3Config { RegionEndpoint = RegionEndpoint.GetBySystemName(GetS3Region()) };
+            var serviceUrl = ConfigValues.ApplicationSettings.GetSetting("s3ServiceUrl", null);
+            if (!string.IsNullOrEmpty(serviceUrl))
+            {
+                config.ServiceURL = serviceUrl;
+                config.ForcePathStyle = true;
+            }
+            return config;
+        }
         public string Action { get; private set; }
         public string Token { get; private set; }
 
@@ -48,7 +64,7 @@ namespace Dradelor.CloudPAT.Utils.Helpers
         {
             var awsSetting = new AWSClient();
 
-            var transferUtility = new TransferUtility(awsSetting.AWSAccessKey, awsSetting.AWSSecretKey, RegionEndpoint.GetBySystemName(GetS3Region()));
+            var transferUtility = new TransferUtility(new AmazonS3Client(awsSetting.AWSAccessKey, awsSetting.AWSSecretKey, GetS3Config()));
 
             var transferRequest = new TransferUtilityOpenStreamRequest()
             {

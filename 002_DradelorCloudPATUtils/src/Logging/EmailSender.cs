@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net.Configuration;
 using System.Net.Mail;
@@ -48,6 +49,13 @@ namespace Dradelor.CloudPAT.Logging.Notification
                 using (var message = new MailMessage { From = new MailAddress(smtp.From), Subject = subject, Body = body, IsBodyHtml = IsBodyHTML })
                 using (var client = new SmtpClient())
                 {
+                    // Mono's SmtpClient does not read the delivery method; a configured pickup
+                    // folder is used, a relative one from the program's folder.
+                    if (smtp.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
+                    {
+                        client.DeliveryMethod = smtp.DeliveryMethod;
+                        client.PickupDirectoryLocation = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, smtp.SpecifiedPickupDirectory.PickupDirectoryLocation);
+                    }
                     foreach (var recipient in recipients)
                     {
                         message.To.Add(recipient);
