@@ -216,7 +216,7 @@ namespace Dradelor.CloudPAT.Utils.CSVLoaders
                 }
 
                 // Add to current row Dictionary
-                currentRowDictionary.Add(currentHeader, row[i]);
+                currentRowDictionary.Add(currentHeader, value);
             }
 
             this.rows.Add(currentRowDictionary);

@@ -99,7 +99,7 @@ namespace Dradelor.CloudPAT.Utils.CSVLoaders
             {
                 if (!countries.ContainsKey(GetCell(i, "ISO2")))
                 {
-                    output = "Couldn't get country code " + GetCell(i, "Country") + " for row " + i;
+                    output = "Couldn't get country code " + GetCell(i, "ISO2") + " for row " + FileRowNumber(i);
                     return true;
                 }
                 strSQL += countries[GetCell(i, "ISO2")] + ",";

@@ -39,7 +39,7 @@ namespace Dradelor.CloudPAT.Utils.CSVLoaders
                 new CSVColumn("Office",				null,							null, true),
                 new CSVColumn("Referring Physician",null,							null),
                 new CSVColumn("Date of Birth",		"{DATE}",						"date in system format"),
-                new CSVColumn("Gender",				"^Male|Female$",				"Male or Female"),
+                new CSVColumn("Gender",				"^(Male|Female)$",				"Male or Female"),
                 new CSVColumn("Insurance Coverage", null,							null),
                 new CSVColumn("Other Insurance",	"^[0-9a-zA-Z_\\-\\.'() ]{1,15}$",	"up to 26 characters"),
                 new CSVColumn("Status",				null,					null,		defaultValue: "CREATED"),
@@ -58,9 +58,9 @@ namespace Dradelor.CloudPAT.Utils.CSVLoaders
                 new CSVColumn("Mobile Phone",		"^.{1,16}$"),
                 new CSVColumn("Pager",				"^.{1,16}$"),
                 new CSVColumn("Email",				"^.{1,41}$"),
-                new CSVColumn("Sync Clock",			"^0|1|FALSE|TRUE$",				"1, 0, TRUE, or FALSE"),
-                new CSVColumn("Number of Nights",	"^1|3$",						"1 or 3"),
-                new CSVColumn("Bracelet Study",		"^0|1|FALSE|TRUE$",				"1, 0, TRUE, or FALSE")
+                new CSVColumn("Sync Clock",			"^(0|1|FALSE|TRUE)$",				"1, 0, TRUE, or FALSE"),
+                new CSVColumn("Number of Nights",	"^(1|3)$",						"1 or 3"),
+                new CSVColumn("Bracelet Study",		"^(0|1|FALSE|TRUE)$",				"1, 0, TRUE, or FALSE")
             },
                 HeaderRowIndex)
         {
@@ -114,7 +114,7 @@ namespace Dradelor.CloudPAT.Utils.CSVLoaders
         private Dictionary<string, NamedValues> LoadValueKeyTranslation(ref dbRecord record, string fieldName, string tableName, string valueName, string keyName, string activeColumn = null, bool isUniqueKey = true, bool isManyToOneOffice = false, bool isGlobalAndPerOffice = false, string manyToManyOffice = null, string manyToManyActiveColumn = null)
         {
             //A map from CSV value to database primary key
-            Dictionary<string, NamedValues> valueKeyTranslations = new Dictionary<string, NamedValues>();
+            Dictionary<string, NamedValues> valueKeyTranslations = new Dictionary<string, NamedValues>(StringComparer.OrdinalIgnoreCase);
 
             List<string> rawDistinctValues = GetDistinctValues(fieldName);
             if (rawDistinctValues == null)
@@ -366,7 +366,7 @@ namespace Dradelor.CloudPAT.Utils.CSVLoaders
             if (string.IsNullOrEmpty(name) || !name.Contains(","))
                 return null;
 
-            return name.Split(',')[1];
+            return name.Split(',')[1].Trim();
         }
 
         private string GetLastName(string name)

@@ -91,11 +91,11 @@ namespace Dradelor.CloudPAT.Utils.CSVLoaders
 
                     while (reader.Read())
                     {
-                        counter++;
                         var firstName = reader.GetValueOrDefault<string>("FirstName");
 
                         if ((firstName != null) && (firstName.ToString().ToLower().Trim() == GetFirstName(GetCell(i, "Name")).ToLower().Trim()))
                         {
+                            counter++;
                             uid = reader.GetValueOrDefault<int>("Patient").ToString();
                             officeNo = reader.GetValueOrDefault<int>("Office").ToString();
                             chartId = reader.GetValueOrDefault<string>("ChartID");
@@ -183,7 +183,7 @@ namespace Dradelor.CloudPAT.Utils.CSVLoaders
                 return null;
             }
 
-            return name.Split(',')[1];
+            return name.Split(',')[1].Trim();
         }
 
         private string GetLastName(string name)
