@@ -156,7 +156,7 @@ namespace Dradelor.CloudPAT.Utils.Notification
         /// </summary>
         private static string GetStudyLink(string studyKey)
         {
-            return Helpers.UrlHelper.BaseUrl() + "/WAFForm.aspx?_act=shwstd&_std=" + studyKey;
+            return Helpers.UrlHelper.BaseUrl() + "WAFForm.aspx?_act=shwstd&_std=" + studyKey;
         }
 
         private static void WriteExceptionToTrace(Exception ex, out string message)

@@ -88,7 +88,7 @@ namespace Dradelor.CloudPAT.Utils.ObjectActions
 				string message;
 				var errorReportingHelper = new ErrorReportingHelper(connectionString);
 				errorReportingHelper.WriteExceptionToTraceAndEmailAdmins(ex,
-					"Error in UseLoginResetToken", out message);
+					"Error in GenerateAndSendNewToken", out message);
 
 				return false;
 			}
