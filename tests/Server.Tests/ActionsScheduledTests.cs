@@ -1,13 +1,57 @@
+using System;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Xml;
 using Dradelor.CloudPAT.Utils.ExportRequests;
+using Dradelor.CloudPAT.Utils.Notification;
+using Dradelor.CloudPAT.Utils.StudiesExpire;
 using Renci.SshNet;
 using Xunit;
 
 namespace Server.Tests
 {
-    public class ActionsExportTests : ActionsTest
+    public class ActionsScheduledTests : ActionsTest
     {
+        /// <summary>
+        /// Office 21's expired patient and studies move to office 91 in one transaction; office
+        /// 22's unreadable answer is mailed to the administrators and does not stop office 21.
+        /// </summary>
+        [Fact]
+        public void ExpiredStudiesMoveToTheExpiryOfficeInOneTransaction()
+        {
+            new DailyProcess().CheckForExpiredStudies();
+
+            var log = Log();
+            Assert.Contains("R.LockDate < '" + DateTime.Now.Date.AddDays(-30).ToString("yyyy-MM-dd") + "'", log);
+            Assert.Matches(new Regex(@"BEGIN TRANSACTION\s+UPDATE Patient\s+SET Office = 91 WHERE Patient in \(601\).*UPDATE PatientForm\s+SET Office = 91 WHERE Patient in \(601\)"
+                + @".*UPDATE Study\s+SET Office = 91.*WHERE Study in \(6011,6012\).*UPDATE Result .*WHERE Study in \(6011,6012\).*COMMIT", RegexOptions.Singleline), log);
+            var mail = Mails("admin1@cloudpat.test").Single();
+            Assert.Contains("Subject: Office Expiry Error", mail);
+            Assert.Contains("Exception: Specified cast is not valid.", mail);
+        }
+
+        /// <summary>
+        /// Each pool manager gets one mail listing the waiting studies, longest waiting first; a
+        /// second run whose answer cannot be read mails the administrators instead.
+        /// </summary>
+        [Fact]
+        public void PoolManagersGetTheDailyTicklerMail()
+        {
+            StudyEmail.SendInterpreterPoolNotifications(new XmlDocument());
+
+            var mail = Mails("mgr1@clinic.test").Single();
+            Assert.Contains("Subject: CloudPAT: studies wait in your interpreter pools", mail);
+            Assert.Contains("<p>These studies wait unassigned in the interpreter pools you manage:</p><table><tr>", mail);
+            Assert.Contains("<tr><td>9</td><td>Lakeside Clinic&nbsp;&nbsp;</td><td>http://127.0.0.1/cloudpat/WAFForm.aspx?_act=shwstd&_std=1002</td></tr>"
+                + "<tr><td>5</td><td>Riverside Sleep Clinic&nbsp;&nbsp;</td><td>http://127.0.0.1/cloudpat/WAFForm.aspx?_act=shwstd&_std=1001</td></tr></table>", mail);
+            Assert.Contains("_std=1003", Mails("mgr2@clinic.test").Single());
+            Assert.Contains("IPL.IsPoolManager = 1", Log());
+
+            StudyEmail.SendInterpreterPoolNotifications(new XmlDocument());
+            Assert.Contains("Subject: Notification Error", Mails("admin1@cloudpat.test").Single());
+            Assert.Single(Mails("mgr1@clinic.test"));
+        }
+
         /// <summary>
         /// Request 41 bundles office 12's patient and sends it with the study's files from S3 to
         /// the SFTP server; request 42's SFTP login fails, so it ends in Error and admins hear of it.
