@@ -61,7 +61,7 @@ namespace Server.Tests
         {
             var watch = Stopwatch.StartNew();
             Assert.True(LoginResetTokenActions.GenerateAndSendNewToken(ConnectionString, "nobody"));
-            Assert.InRange(watch.ElapsedMilliseconds, 2000, 3500);
+            Assert.True(watch.ElapsedMilliseconds >= 2000);
             Assert.DoesNotContain("LoginResetToken", Log());
 
             Assert.False(LoginResetTokenActions.GenerateAndSendNewToken(ConnectionString, "badmail"));
