@@ -9,7 +9,8 @@
 //   | 12 | Smith               each further | line is a row; NULL is a database null
 //   = 3                        the count a non-query reports (the number of rows when not given)
 // A command takes the first rule that matches it and was not used yet, or else the last rule that
-// matches it; a command no rule matches gets no rows and a count of 0.
+// matches it; a command no rule matches gets no rows and a count of 0. A rule may also match the
+// command's parameter values, written after its text as the log writes them ("  @Name = value").
 // Log file (connection string key Log): each command's text and parameters, then what it was given,
 // and the transactions begun, committed and rolled back; a blank line ends each entry.
 using System;
@@ -43,7 +44,8 @@ namespace SqlServerStandIn
         {
             lock (sync)
             {
-                var matching = Load(scriptPath).Where(r => r.Pattern.IsMatch(commandText ?? string.Empty)).ToList();
+                var withValues = (commandText ?? string.Empty) + string.Concat(parameters.Select(p => "\n  " + p.ParameterName + " = " + p.Value));
+                var matching = Load(scriptPath).Where(r => r.Pattern.IsMatch(commandText ?? string.Empty) || r.Pattern.IsMatch(withValues)).ToList();
                 var rule = matching.FirstOrDefault(r => !r.Used) ?? matching.LastOrDefault();
                 var rows = rule == null ? new DataTable() : rule.Rows.Copy();
                 count = rule == null ? 0 : rule.Count ?? rows.Rows.Count;

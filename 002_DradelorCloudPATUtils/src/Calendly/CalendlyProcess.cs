@@ -34,7 +34,7 @@ namespace Dradelor.CloudPAT.Utils.Calendly
 
                 if (!api.GetUserEvents(out var userEvents))
                 {
-                    new ErrorReportingHelper(connectionString).SendEmailToAdmins(EmailSubject, $"Error in Calendly.GetUserEvents: {api.LastError}");
+                    new ErrorReportingHelper(connectionString).SendEmailToAdmins(EmailSubject, $"Error in Calendly.GetUserEvents: {api.LastError?.payload?.message}");
                     return;
                 }
 
@@ -54,7 +54,7 @@ namespace Dradelor.CloudPAT.Utils.Calendly
                         // Get invitees for event
                         if (!api.GetEventInvitees(ev.uuid, out var eventInvitees))
                         {
-                            new ErrorReportingHelper(connectionString).SendEmailToAdmins(EmailSubject, $"Error in Calendly.GetEventInvitees: {api.LastError}");
+                            new ErrorReportingHelper(connectionString).SendEmailToAdmins(EmailSubject, $"Error in Calendly.GetEventInvitees: {api.LastError?.payload?.message}");
                             // An invitee fetch failure stops the whole run, so later events wait
                             // for the next run. A failed match inside
                             // TryCreateAppointmentFromEvent only skips that one event.

@@ -8,8 +8,8 @@ using System.Net.Mail;
 namespace Dradelor.CloudPAT.Logging.Notification
 {
     /// <summary>
-    /// Sends one mail over SMTP as the application's system.net/mailSettings configure it; the
-    /// sender is the address configured there.
+    /// Sends one mail over SMTP as the application's system.net/mailSettings configure it (or
+    /// drops it in the pickup folder configured there); the sender is the address configured there.
     /// </summary>
     public class EmailSender
     {
@@ -46,7 +46,7 @@ namespace Dradelor.CloudPAT.Logging.Notification
             {
                 var smtp = (SmtpSection)ConfigurationManager.GetSection("system.net/mailSettings/smtp");
                 using (var message = new MailMessage { From = new MailAddress(smtp.From), Subject = subject, Body = body, IsBodyHtml = IsBodyHTML })
-                using (var client = new SmtpClient())
+                using (var client = new SmtpClient { DeliveryMethod = smtp.DeliveryMethod, PickupDirectoryLocation = smtp.SpecifiedPickupDirectory.PickupDirectoryLocation })
                 {
                     foreach (var recipient in recipients)
                     {

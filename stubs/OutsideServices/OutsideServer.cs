@@ -1,0 +1,591 @@
+// Stand-in for the outside web services that the server-side jobs call and no machine here can
+// reach: the Calendly API with its OAuth token endpoint, BrasaVik AVX (AirView-style REST, JSON),
+// Philips Respironics Encore Anywhere (XML), the WP1 device cloud, and the CPWS subscribers'
+// endpoints. One HttpListener on the address it is given (127.0.0.1 only); it answers from a data
+// folder, read at each request, and keeps what it is sent under received/ in that folder.
+//
+// received/requests.log       one line a request: method, path and query, then the body if any
+//
+// /oauth/token                POST form grant_type=refresh_token, refresh_token, client_id,
+//                             client_secret (setting calendlyAccessTokenUrl = <address>oauth/token)
+//   oauth/clients.txt         "clientId clientSecret refreshToken" a line: each client with the
+//                             refresh token it was first given
+//   received/oauth/<id>.txt   "refreshToken accessToken": the pair last issued. Each grant rotates
+//                             both; the old refresh token is then refused (400 invalid_grant).
+//
+// /calendly/...               (setting calendlyBaseUrl = <address>calendly); needs "Authorization:
+//                             Bearer <an access token last issued>", else 401. Errors answer
+//                             {"error":{"type":..,"payload":{"message":..}}}.
+//   users/me/events?min_start_time&max_start_time&order&page_size&page_number
+//     calendly/events.json    [event, ...]: those whose start_time is in [min, max), ordered by
+//                             start_time, in pages of page_size (1 to 100) with "pagination"
+//   events/<uuid>/invitees?page_size&page_number
+//     calendly/invitees/<uuid>.json  [invitee, ...]; 404 when the event has no file
+//
+// /brasavik/v1/...            (setting brasaVikAvxBaseURL = <address>brasavik); needs Basic
+//                             credentials; answers {"Response":{"responseCode":"<code>",..}}
+//   brasavik/account.txt      "user password" (else 401, code 1002001)
+//   brasavik/orgs.json        [{"name":..,"id":..}, ...]                   GET orgs (1005000)
+//   brasavik/patients/<ecn>.json  the patient as GET patients/<ecn> gives it (1003000; else
+//                             1003001): ecn, org{name,id}, firstName, lastName, email, dob,
+//                             setupDate, prescription{device{serialNo}, module{serialNo}}, ...
+//                             GET orgs/<id>/patients[?fromDate] lists the ecns of the org's patients
+//                             set up on or after fromDate (1005000; unknown org 1005001);
+//                             GET patients?device_serialNo&dob finds one (searchResult{orgID,ecn})
+//   brasavik/sessions/<ecn>.json  [sessionData, ...]: GET patients/<ecn>/data/sessions?noOfDays
+//                             &endDate gives those whose sessionDate is in the noOfDays ending on
+//                             endDate (1004000; no endDate 1001002; bad date 1001004)
+//   received/brasavik/subscriptions.txt  "ecn uuid" a line: POST subscriptions/patients/<ecn>/
+//                             data/sessions, answered {"UUID":..,"resource":..}
+//   received/brasavik/integrators.txt    "ecn integratorId body" a line: PUT patients/<ecn>/
+//                             integrators/<id>, answered {}
+//
+// /philips/...                (SystemValue "Philips Respironics DME Host" = <address>philips);
+//                             needs the Authorization "appId:signature" and Timestamp headers, the
+//                             signature being Base64 HMAC-SHA256 of hex(path + timestamp) keyed
+//                             with hex(key) (hex: upper-case digits of the UTF-8 bytes), else 401
+//   philips/account.txt       "appId key"
+//   philips/patients.xml      <Patients><Patient><PatientGuid/><Token/><LastName/><FirstName/>
+//                             <DateOfBirth/><DeviceSerialNumber/><ComplianceDetail><Date/><AHI/>
+//                             ..<UsageMinutes/></ComplianceDetail>..</Patient>..</Patients>
+//     PayerIntegrationExternal.v002/Patient?<fields>  the patient whose fields equal those given:
+//                             PatientLocatorResponse; several 300, none 404
+//     PayerIntegrationExternal.v001/Patient/<Token>/Compliance?StartDate&EndDate
+//                             ComplianceResponse with the details dated in [StartDate, EndDate]
+//     PatientIntegrationExternal.v002/Sync/DeviceRegistration/<guid>  DeviceRegistrationResponse
+//   philips/companies.xml     <Companies><Company><Name/><CreateUpdatePatients/><AccessKey/>
+//                             <Offices><Office><OfficeName/>..<OfficeGUID/></Office></Offices>
+//                             </Company></Companies>
+//     PayerIntegrationExternal.v001/Company           CompanyListResponse (without the offices)
+//     PayerIntegrationExternal.v001/Company/<key>/Offices  OfficeListResponse; unknown key 404
+//
+// /wp1/<site>/...             (SystemValue WP1BaseUrl, WP1BaseUrl2 = <address>wp1/<site>); JSON
+//                             answers {"IsError":..,"Message":"<code>"}, 100 for success
+//   wp1/<site>.down           when present, the site drops every connection unanswered
+//   wp1/devices.txt           "sn pin" a line: the devices the cloud knows (else 96)
+//   received/wp1/<sn>.json    the registration of a registered device (POST device: 100, or 98
+//                             when registered; no Sn or Pin 97). The calls on a device (POST
+//                             watchpat/authenticate/<sn>, device/reset/<sn>, device/link/<sn>,
+//                             device/unregister/<sn>, DELETE device/<sn>) need it (else 99);
+//                             link answers Credentials, unregister and remove delete it.
+//
+// /cpws/<name>                a subscriber's endpoint (Subscription.ChannelUrl); POST only
+//   cpws/<name>               the header line it requires ("Name: value"; empty: none), else 404;
+//                             a missing or other header 401
+//   received/cpws/notifications.txt  "name time" a line for each notification taken
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Xml.Linq;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace OutsideServices
+{
+    public class OutsideServer
+    {
+        private readonly HttpListener listener = new HttpListener();
+        private readonly string dataFolder;
+        private readonly string address;
+
+        public OutsideServer(string address, string dataFolder)
+        {
+            this.address = address;
+            this.dataFolder = dataFolder;
+            listener.Prefixes.Add(address);
+        }
+
+        public void Start()
+        {
+            listener.Start();
+            new Thread(() =>
+            {
+                while (listener.IsListening)
+                {
+                    try
+                    {
+                        var context = listener.GetContext();
+                        ThreadPool.QueueUserWorkItem(_ => Handle(context));
+                    }
+                    catch (Exception) when (!listener.IsListening)
+                    {
+                    }
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public void Stop()
+        {
+            listener.Close();
+        }
+
+        private void Handle(HttpListenerContext context)
+        {
+            try
+            {
+                var request = context.Request;
+                string body;
+                using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
+                {
+                    body = reader.ReadToEnd();
+                }
+                Keep("requests.log", request.HttpMethod + " " + request.Url.PathAndQuery + (body.Length > 0 ? " " + body.Replace("\n", " ") : ""));
+
+                var path = request.Url.AbsolutePath.Substring(new Uri(address).AbsolutePath.Length).Trim('/').Split('/');
+                var rest = path.Skip(1).ToArray();
+                switch (path[0])
+                {
+                    case "oauth":
+                        Token(context, body);
+                        break;
+                    case "calendly":
+                        Calendly(context, rest);
+                        break;
+                    case "brasavik":
+                        BrasaVik(context, rest.Skip(1).ToArray(), body);
+                        break;
+                    case "philips":
+                        Philips(context, string.Join("/", rest));
+                        break;
+                    case "wp1":
+                        Wp1(context, rest, body);
+                        break;
+                    case "cpws":
+                        Cpws(context, rest.FirstOrDefault() ?? "");
+                        break;
+                    default:
+                        Send(context, 404, "text/plain", "Not found");
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                Send(context, 500, "text/plain", ex.Message);
+            }
+        }
+
+        #region OAuth and Calendly
+
+        private void Token(HttpListenerContext context, string body)
+        {
+            var form = System.Web.HttpUtility.ParseQueryString(body);
+            var client = Lines("oauth/clients.txt").FirstOrDefault(l => l[0] == form["client_id"]);
+            if (client == null || client.Length < 3 || client[1] != form["client_secret"])
+            {
+                SendJson(context, 401, new JObject { ["error"] = "invalid_client" });
+                return;
+            }
+            if (form["grant_type"] != "refresh_token")
+            {
+                SendJson(context, 400, new JObject { ["error"] = "unsupported_grant_type" });
+                return;
+            }
+            var issued = Received("oauth/" + client[0] + ".txt");
+            var current = File.Exists(issued) ? File.ReadAllText(issued).Split(' ')[0] : client[2];
+            if (form["refresh_token"] != current)
+            {
+                SendJson(context, 400, new JObject { ["error"] = "invalid_grant" });
+                return;
+            }
+            var refreshToken = Guid.NewGuid().ToString("N");
+            var accessToken = Guid.NewGuid().ToString("N");
+            File.WriteAllText(issued, refreshToken + " " + accessToken);
+            SendJson(context, 200, new JObject
+            {
+                ["access_token"] = accessToken,
+                ["refresh_token"] = refreshToken,
+                ["token_type"] = "Bearer",
+                ["expires_in"] = 7200
+            });
+        }
+
+        private void Calendly(HttpListenerContext context, string[] path)
+        {
+            var query = context.Request.QueryString;
+            var issued = Path.Combine(dataFolder, "received", "oauth");
+            var bearer = (context.Request.Headers["Authorization"] ?? "").Replace("Bearer ", "");
+            if (!Directory.Exists(issued) || !Directory.GetFiles(issued).Any(f => File.ReadAllText(f).Split(' ')[1] == bearer))
+            {
+                CalendlyError(context, 401, "Unauthenticated", "The access token is invalid");
+                return;
+            }
+            int pageSize, pageNumber;
+            if (!int.TryParse(query["page_size"], out pageSize) || pageSize < 1 || pageSize > 100 || !int.TryParse(query["page_number"], out pageNumber) || pageNumber < 1)
+            {
+                CalendlyError(context, 400, "Invalid Argument", "page_size must be 1 to 100 and page_number at least 1");
+                return;
+            }
+
+            IEnumerable<JToken> items;
+            if (path.Length == 3 && path[0] == "users" && path[2] == "events")
+            {
+                var min = DateTimeOffset.Parse(query["min_start_time"] ?? "", CultureInfo.InvariantCulture);
+                var max = DateTimeOffset.Parse(query["max_start_time"] ?? "", CultureInfo.InvariantCulture);
+                items = Json("calendly/events.json") ?? new JArray();
+                items = items.Where(e => Date(e["start_time"]) >= min && Date(e["start_time"]) < max).OrderBy(e => Date(e["start_time"]));
+                if (query["order"] == "desc")
+                {
+                    items = items.Reverse();
+                }
+            }
+            else if (path.Length == 3 && path[0] == "events" && path[2] == "invitees" && Json("calendly/invitees/" + path[1] + ".json") != null)
+            {
+                items = Json("calendly/invitees/" + path[1] + ".json");
+            }
+            else
+            {
+                CalendlyError(context, 404, "Not Found", "The resource was not found");
+                return;
+            }
+
+            var all = items.ToList();
+            var pages = Math.Max(1, (all.Count + pageSize - 1) / pageSize);
+            SendJson(context, 200, new JObject
+            {
+                ["collection"] = new JArray(all.Skip((pageNumber - 1) * pageSize).Take(pageSize)),
+                ["pagination"] = new JObject
+                {
+                    ["current_page"] = pageNumber,
+                    ["next_page"] = pageNumber < pages ? (JToken)(pageNumber + 1) : null,
+                    ["prev_page"] = pageNumber > 1 ? (JToken)(pageNumber - 1) : null,
+                    ["total_count"] = all.Count,
+                    ["total_pages"] = pages
+                }
+            });
+        }
+
+        private void CalendlyError(HttpListenerContext context, int status, string type, string message)
+        {
+            SendJson(context, status, new JObject { ["error"] = new JObject { ["type"] = type, ["payload"] = new JObject { ["message"] = message } } });
+        }
+
+        #endregion
+
+        #region BrasaVik AVX
+
+        private void BrasaVik(HttpListenerContext context, string[] path, string body)
+        {
+            var query = context.Request.QueryString;
+            var account = Lines("brasavik/account.txt").FirstOrDefault();
+            var credentials = (context.Request.Headers["Authorization"] ?? "").Replace("Basic ", "");
+            if (account == null || credentials != Convert.ToBase64String(Encoding.UTF8.GetBytes(account[0] + ":" + account[1])))
+            {
+                AvxAnswer(context, 401, "1002001", null);
+                return;
+            }
+
+            var patients = Directory.Exists(Path.Combine(dataFolder, "brasavik", "patients"))
+                ? Directory.GetFiles(Path.Combine(dataFolder, "brasavik", "patients"), "*.json").Select(f => JObject.Parse(File.ReadAllText(f))).ToList()
+                : new List<JObject>();
+            // The route with its ids as {}: orgs/{}/patients, patients/{}/integrators/{}, ...
+            var route = string.Join("/", path.Select((p, i) => (i == 1 && path[0] != "subscriptions") || (i == 2 && path[0] == "subscriptions") || (i == 3 && path[2] == "integrators") ? "{}" : p));
+            var patient = path.Length > 1 ? patients.FirstOrDefault(p => string.Equals((string)p["ecn"], path[path[0] == "subscriptions" ? 2 : 1], StringComparison.OrdinalIgnoreCase)) : null;
+            var method = context.Request.HttpMethod;
+
+            if (method == "GET" && route == "orgs")
+            {
+                AvxAnswer(context, 200, "1005000", new JObject { ["orgs"] = Json("brasavik/orgs.json") ?? new JArray() });
+            }
+            else if (method == "GET" && route == "orgs/{}/patients")
+            {
+                if (!(Json("brasavik/orgs.json") ?? new JArray()).Any(o => (string)o["id"] == path[1]))
+                {
+                    AvxAnswer(context, 404, "1005001", null);
+                    return;
+                }
+                var from = query["fromDate"] == null ? DateTimeOffset.MinValue : DateTimeOffset.Parse(query["fromDate"], CultureInfo.InvariantCulture);
+                var ecns = patients.Where(p => (string)p["org"]?["id"] == path[1] && Date(p["setupDate"]) >= from).Select(p => p["ecn"]).ToList();
+                AvxAnswer(context, 200, "1005000", new JObject { ["patients"] = new JArray(ecns), ["totalCount"] = ecns.Count.ToString() });
+            }
+            else if (method == "GET" && route == "patients" && query["device_serialNo"] != null)
+            {
+                var found = patients.FirstOrDefault(p => (query["device_serialNo"] == (string)p["prescription"]?["device"]?["serialNo"] || query["device_serialNo"] == (string)p["prescription"]?["module"]?["serialNo"])
+                    && Date(p["dob"]).Date.ToString("yyyy-MM-dd") == query["dob"]);
+                AvxAnswer(context, found == null ? 404 : 200, found == null ? "1003001" : "1003000",
+                    found == null ? null : new JObject { ["searchResult"] = new JObject { ["orgID"] = found["org"]?["id"], ["ecn"] = found["ecn"] } });
+            }
+            else if (patient == null)
+            {
+                AvxAnswer(context, 404, route.StartsWith("patients/{}") || route.StartsWith("subscriptions") ? "1003001" : "1001005", null);
+            }
+            else if (method == "GET" && route == "patients/{}")
+            {
+                AvxAnswer(context, 200, "1003000", new JObject { ["patient"] = patient });
+            }
+            else if (method == "GET" && route == "patients/{}/data/sessions")
+            {
+                DateTime end;
+                int days;
+                if (query["endDate"] == null)
+                {
+                    AvxAnswer(context, 400, "1001002", null);
+                }
+                else if (!DateTime.TryParseExact(query["endDate"], "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out end) || !int.TryParse(query["noOfDays"], out days))
+                {
+                    AvxAnswer(context, 400, "1001004", null);
+                }
+                else
+                {
+                    var sessions = (Json("brasavik/sessions/" + path[1] + ".json") ?? new JArray())
+                        .Where(s => Date(s["sessionDate"]).Date <= end && Date(s["sessionDate"]).Date > end.AddDays(-days)).ToList();
+                    var data = new JObject { ["ecn"] = patient["ecn"] };
+                    if (sessions.Count > 0)
+                    {
+                        data["sessionData"] = new JArray(sessions);
+                    }
+                    AvxAnswer(context, 200, "1004000", new JObject { ["patientData"] = data });
+                }
+            }
+            else if (method == "POST" && route == "subscriptions/patients/{}/data/sessions")
+            {
+                var uuid = Guid.NewGuid();
+                Keep("brasavik/subscriptions.txt", path[2] + " " + uuid);
+                SendJson(context, 201, new JObject { ["UUID"] = uuid, ["resource"] = string.Join("/", path.Skip(1)) });
+            }
+            else if (method == "PUT" && route == "patients/{}/integrators/{}")
+            {
+                Keep("brasavik/integrators.txt", path[1] + " " + path[3] + " " + body);
+                SendJson(context, 200, new JObject());
+            }
+            else
+            {
+                AvxAnswer(context, 404, "1001005", null);
+            }
+        }
+
+        private void AvxAnswer(HttpListenerContext context, int status, string code, JObject fields)
+        {
+            var response = fields ?? new JObject();
+            response.AddFirst(new JProperty("responseCode", code));
+            SendJson(context, status, new JObject { ["Response"] = response });
+        }
+
+        #endregion
+
+        #region Philips Respironics
+
+        private void Philips(HttpListenerContext context, string route)
+        {
+            var request = context.Request;
+            var account = Lines("philips/account.txt").FirstOrDefault();
+            var authorization = (request.Headers["Authorization"] ?? "").Split(new[] { ':' }, 2);
+            using (var hmac = new HMACSHA256(account == null ? new byte[0] : Hex(account[1])))
+            {
+                if (account == null || authorization[0] != account[0] || authorization.Length < 2
+                    || authorization[1] != Convert.ToBase64String(hmac.ComputeHash(Hex(request.Url.AbsolutePath + request.Headers["Timestamp"]))))
+                {
+                    Send(context, 401, "text/plain", "Unauthorized");
+                    return;
+                }
+            }
+
+            var query = request.QueryString;
+            var patients = (XmlFile("philips/patients.xml")?.Elements("Patient") ?? new XElement[0]).ToList();
+            var companies = (XmlFile("philips/companies.xml")?.Elements("Company") ?? new XElement[0]).ToList();
+            var path = route.Split('/');
+            if (route == "PayerIntegrationExternal.v002/Patient")
+            {
+                var given = new[] { "LastName", "FirstName", "DateOfBirth", "DeviceSerialNumber", "PatientGUID" }.Where(f => !string.IsNullOrEmpty(query[f])).ToList();
+                var found = patients.Where(p => given.Count > 0 && given.All(f => string.Equals((string)p.Element(f == "PatientGUID" ? "PatientGuid" : f), query[f], StringComparison.OrdinalIgnoreCase))).ToList();
+                if (found.Count != 1)
+                {
+                    Send(context, found.Count == 0 ? 404 : 300, "text/plain", found.Count == 0 ? "Not Found" : "Multiple Choices");
+                    return;
+                }
+                SendXml(context, new XElement("PatientLocatorResponse", found[0].Element("PatientGuid"), found[0].Element("Token")));
+            }
+            else if (path.Length == 4 && path[0] == "PayerIntegrationExternal.v001" && path[1] == "Patient" && path[3] == "Compliance")
+            {
+                var patient = patients.FirstOrDefault(p => (string)p.Element("Token") == path[2]);
+                if (patient == null)
+                {
+                    Send(context, 404, "text/plain", "Not Found");
+                    return;
+                }
+                var start = DateTime.Parse(query["StartDate"], CultureInfo.InvariantCulture);
+                var end = DateTime.Parse(query["EndDate"], CultureInfo.InvariantCulture);
+                SendXml(context, new XElement("ComplianceResponse", new XElement("ComplianceDetails",
+                    patient.Elements("ComplianceDetail").Where(d => ((DateTime)d.Element("Date")).Date >= start && ((DateTime)d.Element("Date")).Date <= end))));
+            }
+            else if (path.Length == 4 && route.StartsWith("PatientIntegrationExternal.v002/Sync/DeviceRegistration/"))
+            {
+                var patient = patients.FirstOrDefault(p => string.Equals((string)p.Element("PatientGuid"), path[3], StringComparison.OrdinalIgnoreCase));
+                if (patient == null)
+                {
+                    Send(context, 404, "text/plain", "Not Found");
+                    return;
+                }
+                SendXml(context, new XElement("DeviceRegistrationResponse", patient.Element("PatientGuid"), patient.Element("DeviceSerialNumber")));
+            }
+            else if (route == "PayerIntegrationExternal.v001/Company")
+            {
+                SendXml(context, new XElement("CompanyListResponse", new XElement("Result", "Success"),
+                    new XElement("Companies", companies.Select(c => new XElement("Company", c.Elements().Where(e => e.Name != "Offices"))))));
+            }
+            else if (path.Length == 4 && path[1] == "Company" && path[3] == "Offices" && companies.Any(c => (string)c.Element("AccessKey") == path[2]))
+            {
+                var company = companies.First(c => (string)c.Element("AccessKey") == path[2]);
+                SendXml(context, new XElement("OfficeListResponse", new XElement("Result", "Success"), new XElement("Offices", company.Element("Offices")?.Elements())));
+            }
+            else
+            {
+                Send(context, 404, "text/plain", "Not Found");
+            }
+        }
+
+        private static byte[] Hex(string text)
+        {
+            return Encoding.ASCII.GetBytes(string.Concat(Encoding.UTF8.GetBytes(text).Select(b => b.ToString("X2"))));
+        }
+
+        #endregion
+
+        #region WP1 and CPWS
+
+        private void Wp1(HttpListenerContext context, string[] path, string body)
+        {
+            if (path.Length == 0 || File.Exists(Path.Combine(dataFolder, "wp1", path[0] + ".down")))
+            {
+                context.Response.Abort();
+                return;
+            }
+            var call = string.Join("/", path.Skip(1));
+            var method = context.Request.HttpMethod;
+            var data = string.IsNullOrWhiteSpace(body) ? new JObject() : JObject.Parse(body);
+            var sn = method == "POST" && call == "device" ? (string)data["Sn"] : path.Last();
+            var pin = (string)data["Pin"];
+            var registration = Received("wp1/" + Path.GetFileName(sn ?? "") + ".json");
+
+            string code;
+            JObject credentials = null;
+            if (string.IsNullOrEmpty(sn) || string.IsNullOrEmpty(pin))
+            {
+                code = "97";
+            }
+            else if (!Lines("wp1/devices.txt").Any(d => d[0] == sn && d.Length > 1 && d[1] == pin))
+            {
+                code = "96";
+            }
+            else if (method == "POST" && call == "device")
+            {
+                code = File.Exists(registration) ? "98" : "100";
+                if (code == "100")
+                {
+                    File.WriteAllText(registration, body);
+                }
+            }
+            else if (!new[] { "POST watchpat/authenticate/", "POST device/reset/", "POST device/link/", "POST device/unregister/", "DELETE device/" }.Contains(method + " " + call.Substring(0, call.Length - sn.Length)))
+            {
+                Send(context, 404, "text/plain", "Not found");
+                return;
+            }
+            else if (!File.Exists(registration))
+            {
+                code = "99";
+            }
+            else
+            {
+                code = "100";
+                if (call.StartsWith("device/link/"))
+                {
+                    credentials = new JObject { ["Url"] = address + "wp1/" + path[0] + "/study/" + sn };
+                }
+                if (call.StartsWith("device/unregister/") || method == "DELETE")
+                {
+                    File.Delete(registration);
+                }
+            }
+            SendJson(context, code == "100" ? 200 : 400, new JObject { ["IsError"] = code != "100", ["Message"] = code, ["Credentials"] = credentials });
+        }
+
+        private void Cpws(HttpListenerContext context, string name)
+        {
+            var endpoint = Path.Combine(dataFolder, "cpws", Path.GetFileName(name));
+            if (context.Request.HttpMethod != "POST" || !File.Exists(endpoint))
+            {
+                Send(context, 404, "text/plain", "Not found");
+                return;
+            }
+            var header = File.ReadAllText(endpoint).Trim().Split(new[] { ':' }, 2);
+            if (header[0].Length > 0 && (context.Request.Headers[header[0]] ?? "").Trim() != (header.Length > 1 ? header[1].Trim() : ""))
+            {
+                Send(context, 401, "text/plain", "Unauthorized");
+                return;
+            }
+            Keep("cpws/notifications.txt", name + " " + DateTime.UtcNow.ToString("o"));
+            Send(context, 200, "text/plain", "");
+        }
+
+        #endregion
+
+        #region Data and answers
+
+        private List<string[]> Lines(string relativePath)
+        {
+            var path = Path.Combine(dataFolder, relativePath);
+            return File.Exists(path)
+                ? File.ReadAllLines(path).Select(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)).Where(l => l.Length > 0).ToList()
+                : new List<string[]>();
+        }
+
+        private JArray Json(string relativePath)
+        {
+            var path = Path.Combine(dataFolder, relativePath);
+            return File.Exists(path) ? JsonConvert.DeserializeObject<JArray>(File.ReadAllText(path), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None }) : null;
+        }
+
+        private XElement XmlFile(string relativePath)
+        {
+            var path = Path.Combine(dataFolder, relativePath);
+            return File.Exists(path) ? XElement.Load(path) : null;
+        }
+
+        private static DateTimeOffset Date(JToken value)
+        {
+            return value == null ? DateTimeOffset.MinValue : DateTimeOffset.Parse((string)value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal);
+        }
+
+        private string Received(string relativePath)
+        {
+            var path = Path.Combine(dataFolder, "received", relativePath);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            return path;
+        }
+
+        private void Keep(string relativePath, string line)
+        {
+            lock (listener)
+            {
+                File.AppendAllText(Received(relativePath), line + Environment.NewLine);
+            }
+        }
+
+        private static void SendJson(HttpListenerContext context, int status, JObject body)
+        {
+            Send(context, status, "application/json", body.ToString(Formatting.None));
+        }
+
+        private static void SendXml(HttpListenerContext context, XElement body)
+        {
+            Send(context, 200, "text/xml", body.ToString(SaveOptions.DisableFormatting));
+        }
+
+        private static void Send(HttpListenerContext context, int status, string contentType, string body)
+        {
+            var bytes = Encoding.UTF8.GetBytes(body);
+            context.Response.StatusCode = status;
+            context.Response.ContentType = contentType;
+            context.Response.ContentLength64 = bytes.Length;
+            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            context.Response.Close();
+        }
+
+        #endregion
+    }
+}
