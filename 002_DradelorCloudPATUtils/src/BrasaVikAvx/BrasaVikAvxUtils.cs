@@ -113,6 +113,7 @@ namespace Dradelor.CloudPAT.Utils.BrasaVikAvx
                     // output ret value
                     if (!FindPatientToAssociateEcn(brasaVikAvxPatient, out message))
                     {
+                        sbNotificationMessage.AppendLine(message + "<br/>");
                         break;
                     }
                     // Every processed patient adds a line, including successfully associated ones,
