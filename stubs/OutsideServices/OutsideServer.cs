@@ -61,7 +61,7 @@
 //
 // /wp1/<site>/...             (SystemValue WP1BaseUrl, WP1BaseUrl2 = <address>wp1/<site>); JSON
 //                             answers {"IsError":..,"Message":"<code>"}, 100 for success
-//   wp1/<site>.down           when present, the site drops every connection unanswered
+//   wp1/<site>.down           when present, the site is down: every call gets a 503 page (HTML)
 //   wp1/devices.txt           "sn pin" a line: the devices the cloud knows (else 96)
 //   received/wp1/<sn>.json    the registration of a registered device (POST device: 100, or 98
 //                             when registered; no Sn or Pin 97). The calls on a device (POST
@@ -452,7 +452,7 @@ namespace OutsideServices
         {
             if (path.Length == 0 || File.Exists(Path.Combine(dataFolder, "wp1", path[0] + ".down")))
             {
-                context.Response.Abort();
+                Send(context, 503, "text/html", "<html><body>Service Unavailable</body></html>");
                 return;
             }
             var call = string.Join("/", path.Skip(1));

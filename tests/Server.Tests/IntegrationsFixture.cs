@@ -22,7 +22,7 @@ namespace Server.Tests
     public class IntegrationsFixture : IDisposable
     {
         public const string Address = "http://127.0.0.1:18791/";
-        public readonly string Root = Path.Combine(Path.GetTempPath(), "dradelor-integrations");
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "dradelor-integrations");
         private readonly OutsideServices.OutsideServer server;
         private int runs;
 
@@ -33,7 +33,7 @@ namespace Server.Tests
             server.Start();
         }
 
-        public string Data => Path.Combine(Root, "data");
+        public static string Data => Path.Combine(Root, "data");
 
         public void Reset(string dbScript)
         {

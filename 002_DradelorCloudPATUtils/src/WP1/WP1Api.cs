@@ -247,14 +247,14 @@ namespace Dradelor.CloudPAT.Utils.WP1
 
         private void EmailAdminsOk()
         {
-            // A recovery email is sent only when this instance started in an error state. The
-            // inErrorState flag is never cleared, so each success repeats the call, but the
-            // repeated message is suppressed.
+            // A recovery email is sent only when this instance started in an error state, and
+            // only once.
             if (!inErrorState)
             {
                 return;
             }
             WP1Utils.SendEmailToAdmins("WP1 API was called successfully on primary URL.", true);
+            inErrorState = false;
         }
     }
 }
