@@ -1,8 +1,9 @@
 // Stand-in for the outside web services that the server-side jobs call and no machine here can
 // reach: the Calendly API with its OAuth token endpoint, BrasaVik AVX (AirView-style REST, JSON),
 // Philips Respironics Encore Anywhere (XML), the WP1 device cloud, and the CPWS subscribers'
-// endpoints. One HttpListener on the address it is given (127.0.0.1 only); it answers from a data
-// folder, read at each request, and keeps what it is sent under received/ in that folder.
+// endpoints. One small HTTP server (one request a connection) on the address it is given
+// (127.0.0.1 only); it answers from a data folder, read at each request, and keeps what it is sent
+// under received/ in that folder.
 //
 // received/requests.log       one line a request: method, path and query, then the body if any
 //
@@ -75,13 +76,17 @@
 //   received/cpws/notifications.txt  "name time" a line for each notification taken
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Web;
 using System.Xml.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -90,7 +95,7 @@ namespace OutsideServices
 {
     public class OutsideServer
     {
-        private readonly HttpListener listener = new HttpListener();
+        private readonly TcpListener listener;
         private readonly string dataFolder;
         private readonly string address;
 
@@ -98,7 +103,8 @@ namespace OutsideServices
         {
             this.address = address;
             this.dataFolder = dataFolder;
-            listener.Prefixes.Add(address);
+            var uri = new Uri(address);
+            listener = new TcpListener(IPAddress.Parse(uri.Host), uri.Port);
         }
 
         public void Start()
@@ -106,15 +112,20 @@ namespace OutsideServices
             listener.Start();
             new Thread(() =>
             {
-                while (listener.IsListening)
+                while (true)
                 {
                     try
                     {
-                        var context = listener.GetContext();
-                        ThreadPool.QueueUserWorkItem(_ => Handle(context));
+                        var client = listener.AcceptTcpClient();
+                        ThreadPool.QueueUserWorkItem(_ => Serve(client));
                     }
-                    catch (Exception) when (!listener.IsListening)
+                    catch (SocketException)
                     {
+                        return;
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                        return;
                     }
                 }
             }) { IsBackground = true }.Start();
@@ -122,23 +133,37 @@ namespace OutsideServices
 
         public void Stop()
         {
-            listener.Close();
+            listener.Stop();
         }
 
-        private void Handle(HttpListenerContext context)
+        /// <summary>
+        /// One request a connection: the request is read, answered, and the connection closed.
+        /// </summary>
+        private void Serve(TcpClient client)
         {
+            using (client)
+            using (var stream = client.GetStream())
+            {
+                try
+                {
+                    var context = Exchange.Read(stream, new Uri(address));
+                    Keep("requests.log", context.HttpMethod + " " + context.PathAndQuery + (context.Body.Length > 0 ? " " + context.Body.Replace("\n", " ") : ""));
+                    Handle(context);
+                }
+                catch (Exception ex)
+                {
+                    Trace.WriteLine("OutsideServer: " + ex);
+                }
+            }
+        }
+
+        private void Handle(Exchange context)
+        {
+            var path = context.Path.Substring(new Uri(address).AbsolutePath.Length).Trim('/').Split('/');
+            var rest = path.Skip(1).ToArray();
+            var body = context.Body;
             try
             {
-                var request = context.Request;
-                string body;
-                using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
-                {
-                    body = reader.ReadToEnd();
-                }
-                Keep("requests.log", request.HttpMethod + " " + request.Url.PathAndQuery + (body.Length > 0 ? " " + body.Replace("\n", " ") : ""));
-
-                var path = request.Url.AbsolutePath.Substring(new Uri(address).AbsolutePath.Length).Trim('/').Split('/');
-                var rest = path.Skip(1).ToArray();
                 switch (path[0])
                 {
                     case "oauth":
@@ -170,11 +195,68 @@ namespace OutsideServices
             }
         }
 
+        /// <summary>
+        /// A request as read from the connection, and the way to answer it.
+        /// </summary>
+        private class Exchange
+        {
+            public string HttpMethod;
+            public string Path;
+            public string PathAndQuery;
+            public NameValueCollection QueryString;
+            public readonly NameValueCollection Headers = new NameValueCollection(StringComparer.OrdinalIgnoreCase);
+            public string Body;
+            public Stream Stream;
+
+            public static Exchange Read(Stream stream, Uri address)
+            {
+                var line = ReadLine(stream).Split(' ');
+                var url = new Uri(address, line[1]);
+                var exchange = new Exchange { Stream = stream, HttpMethod = line[0], Path = url.AbsolutePath, PathAndQuery = url.PathAndQuery, QueryString = HttpUtility.ParseQueryString(url.Query) };
+                for (var header = ReadLine(stream); header.Length > 0; header = ReadLine(stream))
+                {
+                    exchange.Headers.Add(header.Substring(0, header.IndexOf(':')).Trim(), header.Substring(header.IndexOf(':') + 1).Trim());
+                }
+                if (exchange.Headers["Expect"] == "100-continue")
+                {
+                    Write(stream, "HTTP/1.1 100 Continue\r\n\r\n");
+                }
+                var body = new byte[int.Parse(exchange.Headers["Content-Length"] ?? "0")];
+                for (var read = 0; read < body.Length;)
+                {
+                    var count = stream.Read(body, read, body.Length - read);
+                    read += count > 0 ? count : throw new EndOfStreamException();
+                }
+                exchange.Body = Encoding.UTF8.GetString(body);
+                return exchange;
+            }
+
+            private static string ReadLine(Stream stream)
+            {
+                var line = new StringBuilder();
+                for (var b = stream.ReadByte(); b != '\n'; b = stream.ReadByte())
+                {
+                    if (b < 0)
+                    {
+                        throw new EndOfStreamException();
+                    }
+                    line.Append((char)b);
+                }
+                return line.ToString().TrimEnd('\r');
+            }
+
+            public static void Write(Stream stream, string text)
+            {
+                var bytes = Encoding.ASCII.GetBytes(text);
+                stream.Write(bytes, 0, bytes.Length);
+            }
+        }
+
         #region OAuth and Calendly
 
-        private void Token(HttpListenerContext context, string body)
+        private void Token(Exchange context, string body)
         {
-            var form = System.Web.HttpUtility.ParseQueryString(body);
+            var form = HttpUtility.ParseQueryString(body);
             var client = Lines("oauth/clients.txt").FirstOrDefault(l => l[0] == form["client_id"]);
             if (client == null || client.Length < 3 || client[1] != form["client_secret"])
             {
@@ -205,11 +287,11 @@ namespace OutsideServices
             });
         }
 
-        private void Calendly(HttpListenerContext context, string[] path)
+        private void Calendly(Exchange context, string[] path)
         {
-            var query = context.Request.QueryString;
+            var query = context.QueryString;
             var issued = Path.Combine(dataFolder, "received", "oauth");
-            var bearer = (context.Request.Headers["Authorization"] ?? "").Replace("Bearer ", "");
+            var bearer = (context.Headers["Authorization"] ?? "").Replace("Bearer ", "");
             if (!Directory.Exists(issued) || !Directory.GetFiles(issued).Any(f => File.ReadAllText(f).Split(' ')[1] == bearer))
             {
                 CalendlyError(context, 401, "Unauthenticated", "The access token is invalid");
@@ -260,7 +342,7 @@ namespace OutsideServices
             });
         }
 
-        private void CalendlyError(HttpListenerContext context, int status, string type, string message)
+        private void CalendlyError(Exchange context, int status, string type, string message)
         {
             SendJson(context, status, new JObject { ["error"] = new JObject { ["type"] = type, ["payload"] = new JObject { ["message"] = message } } });
         }
@@ -269,11 +351,11 @@ namespace OutsideServices
 
         #region BrasaVik AVX
 
-        private void BrasaVik(HttpListenerContext context, string[] path, string body)
+        private void BrasaVik(Exchange context, string[] path, string body)
         {
-            var query = context.Request.QueryString;
+            var query = context.QueryString;
             var account = Lines("brasavik/account.txt").FirstOrDefault();
-            var credentials = (context.Request.Headers["Authorization"] ?? "").Replace("Basic ", "");
+            var credentials = (context.Headers["Authorization"] ?? "").Replace("Basic ", "");
             if (account == null || credentials != Convert.ToBase64String(Encoding.UTF8.GetBytes(account[0] + ":" + account[1])))
             {
                 AvxAnswer(context, 401, "1002001", null);
@@ -286,7 +368,7 @@ namespace OutsideServices
             // The route with its ids as {}: orgs/{}/patients, patients/{}/integrators/{}, ...
             var route = string.Join("/", path.Select((p, i) => (i == 1 && path[0] != "subscriptions") || (i == 2 && path[0] == "subscriptions") || (i == 3 && path[2] == "integrators") ? "{}" : p));
             var patient = path.Length > 1 ? patients.FirstOrDefault(p => string.Equals((string)p["ecn"], path[path[0] == "subscriptions" ? 2 : 1], StringComparison.OrdinalIgnoreCase)) : null;
-            var method = context.Request.HttpMethod;
+            var method = context.HttpMethod;
 
             if (method == "GET" && route == "orgs")
             {
@@ -359,7 +441,7 @@ namespace OutsideServices
             }
         }
 
-        private void AvxAnswer(HttpListenerContext context, int status, string code, JObject fields)
+        private void AvxAnswer(Exchange context, int status, string code, JObject fields)
         {
             var response = fields ?? new JObject();
             response.AddFirst(new JProperty("responseCode", code));
@@ -370,22 +452,21 @@ namespace OutsideServices
 
         #region Philips Respironics
 
-        private void Philips(HttpListenerContext context, string route)
+        private void Philips(Exchange context, string route)
         {
-            var request = context.Request;
             var account = Lines("philips/account.txt").FirstOrDefault();
-            var authorization = (request.Headers["Authorization"] ?? "").Split(new[] { ':' }, 2);
+            var authorization = (context.Headers["Authorization"] ?? "").Split(new[] { ':' }, 2);
             using (var hmac = new HMACSHA256(account == null ? new byte[0] : Hex(account[1])))
             {
                 if (account == null || authorization[0] != account[0] || authorization.Length < 2
-                    || authorization[1] != Convert.ToBase64String(hmac.ComputeHash(Hex(request.Url.AbsolutePath + request.Headers["Timestamp"]))))
+                    || authorization[1] != Convert.ToBase64String(hmac.ComputeHash(Hex(context.Path + context.Headers["Timestamp"]))))
                 {
                     Send(context, 401, "text/plain", "Unauthorized");
                     return;
                 }
             }
 
-            var query = request.QueryString;
+            var query = context.QueryString;
             var patients = (XmlFile("philips/patients.xml")?.Elements("Patient") ?? new XElement[0]).ToList();
             var companies = (XmlFile("philips/companies.xml")?.Elements("Company") ?? new XElement[0]).ToList();
             var path = route.Split('/');
@@ -448,7 +529,7 @@ namespace OutsideServices
 
         #region WP1 and CPWS
 
-        private void Wp1(HttpListenerContext context, string[] path, string body)
+        private void Wp1(Exchange context, string[] path, string body)
         {
             if (path.Length == 0 || File.Exists(Path.Combine(dataFolder, "wp1", path[0] + ".down")))
             {
@@ -456,7 +537,7 @@ namespace OutsideServices
                 return;
             }
             var call = string.Join("/", path.Skip(1));
-            var method = context.Request.HttpMethod;
+            var method = context.HttpMethod;
             var data = string.IsNullOrWhiteSpace(body) ? new JObject() : JObject.Parse(body);
             var sn = method == "POST" && call == "device" ? (string)data["Sn"] : path.Last();
             var pin = (string)data["Pin"];
@@ -504,16 +585,16 @@ namespace OutsideServices
             SendJson(context, code == "100" ? 200 : 400, new JObject { ["IsError"] = code != "100", ["Message"] = code, ["Credentials"] = credentials });
         }
 
-        private void Cpws(HttpListenerContext context, string name)
+        private void Cpws(Exchange context, string name)
         {
             var endpoint = Path.Combine(dataFolder, "cpws", Path.GetFileName(name));
-            if (context.Request.HttpMethod != "POST" || !File.Exists(endpoint))
+            if (context.HttpMethod != "POST" || !File.Exists(endpoint))
             {
                 Send(context, 404, "text/plain", "Not found");
                 return;
             }
             var header = File.ReadAllText(endpoint).Trim().Split(new[] { ':' }, 2);
-            if (header[0].Length > 0 && (context.Request.Headers[header[0]] ?? "").Trim() != (header.Length > 1 ? header[1].Trim() : ""))
+            if (header[0].Length > 0 && (context.Headers[header[0]] ?? "").Trim() != (header.Length > 1 ? header[1].Trim() : ""))
             {
                 Send(context, 401, "text/plain", "Unauthorized");
                 return;
@@ -566,24 +647,22 @@ namespace OutsideServices
             }
         }
 
-        private static void SendJson(HttpListenerContext context, int status, JObject body)
+        private static void SendJson(Exchange context, int status, JObject body)
         {
             Send(context, status, "application/json", body.ToString(Formatting.None));
         }
 
-        private static void SendXml(HttpListenerContext context, XElement body)
+        private static void SendXml(Exchange context, XElement body)
         {
             Send(context, 200, "text/xml", body.ToString(SaveOptions.DisableFormatting));
         }
 
-        private static void Send(HttpListenerContext context, int status, string contentType, string body)
+        private static void Send(Exchange context, int status, string contentType, string body)
         {
             var bytes = Encoding.UTF8.GetBytes(body);
-            context.Response.StatusCode = status;
-            context.Response.ContentType = contentType;
-            context.Response.ContentLength64 = bytes.Length;
-            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            context.Response.Close();
+            Exchange.Write(context.Stream, "HTTP/1.1 " + status + " " + HttpWorkerRequest.GetStatusDescription(status) + "\r\nContent-Type: " + contentType
+                + "; charset=utf-8\r\nContent-Length: " + bytes.Length + "\r\nConnection: close\r\n\r\n");
+            context.Stream.Write(bytes, 0, bytes.Length);
         }
 
         #endregion

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Security;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -135,6 +137,7 @@ namespace Server.Tests
             var domain = AppDomain.CreateDomain("job" + runs, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
             try
             {
+                domain.DoCallBack(KeepOwnConfiguration);
                 domain.DoCallBack(job);
                 return domain.GetData("result");
             }
@@ -142,6 +145,19 @@ namespace Server.Tests
             {
                 AppDomain.Unload(domain);
             }
+        }
+
+        /// <summary>
+        /// Under Mono, System.Web puts its own configuration system in place of the domain's the
+        /// first time it is used (as by HttpUtility), and that one does not read the domain's
+        /// configuration file: it is started here and the domain's put back.
+        /// </summary>
+        private static void KeepOwnConfiguration()
+        {
+            var field = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            var own = field?.GetValue(null);
+            System.Web.HttpUtility.HtmlEncode("");
+            field?.SetValue(null, own);
         }
 
         public static void Result(object value)

@@ -117,7 +117,7 @@ namespace Dradelor.CloudPAT.Utils.CPWS
                 
                 var webRequest = WebRequest.Create(subscription.ChannelUrl);
                 webRequest.Method = "POST";
-                webRequest.Headers.Add(subscription.ChannelHeader);
+                if (!string.IsNullOrEmpty(subscription.ChannelHeader)) webRequest.Headers.Add(subscription.ChannelHeader);
 
                 using (var response = webRequest.GetResponse() as HttpWebResponse)
                 {
