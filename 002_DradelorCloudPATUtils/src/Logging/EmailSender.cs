@@ -9,8 +9,8 @@ using System.Net.Mail;
 namespace Dradelor.CloudPAT.Logging.Notification
 {
     /// <summary>
-    /// Sends one mail over SMTP as the application's system.net/mailSettings configure it; the
-    /// sender is the address configured there.
+    /// Sends one mail over SMTP as the application's system.net/mailSettings configure it (or
+    /// drops it in the pickup folder configured there); the sender is the address configured there.
     /// </summary>
     public class EmailSender
     {
