@@ -23,6 +23,8 @@ namespace Server.Tests
 
         public ActionsFixture()
         {
+            // Starts System.Web and puts the test's own configuration back (see Waf).
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Waf).TypeHandle);
             Directory.CreateDirectory(Path.Combine(Folder, "mail"));
             s3.Start();
         }

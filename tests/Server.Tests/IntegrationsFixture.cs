@@ -30,6 +30,8 @@ namespace Server.Tests
 
         public IntegrationsFixture()
         {
+            // Starts System.Web and puts the test's own configuration back (see Waf).
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Waf).TypeHandle);
             Directory.CreateDirectory(Data);
             server = new OutsideServices.OutsideServer(Address, Data);
             server.Start();
