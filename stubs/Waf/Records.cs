@@ -70,9 +70,23 @@ namespace WAFdbComponents
             this.nameOf = nameOf;
         }
 
+        /// <summary>
+        /// A plain loop: under Mono a lambda here crashes the runtime once a second application
+        /// domain has looked an item up.
+        /// </summary>
         public T this[string name]
         {
-            get { return items.FirstOrDefault(i => string.Equals(nameOf(i), name, StringComparison.OrdinalIgnoreCase)); }
+            get
+            {
+                foreach (var item in items)
+                {
+                    if (string.Equals(nameOf(item), name, StringComparison.OrdinalIgnoreCase))
+                    {
+                        return item;
+                    }
+                }
+                return null;
+            }
         }
 
         public bool Contains(string name)

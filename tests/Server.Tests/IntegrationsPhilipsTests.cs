@@ -33,7 +33,12 @@ namespace Server.Tests
             this.fixture = fixture;
         }
 
-        private void Reset(string dbScript, string key = "5ec7e7")
+        private void Reset(string dbScript, string key = "5ec7e7") => Seed(fixture, dbScript, key);
+
+        /// <summary>
+        /// A fresh run on this database script, the Philips account with this key and its patients.
+        /// </summary>
+        internal static void Seed(IntegrationsFixture fixture, string dbScript, string key = "5ec7e7")
         {
             fixture.Reset(Settings + dbScript);
             fixture.Put("philips/account.txt", "cloudpat-app " + key);
