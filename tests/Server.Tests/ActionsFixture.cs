@@ -19,12 +19,13 @@ namespace Server.Tests
     public class ActionsFixture : IDisposable
     {
         public static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
-        private readonly S3StandIn.S3StandIn s3 = new S3StandIn.S3StandIn(ConfigurationManager.AppSettings["s3ServiceUrl"], Path.Combine(Folder, "s3"));
+        private readonly S3StandIn.S3StandIn s3;
 
         public ActionsFixture()
         {
             // Starts System.Web and puts the test's own configuration back (see Waf).
             System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Waf).TypeHandle);
+            s3 = new S3StandIn.S3StandIn(ConfigurationManager.AppSettings["s3ServiceUrl"], Path.Combine(Folder, "s3"));
             Directory.CreateDirectory(Path.Combine(Folder, "mail"));
             s3.Start();
         }

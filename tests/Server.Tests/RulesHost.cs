@@ -10,6 +10,9 @@ using Dradelor.CloudPAT.Utils.Rules;
 using WAFdbComponents;
 using Xunit;
 
+// The collections share the domain's configuration and the framework's current request.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Server.Tests
 {
     /// <summary>
