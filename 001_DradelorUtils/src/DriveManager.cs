@@ -108,8 +108,7 @@ namespace Dradelor.Utils
             {
                 throw Failure(token, "uperr", ReturnCodes.StudyFilesNotFound, "The device holds no completed study.");
             }
-            var sleepData = new FileInfo(Path.Combine(studyFolder, uploadParameters.ZeroFile));
-            if (!sleepData.Exists || sleepData.Length <= uploadParameters.ZeroNumber)
+            if (!HasSleepData(studyFolder))
             {
                 throw Failure(token, "uperr", ReturnCodes.DataFileEmpty, "The sleep data file " + uploadParameters.ZeroFile + " holds no study data.");
             }
@@ -226,8 +225,16 @@ namespace Dradelor.Utils
 
         private bool HasPreviousStudy(string folder)
         {
+            return File.Exists(Path.Combine(folder, Params.ReadyFile)) && HasSleepData(folder);
+        }
+
+        /// <summary>
+        /// The sleep data file (ZeroFile) holds more than ZeroNumber bytes.
+        /// </summary>
+        private bool HasSleepData(string folder)
+        {
             var sleepData = new FileInfo(Path.Combine(folder, Params.ZeroFile));
-            return File.Exists(Path.Combine(folder, Params.ReadyFile)) && sleepData.Exists && sleepData.Length > Params.ZeroNumber;
+            return sleepData.Exists && sleepData.Length > Params.ZeroNumber;
         }
 
         /// <summary>
