@@ -1,6 +1,8 @@
 // Stand-in for the product's web server, which no machine here has. It answers the
-// ServeFile.aspx actions and the Files/RPAT files that the desktop client calls, from a data folder:
+// ServeFile.aspx actions, the Files/RPAT files and MakeToken.aspx that the desktop client calls,
+// from a data folder:
 //   versions.txt, RPATSetup.exe                      the update files
+//   token.txt                                        the token MakeToken.aspx shows in its page
 //   tokens/<token>/status.txt                        getstudystatus answer (text)
 //   tokens/<token>/iparm.json, uparm.json            initialization and upload parameters
 //   tokens/<token>/patient.xml, smallpatient.xml     patient files
@@ -76,6 +78,19 @@ namespace CloudPatServer
             if (path == "/files/RPAT/RPATSetup.exe")
             {
                 SendFile(context, Path.Combine(dataFolder, "RPATSetup.exe"), "application/octet-stream");
+                return;
+            }
+            if (path == "/MakeToken.aspx")
+            {
+                var made = Path.Combine(dataFolder, "token.txt");
+                if (File.Exists(made))
+                {
+                    Send(context, 200, "text/html", Encoding.UTF8.GetBytes("<html><body><table><tr><td class=\"WAFFormContentTD\">" + File.ReadAllText(made).Trim() + "</td></tr></table></body></html>"));
+                }
+                else
+                {
+                    SendFile(context, made, "text/html");
+                }
                 return;
             }
             if (path != "/ServeFile.aspx")

@@ -91,6 +91,9 @@ namespace Client.Tests
 
             Assert.Equal("Error", run.Events.Last());
             Assert.StartsWith("DeviceInterface.exe: Device cannot be initialized.", run.Error.Message);
+
+            // On a server without the analyzerPath setting the tool can't be started at all.
+            Assert.Throws<System.ComponentModel.Win32Exception>(() => new Dradelor.CloudPAT.Utils.Wp.DeviceApi(true).SetPatientInfoToDevice("Patient.xml", 2));
         }
     }
 }

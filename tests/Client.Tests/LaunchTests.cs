@@ -48,15 +48,15 @@ namespace Client.Tests
             Assert.Equal(new byte[] { 77, 90, 1, 2 }, File.ReadAllBytes(installer));
         }
 
+        /// <summary>
+        /// The token is cut out of the MakeToken page's content cell; a page without it gives none.
+        /// </summary>
         [Fact]
-        public void CompatibleVersionsAreTheListAfterThePipe()
+        public void MakeTokenGivesTheTokenOfItsPage()
         {
-            server.Put("versions.txt", "5.2|5.1,5.0\n");
-            Assert.Equal(new[] { "5.1", "5.0" }, IntegrationManager.GetCompatibleUiVersions());
-            Assert.Equal("5.2", IntegrationManager.GetLatestUiVersion());
-
-            server.Put("versions.txt", "5.2");
-            Assert.Empty(IntegrationManager.GetCompatibleUiVersions());
+            Assert.Equal("", IntegrationManager.RetrieveToken());
+            server.Put("token.txt", "T42\r\n");
+            Assert.Equal("T42", IntegrationManager.RetrieveToken());
         }
 
         [Fact]

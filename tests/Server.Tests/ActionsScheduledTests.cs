@@ -1,8 +1,10 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml;
 using Dradelor.CloudPAT.Utils.ExportRequests;
+using Dradelor.CloudPAT.Utils.Helpers;
 using Dradelor.CloudPAT.Utils.Notification;
 using Dradelor.CloudPAT.Utils.StudiesExpire;
 using Renci.SshNet;
@@ -88,6 +90,21 @@ namespace Server.Tests
             Assert.Matches(new Regex(@"SET \[Status\] = 'Error'.*\[ErrorMessage\] = 'Exception: .*WHERE \[ExportRequest\] = 42", RegexOptions.Singleline), log);
             Assert.Contains("<h3 style='text-align:center;border-bottom:1px solid #abaa9d;width:100%;margin-top: 0;padding-bottom: 5px;'>Export Request Error</h3>",
                 Mails("admin1@cloudpat.test").Single());
+        }
+
+        /// <summary>
+        /// An object written to S3 where the s3ServiceUrl setting points is read back by its key.
+        /// </summary>
+        [Fact]
+        public void WrittenObjectIsReadBackByItsKey()
+        {
+            var helper = new AwsS3Helper("Upload", "T1");
+            helper.TryExtendedWrite(new MemoryStream(System.Text.Encoding.UTF8.GetBytes("zzp of study 9002")), "zzzPatFiles/9002.zzp");
+
+            using (var reader = new StreamReader(helper.GetStream("zzzPatFiles/9002.zzp")))
+            {
+                Assert.Equal("zzp of study 9002", reader.ReadToEnd());
+            }
         }
     }
 }

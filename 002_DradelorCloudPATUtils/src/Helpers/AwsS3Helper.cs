@@ -94,7 +94,9 @@ namespace Dradelor.CloudPAT.Utils.Helpers
                 if (traceUploadEvents) tuRequest.UploadProgressEvent += TuRequest_UploadProgressEvent;
 
                 // The served AWSSDK has no timeout on the upload request, so the client carries it.
-                var tu = new TransferUtility(new AmazonS3Client(awsSetting.AWSAccessKey, awsSetting.AWSSecretKey, new AmazonS3Config { RegionEndpoint = RegionEndpoint.GetBySystemName(GetS3Region()), Timeout = new TimeSpan(100, 0, 0) }));
+                var config = GetS3Config();
+                config.Timeout = new TimeSpan(100, 0, 0);
+                var tu = new TransferUtility(new AmazonS3Client(awsSetting.AWSAccessKey, awsSetting.AWSSecretKey, config));
                 tu.Upload(tuRequest);
 
             }

@@ -12,8 +12,6 @@ namespace Dradelor.CloudPAT.Utils.Helpers
     {
         public string access_token { get; set; }
         public string refresh_token { get; set; }
-        public string token_type { get; set; }
-        public int expires_in { get; set; }
     }
 
     /// <summary>

@@ -18,7 +18,7 @@ namespace Dradelor.CloudPAT.Utils.Helpers
         public CommandInfo CommandInfo { get; set; }
 
         /// <summary>
-        /// Returns the exit code, or -1 when the process could not be started.
+        /// Returns the exit code; a process that could not be started is an error.
         /// </summary>
         public int RunCommand()
         {
@@ -43,7 +43,10 @@ namespace Dradelor.CloudPAT.Utils.Helpers
             }
             catch (Exception)
             {
-                exitCode = -1;
+                // -1 stands for a process that could not be started: the helpers that know it
+                // report it; for the others the start failure itself comes out.
+                checkResult(-1);
+                throw;
             }
 
             checkResult(exitCode);

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Server.Tests
 {
-    public class StandInsTests
+    public class ExampleTests
     {
         /// <summary>
         /// The example host calls a search rule and starts the study expiry job on the stand-ins.
