@@ -75,23 +75,25 @@ namespace Server.Tests
 
         /// <summary>
         /// The Philips patients' compliance after the last stored day up to the day before the test
-        /// date is stored, the days skipped before it stored empty; a patient Philips does not know
-        /// only has the active flag worked out.
+        /// date is stored, the days skipped before it stored empty; a patient Philips does not know,
+        /// here one of another vendor, gets Philips' 404 and only has the active flag worked out.
         /// </summary>
         [Fact]
         public void ComplianceBatchStoresNewDays()
         {
             Reset(@"
-> FROM Patient WHERE DMEDevicePatientId IS NOT NULL AND DMEDeviceManufacturer = 1
+> FROM Patient WHERE DMEDevicePatientId IS NOT NULL$
 | Patient | DMEDevicePatientId | ComplianceDate:datetime
+| 602 | 11111111-1111-1111-1111-111111111111 | NULL
 | 601 | G1 | 2026-03-01
-| 602 | G9 | NULL
 ");
 
             fixture.Run(Batch);
 
             var log = fixture.DbLog();
-            Assert.Contains("GET /philips/PayerIntegrationExternal.v001/Patient/T1/Compliance?StartDate=2026-03-02&EndDate=2026-03-09", fixture.Received("requests.log"));
+            var requests = fixture.Received("requests.log");
+            Assert.Contains("GET /philips/PayerIntegrationExternal.v002/Patient?PatientGUID=11111111-1111-1111-1111-111111111111", requests);
+            Assert.Contains("GET /philips/PayerIntegrationExternal.v001/Patient/T1/Compliance?StartDate=2026-03-02&EndDate=2026-03-09", requests);
             Assert.Equal(new[] { "03/02/2026 @AHI = @AutoCpapMeanPressure", "03/03/2026 @AHI = 2.5 @AutoCpapMeanPressure", "03/05/2026 @AHI = 1.5 @AutoCpapMeanPressure" },
                 Regex.Matches(log, @"INSERT INTO PatientCompliance .*? @Date = (\S+) 00:00:00 (@AHI = \S* ?@AutoCpapMeanPressure)").Cast<Match>().Select(m => m.Groups[1].Value + " " + m.Groups[2].Value));
             Assert.Contains("@ClearAirwayApnea = 0.5", log);

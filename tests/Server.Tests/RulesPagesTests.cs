@@ -100,7 +100,7 @@ namespace Server.Tests
             manager.Fields["IsManagerOrAdmin"].Value = admin.Fields["IsManagerOrAdmin"].Value = "1";
             other.Fields["IsManagerOrAdmin"].Value = "0";
 
-            Assert.Equal("(SELECT 1)", admin.Fields["IsManagerOrAdmin"].DBColumnName);
+            Assert.Equal("(SELECT 1.0)", admin.Fields["IsManagerOrAdmin"].DBColumnName);
             Assert.Null(Display(context, admin) ?? Display(context, manager) ?? Display(context, other));
             Assert.Equal(M("ERR_RELEASE_RESULT_LOGIN2"), admin.ErrorText);
             Assert.Equal(new[] { "Save", "Delete" }, admin.Actions.Select(a => a.Name));

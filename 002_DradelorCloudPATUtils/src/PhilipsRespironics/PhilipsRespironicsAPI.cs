@@ -510,9 +510,8 @@ namespace Dradelor.CloudPAT.Utils.PhilipsRespironics
         /// </summary>
         public static void RunPatientComplianceBatch()
         {
-            // Stores new daily compliance for every Philips patient (manufacturer 1) that has a
-            // DMEDevicePatientId. One unhandled exception stops the rest of the run and is traced
-            // and e-mailed once.
+            // Stores new daily compliance for every patient that has a DMEDevicePatientId. One
+            // unhandled exception stops the rest of the run and is traced and e-mailed once.
             var connectionString = GetConnectionString();
 
             var patientInfo = new List<PhilipsPatientInfo>();
@@ -521,7 +520,7 @@ namespace Dradelor.CloudPAT.Utils.PhilipsRespironics
             // has none.
             var query = @"SELECT Patient, DMEDevicePatientId, 
                 (SELECT TOP(1) [PatientCompliance].[Date] FROM [PatientCompliance] WHERE [PatientCompliance].[Patient] = [Patient].[Patient] ORDER BY [PatientCompliance].[Date] DESC) AS ComplianceDate 
-                FROM Patient WHERE DMEDevicePatientId IS NOT NULL AND DMEDeviceManufacturer = 1";
+                FROM Patient WHERE DMEDevicePatientId IS NOT NULL";
             try
             {
                 // All rows are read into memory first, so the reader is closed before the slow

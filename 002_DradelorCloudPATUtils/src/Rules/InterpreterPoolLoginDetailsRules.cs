@@ -49,7 +49,7 @@ namespace Dradelor.CloudPAT.Utils.Rules
 
             // Only Managers/Administrator can read this table
             if (Record.Profile["ROLE_NAME"].ToLower() == "administrator")
-                Record.Fields["IsManagerOrAdmin"].DBColumnName = "(SELECT 1)";
+                Record.Fields["IsManagerOrAdmin"].DBColumnName = "(SELECT 1.0)";
             else
                 Record.Fields["IsManagerOrAdmin"].DBColumnName =
                     "( SELECT COUNT(1) " +
