@@ -26,16 +26,26 @@
 // /brasavik/v1/...            (setting brasaVikAvxBaseURL = <address>brasavik); needs Basic
 //                             credentials; answers {"Response":{"responseCode":"<code>",..}}
 //   brasavik/account.txt      "user password" (else 401, code 1002001)
-//   brasavik/orgs.json        [{"name":..,"id":..}, ...]                   GET orgs (1005000)
+//   brasavik/orgs.json        [{"name":..,"id":..,"locations":[{"name":..,"id":..,"clinicalUsers":
+//                             [{"name":{firstName,lastName,title},"id":..}, ...]}, ...]}, ...]:
+//                             GET orgs (name and id, 1005000); GET orgs/<id>/locations (name and
+//                             id; 1005000, unknown org 1005001); GET locations/<id>/clinicalUsers
+//                             (1005000, unknown location 1005101)
+//   brasavik/physicians.json  [{"licenseNumber":..,"id":..,"org":{name,id},"name":{..}}, ...]:
+//                             GET physicians (1000000)
 //   brasavik/patients/<ecn>.json  the patient as GET patients/<ecn> gives it (1003000; else
 //                             1003001): ecn, org{name,id}, firstName, lastName, email, dob,
-//                             setupDate, prescription{device{serialNo}, module{serialNo}}, ...
+//                             setupDate, prescription{device{serialNo}, module{serialNo}}, ...,
+//                             and "physicians":[id, ...] (left out there): the patient's
+//                             physicians, that GET patients/<ecn>/physicianOrgs gives (1003000);
 //                             GET orgs/<id>/patients[?fromDate] lists the ecns of the org's patients
 //                             set up on or after fromDate (1005000; unknown org 1005001);
 //                             GET patients?device_serialNo&dob finds one (searchResult{orgID,ecn})
 //   brasavik/sessions/<ecn>.json  [sessionData, ...]: GET patients/<ecn>/data/sessions?noOfDays
 //                             &endDate gives those whose sessionDate is in the noOfDays ending on
-//                             endDate (1004000; no endDate 1001002; bad date 1001004)
+//                             endDate, ?receivedOn those whose receiptTime is on that day, and
+//                             sessions/<date> those whose sessionDate is that day (1004000; no
+//                             endDate, receivedOn or date 1001002; bad date 1001004)
 //   received/brasavik/subscriptions.txt  "ecn uuid" a line: POST subscriptions/patients/<ecn>/
 //                             data/sessions, answered {"UUID":..,"resource":..}
 //   received/brasavik/integrators.txt    "ecn integratorId body" a line: PUT patients/<ecn>/
@@ -54,6 +64,13 @@
 //     PayerIntegrationExternal.v001/Patient/<Token>/Compliance?StartDate&EndDate
 //                             ComplianceResponse with the details dated in [StartDate, EndDate]
 //     PatientIntegrationExternal.v002/Sync/DeviceRegistration/<guid>  DeviceRegistrationResponse
+//     EncoreExternalServices.REST/v1/patients/<guid>/demographics  PatientDemographics (PatientGuid,
+//                             LastName, FirstName, DateOfBirth); unknown guid 404
+//     POST PatientIntegrationExternal.v002/Sync/DeviceRegistration  a DeviceRegistrationRequest of
+//                             a known PatientGuid (else 404) is kept and answered with a
+//                             DeviceRegistrationResponse naming DeviceSerialNumberNew
+//   received/philips/registrations.txt  "guid deviceSerialNumberNew modemSerialNumberNew
+//                             deactivateInDays" a line
 //   philips/companies.xml     <Companies><Company><Name/><CreateUpdatePatients/><AccessKey/>
 //                             <Offices><Office><OfficeName/>..<OfficeGUID/></Office></Offices>
 //                             </Company></Companies>
@@ -370,13 +387,30 @@ namespace OutsideServices
             var patient = path.Length > 1 ? patients.FirstOrDefault(p => string.Equals((string)p["ecn"], path[path[0] == "subscriptions" ? 2 : 1], StringComparison.OrdinalIgnoreCase)) : null;
             var method = context.HttpMethod;
 
+            var orgs = Json("brasavik/orgs.json") ?? new JArray();
             if (method == "GET" && route == "orgs")
             {
-                AvxAnswer(context, 200, "1005000", new JObject { ["orgs"] = Json("brasavik/orgs.json") ?? new JArray() });
+                AvxAnswer(context, 200, "1005000", new JObject { ["orgs"] = new JArray(orgs.Select(o => new JObject { ["name"] = o["name"], ["id"] = o["id"] })) });
+            }
+            else if (method == "GET" && route == "orgs/{}/locations")
+            {
+                var org = orgs.FirstOrDefault(o => (string)o["id"] == path[1]);
+                AvxAnswer(context, org == null ? 404 : 200, org == null ? "1005001" : "1005000",
+                    org == null ? null : new JObject { ["locations"] = new JArray((org["locations"] ?? new JArray()).Select(l => new JObject { ["name"] = l["name"], ["id"] = l["id"] })) });
+            }
+            else if (method == "GET" && route == "locations/{}/clinicalUsers")
+            {
+                var location = orgs.SelectMany(o => o["locations"] ?? new JArray()).FirstOrDefault(l => (string)l["id"] == path[1]);
+                AvxAnswer(context, location == null ? 404 : 200, location == null ? "1005101" : "1005000",
+                    location == null ? null : new JObject { ["clinicalUsers"] = location["clinicalUsers"] ?? new JArray() });
+            }
+            else if (method == "GET" && route == "physicians")
+            {
+                AvxAnswer(context, 200, "1000000", new JObject { ["physicians"] = Json("brasavik/physicians.json") ?? new JArray() });
             }
             else if (method == "GET" && route == "orgs/{}/patients")
             {
-                if (!(Json("brasavik/orgs.json") ?? new JArray()).Any(o => (string)o["id"] == path[1]))
+                if (!orgs.Any(o => (string)o["id"] == path[1]))
                 {
                     AvxAnswer(context, 404, "1005001", null);
                     return;
@@ -398,24 +432,33 @@ namespace OutsideServices
             }
             else if (method == "GET" && route == "patients/{}")
             {
+                patient.Remove("physicians");
                 AvxAnswer(context, 200, "1003000", new JObject { ["patient"] = patient });
             }
-            else if (method == "GET" && route == "patients/{}/data/sessions")
+            else if (method == "GET" && route == "patients/{}/physicianOrgs")
             {
+                var ids = (patient["physicians"] ?? new JArray()).Select(i => (string)i).ToList();
+                AvxAnswer(context, 200, "1003000", new JObject { ["physicians"] = new JArray((Json("brasavik/physicians.json") ?? new JArray()).Where(p => ids.Contains((string)p["id"]))) });
+            }
+            else if (method == "GET" && route.StartsWith("patients/{}/data/sessions") && path.Length <= 5)
+            {
+                // One day: sessions/<sessionDate>, or ?receivedOn= (the receiptTime's day)
+                var day = path.Length == 5 ? path[4] : query["receivedOn"];
                 DateTime end;
-                int days;
-                if (query["endDate"] == null)
+                int days = 1;
+                if (day == null && query["endDate"] == null)
                 {
                     AvxAnswer(context, 400, "1001002", null);
                 }
-                else if (!DateTime.TryParseExact(query["endDate"], "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out end) || !int.TryParse(query["noOfDays"], out days))
+                else if (!DateTime.TryParseExact(day ?? query["endDate"], "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out end) || (day == null && !int.TryParse(query["noOfDays"], out days)))
                 {
                     AvxAnswer(context, 400, "1001004", null);
                 }
                 else
                 {
+                    var field = path.Length == 4 && day != null ? "receiptTime" : "sessionDate";
                     var sessions = (Json("brasavik/sessions/" + path[1] + ".json") ?? new JArray())
-                        .Where(s => Date(s["sessionDate"]).Date <= end && Date(s["sessionDate"]).Date > end.AddDays(-days)).ToList();
+                        .Where(s => Date(s[field]).Date <= end && Date(s[field]).Date > end.AddDays(-days)).ToList();
                     var data = new JObject { ["ecn"] = patient["ecn"] };
                     if (sessions.Count > 0)
                     {
@@ -503,6 +546,29 @@ namespace OutsideServices
                     return;
                 }
                 SendXml(context, new XElement("DeviceRegistrationResponse", patient.Element("PatientGuid"), patient.Element("DeviceSerialNumber")));
+            }
+            else if (path.Length == 5 && path[0] == "EncoreExternalServices.REST" && path[2] == "patients" && path[4] == "demographics")
+            {
+                var patient = patients.FirstOrDefault(p => string.Equals((string)p.Element("PatientGuid"), path[3], StringComparison.OrdinalIgnoreCase));
+                if (patient == null)
+                {
+                    Send(context, 404, "text/plain", "Not Found");
+                    return;
+                }
+                SendXml(context, new XElement("PatientDemographics", patient.Element("PatientGuid"), patient.Element("LastName"), patient.Element("FirstName"), patient.Element("DateOfBirth")));
+            }
+            else if (context.HttpMethod == "POST" && route == "PatientIntegrationExternal.v002/Sync/DeviceRegistration")
+            {
+                var request = XElement.Parse(context.Body);
+                var fields = new[] { "PatientGuid", "DeviceSerialNumberNew", "ModemSerialNumberNew", "DeactivateInDays" }.Select(f => ((string)request.Element(request.Name.Namespace + f) ?? "").Trim()).ToArray();
+                var patient = patients.FirstOrDefault(p => string.Equals((string)p.Element("PatientGuid"), fields[0], StringComparison.OrdinalIgnoreCase));
+                if (patient == null)
+                {
+                    Send(context, 404, "text/plain", "Not Found");
+                    return;
+                }
+                Keep("philips/registrations.txt", string.Join(" ", fields));
+                SendXml(context, new XElement("DeviceRegistrationResponse", patient.Element("PatientGuid"), new XElement("DeviceSerialNumber", fields[1])));
             }
             else if (route == "PayerIntegrationExternal.v001/Company")
             {

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Dradelor.CloudPAT.Utils.BrasaVikAvx;
+using Dradelor.CloudPAT.Utils.BrasaVikAvx.Classes;
 using Dradelor.CloudPAT.Utils.ObjectActions;
 using Xunit;
 
@@ -19,6 +20,11 @@ namespace Server.Tests
 | Email
 | admin@clinic.test
 ";
+
+        private const string Orgs = "[{\"name\":\"North Sleep\",\"id\":\"10\",\"locations\":[{\"name\":\"Main\",\"id\":\"L1\",\"clinicalUsers\":[{\"name\":{\"firstName\":\"Ann\",\"lastName\":\"Lee\",\"title\":\"Dr\"},\"id\":\"U1\"}]},{\"name\":\"East\",\"id\":\"L2\"}]}]";
+        private const string Physicians = "[{\"licenseNumber\":\"LN1\",\"id\":\"" + NoSerial + "\",\"org\":{\"name\":\"Lung Group\",\"id\":\"7\"},\"name\":{\"lastName\":\"Lee\"}},{\"licenseNumber\":\"LN2\",\"id\":\"" + Old + "\"}]";
+        private const string Nights = "[{\"sessionDate\":\"2026-03-01\",\"receiptTime\":\"2026-03-03T08:00:00Z\",\"usage\":{\"duration\":\"410\"}},"
+            + "{\"sessionDate\":\"2026-03-02\",\"receiptTime\":\"2026-03-03T09:00:00Z\",\"usage\":{\"duration\":\"420\"}},{\"sessionDate\":\"2026-03-03\",\"receiptTime\":\"2026-03-04T08:00:00Z\",\"usage\":{\"duration\":\"430\"}}]";
 
         private readonly IntegrationsFixture fixture;
 
@@ -62,6 +68,121 @@ namespace Server.Tests
             string message;
             var done = BrasaVikPatientActions.AssignToPatient(System.Configuration.ConfigurationManager.AppSettings["connectionString"], 7, 502, out message);
             IntegrationsFixture.Result(done + " " + message);
+        }
+
+        private static void Locations()
+        {
+            var api = new BrasaVikAvxApi();
+            NameIdPair<string>[] found;
+            var known = api.GetLocations("10", out found) + " " + string.Join(",", found.Select(l => l.Name + ":" + l.Id));
+            IntegrationsFixture.Result(known + " " + api.GetLocations("99", out found) + " " + api.LastResponse.ResponseCode);
+        }
+
+        private static void ClinicalUsers()
+        {
+            var api = new BrasaVikAvxApi();
+            NameIdPair<Person>[] found;
+            var known = api.GetClinicalUsers("L1", out found) + " " + string.Join(",", found.Select(u => u.Name.Title + " " + u.Name.LastName + ":" + u.Id));
+            IntegrationsFixture.Result(known + " " + api.GetClinicalUsers("L9", out found) + " " + api.LastResponse.ResponseCode);
+        }
+
+        private static void PatientPhysicians()
+        {
+            var api = new BrasaVikAvxApi();
+            Physician[] found;
+            var known = api.GetPatientPhysicians(Known, out found) + " " + string.Join(",", found.Select(p => p.LicenseNumber + ":" + p.Org.Name + ":" + p.Name.LastName));
+            IntegrationsFixture.Result(known + " " + api.GetPatientPhysicians(Old, out found) + " " + api.LastResponse.ResponseCode);
+        }
+
+        private static void AllPhysicians()
+        {
+            Physician[] found;
+            IntegrationsFixture.Result(new BrasaVikAvxApi().GetPhysicians(out found) + " " + string.Join(",", found.Select(p => p.LicenseNumber + ":" + p.Id)));
+        }
+
+        private static string Shown(PatientData data) => string.Join(",", data.SessionData.Select(s => s.SessionDate.ToString("MM-dd") + ":" + s.Usage.Duration));
+
+        private static void SessionOfDay()
+        {
+            var api = new BrasaVikAvxApi();
+            PatientData found;
+            var known = api.GetPatientData(Jane, "2026-03-03", out found) + " " + Shown(found);
+            IntegrationsFixture.Result(known + " " + api.GetPatientData(Old, "2026-03-03", out found) + " " + api.LastResponse.ResponseCode);
+        }
+
+        private static void SessionsReceived()
+        {
+            var api = new BrasaVikAvxApi();
+            PatientData found;
+            var known = api.GetPatientDataByReceivedDate(Jane, "2026-03-03", out found) + " " + Shown(found);
+            IntegrationsFixture.Result(known + " " + api.GetPatientDataByReceivedDate(Old, "2026-03-03", out found) + " " + api.LastResponse.ResponseCode);
+        }
+
+        /// <summary>
+        /// An organization's locations are listed; an unknown one is refused.
+        /// </summary>
+        [Fact]
+        public void LocationsAreListed()
+        {
+            Reset("");
+            fixture.Put("brasavik/orgs.json", Orgs);
+            Assert.Equal("True Main:L1,East:L2 False 1005001", fixture.Run(Locations));
+        }
+
+        /// <summary>
+        /// A location's clinical users are listed; an unknown location is refused.
+        /// </summary>
+        [Fact]
+        public void ClinicalUsersAreListed()
+        {
+            Reset("");
+            fixture.Put("brasavik/orgs.json", Orgs);
+            Assert.Equal("True Dr Lee:U1 False 1005101", fixture.Run(ClinicalUsers));
+        }
+
+        /// <summary>
+        /// A patient's physicians are listed; an unknown patient is not found.
+        /// </summary>
+        [Fact]
+        public void PatientPhysiciansAreListed()
+        {
+            Reset("");
+            fixture.Put("brasavik/physicians.json", Physicians);
+            fixture.Put("brasavik/patients/" + Known + ".json", "{\"ecn\":\"" + Known + "\",\"physicians\":[\"" + NoSerial + "\"]}");
+            Assert.Equal("True LN1:Lung Group:Lee False 1003001", fixture.Run(PatientPhysicians));
+        }
+
+        /// <summary>
+        /// The physicians the account sees are listed.
+        /// </summary>
+        [Fact]
+        public void PhysiciansAreListed()
+        {
+            Reset("");
+            fixture.Put("brasavik/physicians.json", Physicians);
+            Assert.Equal("True LN1:" + NoSerial + ",LN2:" + Old, fixture.Run(AllPhysicians));
+        }
+
+        /// <summary>
+        /// The session of one night is given; an unknown patient is not found.
+        /// </summary>
+        [Fact]
+        public void SessionOfOneNightIsGiven()
+        {
+            Reset("");
+            fixture.Put("brasavik/sessions/" + Jane + ".json", Nights);
+            Assert.Equal("True 03-03:430 False 1003001", fixture.Run(SessionOfDay));
+        }
+
+        /// <summary>
+        /// The sessions received on one day are given; an unknown patient is not found.
+        /// </summary>
+        [Fact]
+        public void SessionsReceivedOnADayAreGiven()
+        {
+            Reset("");
+            fixture.Put("brasavik/sessions/" + Jane + ".json", Nights);
+            Assert.Equal("True 03-01:410,03-02:420 False 1003001", fixture.Run(SessionsReceived));
         }
 
         /// <summary>

@@ -73,6 +73,12 @@ namespace Server.Tests
                 + " " + string.Join(",", offices.Offices.Select(o => o.OfficeName + ":" + o.OfficeGUID)) + " " + (PhilipsRespironicsAPI.GetOfficeAccessList("none") == null));
         }
 
+        private static void Demographics() => IntegrationsFixture.Result(PhilipsRespironicsAPI.GetPatientDemographics(new PatientLocatorResponse { PatientGuid = "G1" })
+            + "|" + PhilipsRespironicsAPI.GetPatientDemographics(new PatientLocatorResponse { PatientGuid = "G9" }));
+
+        private static void Register() => IntegrationsFixture.Result(PhilipsRespironicsAPI.PostRegisterDevice(new PatientLocatorResponse { PatientGuid = "G1" })
+            + "|" + PhilipsRespironicsAPI.PostRegisterDevice(new PatientLocatorResponse { PatientGuid = "G9" }));
+
         /// <summary>
         /// The Philips patients' compliance after the last stored day up to the day before the test
         /// date is stored, the days skipped before it stored empty; a patient Philips does not know
@@ -140,6 +146,31 @@ namespace Server.Tests
 </Company></Companies>");
 
             Assert.Equal("Success Acme DME:True Austin:O1,Dallas:O2 True", fixture.Run(Lists));
+        }
+
+        /// <summary>
+        /// A patient's demographics are given; an unknown patient gives none and is mailed.
+        /// </summary>
+        [Fact]
+        public void DemographicsAreGiven()
+        {
+            Reset("");
+            Assert.Equal("<PatientDemographics><PatientGuid>G1</PatientGuid><LastName>Doe</LastName><FirstName>Jane</FirstName><DateOfBirth>1970-05-06</DateOfBirth></PatientDemographics>|",
+                fixture.Run(Demographics));
+            Assert.Contains("(404) Not Found", Assert.Single(fixture.Mails()));
+        }
+
+        /// <summary>
+        /// A device registration is kept and answered; one for an unknown patient is mailed.
+        /// </summary>
+        [Fact]
+        public void DeviceRegistrationIsKept()
+        {
+            Reset("");
+            Assert.Equal("<DeviceRegistrationResponse><PatientGuid>G1</PatientGuid><DeviceSerialNumber>TestDradelorP018087192F00</DeviceSerialNumber></DeviceRegistrationResponse>|",
+                fixture.Run(Register));
+            Assert.Equal("G1 TestDradelorP018087192F00 W000011414 120", Assert.Single(fixture.Received("philips/registrations.txt")));
+            Assert.Contains("(404) Not Found", Assert.Single(fixture.Mails()));
         }
     }
 }
