@@ -513,6 +513,16 @@ namespace OutsideServices
             var patients = (XmlFile("philips/patients.xml")?.Elements("Patient") ?? new XElement[0]).ToList();
             var companies = (XmlFile("philips/companies.xml")?.Elements("Company") ?? new XElement[0]).ToList();
             var path = route.Split('/');
+            // The patient of the GUID; a GUID no patient has is answered 404.
+            XElement PatientByGuid(string guid)
+            {
+                var found = patients.FirstOrDefault(p => string.Equals((string)p.Element("PatientGuid"), guid, StringComparison.OrdinalIgnoreCase));
+                if (found == null)
+                {
+                    Send(context, 404, "text/plain", "Not Found");
+                }
+                return found;
+            }
             if (route == "PayerIntegrationExternal.v002/Patient")
             {
                 var given = new[] { "LastName", "FirstName", "DateOfBirth", "DeviceSerialNumber", "PatientGUID" }.Where(f => !string.IsNullOrEmpty(query[f])).ToList();
@@ -539,36 +549,30 @@ namespace OutsideServices
             }
             else if (path.Length == 4 && route.StartsWith("PatientIntegrationExternal.v002/Sync/DeviceRegistration/"))
             {
-                var patient = patients.FirstOrDefault(p => string.Equals((string)p.Element("PatientGuid"), path[3], StringComparison.OrdinalIgnoreCase));
-                if (patient == null)
+                var patient = PatientByGuid(path[3]);
+                if (patient != null)
                 {
-                    Send(context, 404, "text/plain", "Not Found");
-                    return;
+                    SendXml(context, new XElement("DeviceRegistrationResponse", patient.Element("PatientGuid"), patient.Element("DeviceSerialNumber")));
                 }
-                SendXml(context, new XElement("DeviceRegistrationResponse", patient.Element("PatientGuid"), patient.Element("DeviceSerialNumber")));
             }
             else if (path.Length == 5 && path[0] == "EncoreExternalServices.REST" && path[2] == "patients" && path[4] == "demographics")
             {
-                var patient = patients.FirstOrDefault(p => string.Equals((string)p.Element("PatientGuid"), path[3], StringComparison.OrdinalIgnoreCase));
-                if (patient == null)
+                var patient = PatientByGuid(path[3]);
+                if (patient != null)
                 {
-                    Send(context, 404, "text/plain", "Not Found");
-                    return;
+                    SendXml(context, new XElement("PatientDemographics", patient.Element("PatientGuid"), patient.Element("LastName"), patient.Element("FirstName"), patient.Element("DateOfBirth")));
                 }
-                SendXml(context, new XElement("PatientDemographics", patient.Element("PatientGuid"), patient.Element("LastName"), patient.Element("FirstName"), patient.Element("DateOfBirth")));
             }
             else if (context.HttpMethod == "POST" && route == "PatientIntegrationExternal.v002/Sync/DeviceRegistration")
             {
                 var request = XElement.Parse(context.Body);
                 var fields = new[] { "PatientGuid", "DeviceSerialNumberNew", "ModemSerialNumberNew", "DeactivateInDays" }.Select(f => ((string)request.Element(request.Name.Namespace + f) ?? "").Trim()).ToArray();
-                var patient = patients.FirstOrDefault(p => string.Equals((string)p.Element("PatientGuid"), fields[0], StringComparison.OrdinalIgnoreCase));
-                if (patient == null)
+                var patient = PatientByGuid(fields[0]);
+                if (patient != null)
                 {
-                    Send(context, 404, "text/plain", "Not Found");
-                    return;
+                    Keep("philips/registrations.txt", string.Join(" ", fields));
+                    SendXml(context, new XElement("DeviceRegistrationResponse", patient.Element("PatientGuid"), new XElement("DeviceSerialNumber", fields[1])));
                 }
-                Keep("philips/registrations.txt", string.Join(" ", fields));
-                SendXml(context, new XElement("DeviceRegistrationResponse", patient.Element("PatientGuid"), new XElement("DeviceSerialNumber", fields[1])));
             }
             else if (route == "PayerIntegrationExternal.v001/Company")
             {
