@@ -2,11 +2,15 @@
 // (127.0.0.1; the code reaches it through the s3ServiceUrl setting) that answers path-style object
 // reads, GET and HEAD /bucket/key, from the files under its folder (folder/bucket/key), and a
 // NoSuchKey error for a key that has no file; PUT /bucket/key stores the object in that file (an
-// aws-chunked body is taken out of its chunks).
+// aws-chunked body is taken out of its chunks). An object sent in parts is stored too: POST ?uploads
+// starts the upload, PUT ?partNumber=N&uploadId=U keeps part N under folder/.uploads/U, and
+// POST ?uploadId=U joins the listed parts in part-number order into the object's file.
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
+using System.Xml.Linq;
 
 namespace S3StandIn
 {
@@ -48,6 +52,43 @@ namespace S3StandIn
             {
                 var key = Uri.UnescapeDataString(context.Request.Url.AbsolutePath).TrimStart('/');
                 var path = Path.Combine(folder, key.Replace('/', Path.DirectorySeparatorChar));
+                var uploadId = context.Request.QueryString["uploadId"];
+                if (context.Request.HttpMethod == "POST")
+                {
+                    string answer;
+                    if (uploadId == null)
+                    {
+                        uploadId = Guid.NewGuid().ToString("N");
+                        Directory.CreateDirectory(Path.Combine(folder, ".uploads", uploadId));
+                        answer = "<InitiateMultipartUploadResult><Bucket>" + key.Split('/')[0] + "</Bucket><Key>" + key.Substring(key.IndexOf('/') + 1) + "</Key><UploadId>" + uploadId + "</UploadId></InitiateMultipartUploadResult>";
+                    }
+                    else
+                    {
+                        var parts = XDocument.Load(context.Request.InputStream).Descendants().Where(e => e.Name.LocalName == "PartNumber").Select(e => int.Parse(e.Value)).OrderBy(n => n);
+                        Directory.CreateDirectory(Path.GetDirectoryName(path));
+                        using (var target = File.Create(path))
+                        {
+                            foreach (var part in parts)
+                            {
+                                using (var stream = File.OpenRead(Path.Combine(folder, ".uploads", uploadId, part.ToString())))
+                                {
+                                    stream.CopyTo(target);
+                                }
+                            }
+                        }
+                        Directory.Delete(Path.Combine(folder, ".uploads", uploadId), true);
+                        var joined = new FileInfo(path);
+                        answer = "<CompleteMultipartUploadResult><Bucket>" + key.Split('/')[0] + "</Bucket><Key>" + key.Substring(key.IndexOf('/') + 1) + "</Key><ETag>\"" + joined.Length + "-" + joined.LastWriteTimeUtc.Ticks + "\"</ETag></CompleteMultipartUploadResult>";
+                    }
+                    var xml = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"UTF-8\"?>" + answer);
+                    response.ContentType = "application/xml";
+                    response.OutputStream.Write(xml, 0, xml.Length);
+                    return;
+                }
+                if (context.Request.HttpMethod == "PUT" && uploadId != null)
+                {
+                    path = Path.Combine(folder, ".uploads", uploadId, context.Request.QueryString["partNumber"]);
+                }
                 if (context.Request.HttpMethod == "PUT")
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(path));

@@ -93,18 +93,19 @@ namespace Server.Tests
         }
 
         /// <summary>
-        /// An object written to S3 where the s3ServiceUrl setting points is read back by its key.
+        /// An object written to S3 where the s3ServiceUrl setting points, in parts when above 16 MB, is read back by its key.
         /// </summary>
         [Fact]
         public void WrittenObjectIsReadBackByItsKey()
         {
             var helper = new AwsS3Helper("Upload", "T1");
-            helper.TryExtendedWrite(new MemoryStream(System.Text.Encoding.UTF8.GetBytes("zzp of study 9002")), "zzzPatFiles/9002.zzp");
+            var study = new byte[17 * 1024 * 1024];
+            new Random(9002).NextBytes(study);
+            helper.TryExtendedWrite(new MemoryStream(study), "zzzPatFiles/9002.zzp");
 
-            using (var reader = new StreamReader(helper.GetStream("zzzPatFiles/9002.zzp")))
-            {
-                Assert.Equal("zzp of study 9002", reader.ReadToEnd());
-            }
+            var read = new MemoryStream();
+            helper.GetStream("zzzPatFiles/9002.zzp").CopyTo(read);
+            Assert.Equal(study, read.ToArray());
         }
     }
 }
