@@ -55,12 +55,13 @@ namespace S3StandIn
                 var uploadId = context.Request.QueryString["uploadId"];
                 if (context.Request.HttpMethod == "POST")
                 {
+                    var names = "<Bucket>" + key.Split('/')[0] + "</Bucket><Key>" + key.Substring(key.IndexOf('/') + 1) + "</Key>";
                     string answer;
                     if (uploadId == null)
                     {
                         uploadId = Guid.NewGuid().ToString("N");
                         Directory.CreateDirectory(Path.Combine(folder, ".uploads", uploadId));
-                        answer = "<InitiateMultipartUploadResult><Bucket>" + key.Split('/')[0] + "</Bucket><Key>" + key.Substring(key.IndexOf('/') + 1) + "</Key><UploadId>" + uploadId + "</UploadId></InitiateMultipartUploadResult>";
+                        answer = "<InitiateMultipartUploadResult>" + names + "<UploadId>" + uploadId + "</UploadId></InitiateMultipartUploadResult>";
                     }
                     else
                     {
@@ -77,8 +78,7 @@ namespace S3StandIn
                             }
                         }
                         Directory.Delete(Path.Combine(folder, ".uploads", uploadId), true);
-                        var joined = new FileInfo(path);
-                        answer = "<CompleteMultipartUploadResult><Bucket>" + key.Split('/')[0] + "</Bucket><Key>" + key.Substring(key.IndexOf('/') + 1) + "</Key><ETag>\"" + joined.Length + "-" + joined.LastWriteTimeUtc.Ticks + "\"</ETag></CompleteMultipartUploadResult>";
+                        answer = "<CompleteMultipartUploadResult>" + names + "<ETag>" + ETag(new FileInfo(path)) + "</ETag></CompleteMultipartUploadResult>";
                     }
                     var xml = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"UTF-8\"?>" + answer);
                     response.ContentType = "application/xml";
@@ -93,8 +93,7 @@ namespace S3StandIn
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(path));
                     File.WriteAllBytes(path, ReadObject(context.Request));
-                    var written = new FileInfo(path);
-                    response.Headers["ETag"] = "\"" + written.Length + "-" + written.LastWriteTimeUtc.Ticks + "\"";
+                    response.Headers["ETag"] = ETag(new FileInfo(path));
                     return;
                 }
                 if (!File.Exists(path))
@@ -108,7 +107,7 @@ namespace S3StandIn
                 var file = new FileInfo(path);
                 response.ContentType = "application/octet-stream";
                 response.ContentLength64 = file.Length;
-                response.Headers["ETag"] = "\"" + file.Length + "-" + file.LastWriteTimeUtc.Ticks + "\"";
+                response.Headers["ETag"] = ETag(file);
                 response.Headers["Last-Modified"] = file.LastWriteTimeUtc.ToString("R");
                 if (context.Request.HttpMethod == "GET")
                 {
@@ -118,6 +117,14 @@ namespace S3StandIn
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// The stored file's entity tag: its length and last write time, quoted.
+        /// </summary>
+        private static string ETag(FileInfo file)
+        {
+            return "\"" + file.Length + "-" + file.LastWriteTimeUtc.Ticks + "\"";
         }
 
         /// <summary>
