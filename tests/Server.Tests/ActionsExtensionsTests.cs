@@ -28,6 +28,25 @@ namespace Server.Tests
         }
 
         /// <summary>
+        /// The compliance filters split patients on their average minutes of use a night: under
+        /// 240 for less than four hours, 240 or more for each AHI band.
+        /// </summary>
+        [Fact]
+        public void ComplianceFiltersSplitPatientsAtAnAverageOfFourHours()
+        {
+            var user = new DashboardUser(7, 1, "administrator");
+            Func<PatientWidgetFilterEnum, string> sql = filter =>
+                DashboardSqlHelper.GetFilteredPatientsTempTableDeclaration(filter, user, null, null, PeriodEnum.AllTime, null);
+
+            Assert.Contains("HAVING AVG(UsageMinutes) < 240", sql(PatientWidgetFilterEnum.Compliance_LessThanFourHours));
+            foreach (var filter in new[] { PatientWidgetFilterEnum.Compliance_AverageAHILessThanHalf,
+                PatientWidgetFilterEnum.Compliance_AverageAHIGreaterThanHalf, PatientWidgetFilterEnum.Compliance_AverageAHILessThanTen })
+            {
+                Assert.Contains("HAVING AVG(UsageMinutes) >= 240 AND AVG(AHI)", sql(filter));
+            }
+        }
+
+        /// <summary>
         /// The connection is a SQL Server one, unopened, on the connectionString setting (read in
         /// a domain whose configuration names a SQL Server).
         /// </summary>

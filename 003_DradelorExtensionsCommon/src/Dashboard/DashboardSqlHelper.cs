@@ -157,23 +157,19 @@ ORDER BY Result.Result DESC)";
             switch (filter)
             {
                 case PatientWidgetFilterEnum.Compliance_LessThanFourHours:
-                    // UsageMinutes/60 keeps only whole hours when the column is an integer, so 239
-                    // minutes counts as 3 hours before the average is taken.
-                    groupByStatement = @"GROUP BY _patients.Patient HAVING AVG(UsageMinutes/60) < 4";
+                    groupByStatement = @"GROUP BY _patients.Patient HAVING AVG(UsageMinutes) < 240";
                     break;
                 case PatientWidgetFilterEnum.Compliance_AverageAHILessThanHalf:
                     // "Less than half" compares the average compliance AHI with half of the last
                     // study AHI. For example, with a study AHI of 40 the cut-off is 20, so a
                     // patient averaging 15 qualifies.
-                    groupByStatement = @"GROUP BY _patients.Patient HAVING AVG(UsageMinutes/60) >= 4 AND AVG(AHI) >= 10 AND AVG(AHI) < " + getLastAhiSql;
+                    groupByStatement = @"GROUP BY _patients.Patient HAVING AVG(UsageMinutes) >= 240 AND AVG(AHI) >= 10 AND AVG(AHI) < " + getLastAhiSql;
                     break;
                 case PatientWidgetFilterEnum.Compliance_AverageAHIGreaterThanHalf:
-                    groupByStatement = @"GROUP BY _patients.Patient HAVING AVG(UsageMinutes/60) >= 4 AND AVG(AHI) >= 10 AND AVG(AHI) >= " + getLastAhiSql;
+                    groupByStatement = @"GROUP BY _patients.Patient HAVING AVG(UsageMinutes) >= 240 AND AVG(AHI) >= 10 AND AVG(AHI) >= " + getLastAhiSql;
                     break;
                 case PatientWidgetFilterEnum.Compliance_AverageAHILessThanTen:
-                    // This case requires more than 4 hours, while the two AHI cases above require
-                    // at least 4, so a patient averaging exactly 4 hours is excluded here.
-                    groupByStatement = @"GROUP BY _patients.Patient HAVING AVG(UsageMinutes/60) > 4 AND AVG(AHI) < 10";
+                    groupByStatement = @"GROUP BY _patients.Patient HAVING AVG(UsageMinutes) >= 240 AND AVG(AHI) < 10";
                     break;
                 default:
                     throw new ArgumentOutOfRangeException("filter", filter, null);
