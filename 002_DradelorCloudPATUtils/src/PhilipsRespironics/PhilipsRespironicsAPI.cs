@@ -173,27 +173,27 @@ namespace Dradelor.CloudPAT.Utils.PhilipsRespironics
             // example, LastName plus DateOfBirth gives "LastName=...&DateOfBirth=...".
             if (!string.IsNullOrEmpty(patientInfo.LastName))
             {
-                queryString += string.IsNullOrEmpty(queryString) ? "LastName=" + patientInfo.LastName : "&LastName=" + patientInfo.LastName;
+                queryString += string.IsNullOrEmpty(queryString) ? "LastName=" + Uri.EscapeDataString(patientInfo.LastName) : "&LastName=" + Uri.EscapeDataString(patientInfo.LastName);
             }
 
             if (!string.IsNullOrEmpty(patientInfo.FirstName))
             {
-                queryString += string.IsNullOrEmpty(queryString) ? "FirstName=" + patientInfo.FirstName : "&FirstName=" + patientInfo.FirstName;
+                queryString += string.IsNullOrEmpty(queryString) ? "FirstName=" + Uri.EscapeDataString(patientInfo.FirstName) : "&FirstName=" + Uri.EscapeDataString(patientInfo.FirstName);
             }
 
             if (!string.IsNullOrEmpty(patientInfo.DateOfBirth))
             {
-                queryString += string.IsNullOrEmpty(queryString) ? "DateOfBirth=" + patientInfo.DateOfBirth : "&DateOfBirth=" + patientInfo.DateOfBirth;
+                queryString += string.IsNullOrEmpty(queryString) ? "DateOfBirth=" + Uri.EscapeDataString(patientInfo.DateOfBirth) : "&DateOfBirth=" + Uri.EscapeDataString(patientInfo.DateOfBirth);
             }
 
             if (!string.IsNullOrEmpty(patientInfo.DeviceSerialNumber))
             {
-                queryString += string.IsNullOrEmpty(queryString) ? "DeviceSerialNumber=" + patientInfo.DeviceSerialNumber : "&DeviceSerialNumber=" + patientInfo.DeviceSerialNumber;
+                queryString += string.IsNullOrEmpty(queryString) ? "DeviceSerialNumber=" + Uri.EscapeDataString(patientInfo.DeviceSerialNumber) : "&DeviceSerialNumber=" + Uri.EscapeDataString(patientInfo.DeviceSerialNumber);
             }
 
             if (!string.IsNullOrEmpty(patientInfo.PatientGUID))
             {
-                queryString += string.IsNullOrEmpty(queryString) ? "PatientGUID=" + patientInfo.PatientGUID : "&PatientGUID=" + patientInfo.PatientGUID;
+                queryString += string.IsNullOrEmpty(queryString) ? "PatientGUID=" + Uri.EscapeDataString(patientInfo.PatientGUID) : "&PatientGUID=" + Uri.EscapeDataString(patientInfo.PatientGUID);
             }
             
             if (string.IsNullOrEmpty(queryString))
@@ -480,9 +480,10 @@ namespace Dradelor.CloudPAT.Utils.PhilipsRespironics
                 // before GetRequestStream.
                 request.ContentLength = data.Length;
 
-                Stream stream = request.GetRequestStream();
-                stream.Write(data, 0, data.Length);
-                stream.Close();
+                using (Stream stream = request.GetRequestStream())
+                {
+                    stream.Write(data, 0, data.Length);
+                }
 
                 using (var response = (HttpWebResponse)request.GetResponse())
                 {
