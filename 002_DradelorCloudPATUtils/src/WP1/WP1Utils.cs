@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Globalization;
 using System.Linq;
 using Dradelor.CloudPAT.Logging.Notification;
 using Dradelor.CloudPAT.Utils.Utils;
@@ -111,9 +112,8 @@ namespace Dradelor.CloudPAT.Utils.WP1
                 return false;
             }
             int intSerialNumber;
-            // Exactly 9 characters are required. int.TryParse also accepts a leading sign, so
-            // "-12345678" passes this check.
-            if (serialNumber.Length != 9 || !int.TryParse(serialNumber, out intSerialNumber))
+            // Exactly 9 characters are required, all of them digits: no sign or white space.
+            if (serialNumber.Length != 9 || !int.TryParse(serialNumber, NumberStyles.None, CultureInfo.InvariantCulture, out intSerialNumber))
             {
                 message = "Please enter a numeric 9-digit serial number.";
                 return false;
