@@ -107,12 +107,12 @@ namespace Dradelor.CloudPAT.Utils.Calendly
                 return false;
             }
 
-            // The answer is trimmed for the lookup, but the unmodified answer appears in the error
-            // email.
+            // The answer is trimmed for the lookup, but the untrimmed answer appears, HTML-encoded,
+            // in the error email.
             var patient = AppointmentActions.GetPatientByAppointmentTypeName(connectionString, ev.event_type.name, patientIdAnswer.Trim());
             if (patient == null)
             {
-                new ErrorReportingHelper(connectionString).SendEmailToAdmins(EmailSubject, EventDetailsForEmail($"Could not find patient for Patient ID '{patientIdAnswer}' in office using appointment '{ev.event_type.name}'", ev));
+                new ErrorReportingHelper(connectionString).SendEmailToAdmins(EmailSubject, EventDetailsForEmail($"Could not find patient for Patient ID '{System.Net.WebUtility.HtmlEncode(patientIdAnswer)}' in office using appointment '{ev.event_type.name}'", ev));
                 return false;
             }
 
