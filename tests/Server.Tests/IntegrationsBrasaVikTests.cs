@@ -243,7 +243,8 @@ namespace Server.Tests
 
         /// <summary>
         /// New AVX patients of the last days set are found: the one matching a patient by birth
-        /// date and name is linked and marked complete, each is recorded, and the report is mailed.
+        /// date and name is linked and marked complete, the one with a serial number is recorded,
+        /// and the check ends as a success with no mail.
         /// </summary>
         [Fact]
         public void NewPatientsAreFoundAndLinked()
@@ -268,20 +269,30 @@ namespace Server.Tests
 
             var result = (string)fixture.Run(CheckForNewPatients);
 
-            Assert.StartsWith("False 2 new patients were processed, but not all could be added.", result);
+            Assert.Equal("True 2 new patients were processed successfully.", result);
             var log = fixture.DbLog();
             Assert.Contains("DELETE FROM PatientCompliance WHERE Patient = '501'", log);
             Assert.Contains("UPDATE Patient SET IsDMEActive = 1, DMEDevicePatientId = '" + Jane + "', DMEDeviceManufacturer = 2, DMEDeviceLastConnectionDate = GETDATE(), DMEDeviceSerialNumber = '2233' WHERE Patient='501'", log);
             Assert.Contains("EXEC sp_UpsertBrasaVikPatient '" + Jane + "' , 'North Sleep' , 'Jane' , 'Doe' , NULL , '1970-05-06' , '" + DateTime.Now.AddDays(-10).ToString("yyyy-MM-dd") + "' , '2233' , 1", log);
             Assert.DoesNotContain("sp_UpsertBrasaVikPatient '" + NoSerial, log);
             Assert.Equal(Jane + " cloudpat {\"integrator\":{\"status\":\"complete\"}}", Assert.Single(fixture.Received("brasavik/integrators.txt")));
-            var mail = Assert.Single(fixture.Mails());
-            Assert.Contains("Patient associated with ECN " + Jane, mail);
-            Assert.Contains("No serial number included in AVX for ECN " + NoSerial, mail);
+            Assert.Empty(fixture.Mails());
         }
 
         /// <summary>
-        /// A refused login and a failure on the first new patient both end the check as failed.
+        /// A batch whose new patients are all linked ends as a success, with no mail.
+        /// </summary>
+        [Fact]
+        public void LinkingAllNewPatientsSucceeds()
+        {
+            Reset("> BrasaVikAvxNewPatientDays\n| ItemValue\n| 0\n> SELECT Count\\(1\\) FROM Patient\n| n:int\n| 0\n> WHERE DOB = '1970-05-06'\n| Patient:int | FirstName\n| 501 | JANE\n");
+            Assert.Equal("True 1 new patients were processed successfully.", fixture.Run(CheckForNewPatients));
+            Assert.Empty(fixture.Mails());
+        }
+
+        /// <summary>
+        /// A refused login ends the check as failed; so does a failure on a new patient, after the
+        /// other new patients are tried too.
         /// </summary>
         [Fact]
         public void FailuresEndTheCheckAsFailed()
@@ -301,7 +312,9 @@ namespace Server.Tests
 | Patient:int
 | 501
 ");
-            Assert.StartsWith("False 1 new patients were processed, but not all could be added.", (string)fixture.Run(CheckForNewPatients));
+            Patient(Known, "Kim", "\"device\":{\"serialNo\":\"4455\"}", 3);
+            Assert.StartsWith("False 2 new patients were processed, but not all could be added.", (string)fixture.Run(CheckForNewPatients));
+            Assert.Equal(2, Regex.Matches(fixture.DbLog(), "WHERE DOB = ").Count);
             Assert.NotEmpty(fixture.Mails());
         }
 

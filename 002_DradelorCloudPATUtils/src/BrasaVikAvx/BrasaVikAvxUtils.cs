@@ -114,14 +114,10 @@ namespace Dradelor.CloudPAT.Utils.BrasaVikAvx
                     if (!FindPatientToAssociateEcn(brasaVikAvxPatient, out message))
                     {
                         sbNotificationMessage.AppendLine(message + "<br/>");
-                        break;
                     }
-                    // Every processed patient adds a line, including successfully associated ones,
-                    // so any non-empty batch sends the email and returns false.
-                    sbNotificationMessage.AppendLine(message + "<br/>");
                 }
 
-                // send email messages for new patients that could not be matched
+                // send email messages for new patients that could not be processed
                 if ((newPatients.Count > 0) && (sbNotificationMessage.Length > 0))
                 {
                     SendEmailToAdmins(sbNotificationMessage.ToString());
@@ -327,8 +323,8 @@ namespace Dradelor.CloudPAT.Utils.BrasaVikAvx
             if (string.IsNullOrEmpty(serialNo))
             {
                 message = $"No serial number included in AVX for ECN {ecn} - not imported into CloudPAT";
-                // Returning true means the patient is only reported, not counted as a failure; no
-                // local row is created for it.
+                // Returning true means the patient is not counted as a failure; no local row is
+                // created for it.
                 return true;
             }
 
@@ -373,7 +369,7 @@ namespace Dradelor.CloudPAT.Utils.BrasaVikAvx
                 }
 
                 // The AVX copy is stored whether or not a match was found; a failure in it is
-                // caught below and ends the batch.
+                // caught below and fails this patient.
                 UpsertBrasaVikPatient(brasaVikPatient, serialNo);
             }
             catch (Exception ex)
