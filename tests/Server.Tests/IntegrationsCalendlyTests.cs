@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 using Dradelor.CloudPAT.Utils.Calendly;
+using Dradelor.CloudPAT.Utils.Models;
+using Dradelor.CloudPAT.Utils.ObjectActions;
 using Xunit;
 
 namespace Server.Tests
@@ -33,6 +35,9 @@ namespace Server.Tests
         }
 
         private static void PullNewEvents() => new CalendlyProcess().PullNewEvents();
+
+        private static void InsertWithoutPhysician() => AppointmentActions.InsertNewAppointment(System.Configuration.ConfigurationManager.AppSettings["connectionString"],
+            new Appointment { Patient = 501, Type = "Sleep consult", ExternalId = "ev-new" });
 
         private static string Event(string uuid, string status, double hoursAhead)
         {
@@ -96,6 +101,31 @@ namespace Server.Tests
             fixture.Run(PullNewEvents);
             Assert.Contains("Exception: The remote server returned an error: (400) Bad Request.", fixture.Mails().Single(m => m.Contains("Exception")));
             Assert.Equal(1, fixture.Received("requests.log").Count(r => r.Contains("/users/me/events")));
+        }
+
+        /// <summary>
+        /// A patient id that matches no patient is shown in the mail as the invitee typed it.
+        /// </summary>
+        [Fact]
+        public void UnknownPatientIdIsMailedAsTyped()
+        {
+            Reset("> AppointmentEmail\n| Login:int\n| 12\n");
+            fixture.Put("calendly/events.json", "[" + Event("ev-new", "active", 5) + "]");
+            fixture.Put("calendly/invitees/ev-new.json", "[{\"email\":\"dr.lee@clinic.test\",\"questions_and_answers\":[{\"question\":\"PatientID (appears in the sleep report)\",\"answer\":\"<C-100>\"}]}]");
+
+            fixture.Run(PullNewEvents);
+            Assert.Contains("Patient ID '&lt;C-100&gt;'", Assert.Single(fixture.Mails()));
+        }
+
+        /// <summary>
+        /// An appointment without a physician is inserted with a null physician.
+        /// </summary>
+        [Fact]
+        public void AppointmentWithoutPhysicianIsInserted()
+        {
+            Reset("");
+            fixture.Run(InsertWithoutPhysician);
+            Assert.Contains("'0001-01-01 00:00:00' , NULL , 'ev-new')", fixture.DbLog());
         }
     }
 }

@@ -21,9 +21,9 @@ namespace Dradelor.CloudPAT.Utils.ObjectActions
         {
             try
             {
-				// Dates are written as quoted 'yyyy-MM-dd HH:mm:ss' literals, and a null StartDate
-				// or EndDate becomes the bare word NULL. Patient, CreatedBy, LastModifiedBy and
-				// Physician are integers, so they go in unquoted.
+				// Dates are written as quoted 'yyyy-MM-dd HH:mm:ss' literals, and a null StartDate,
+				// EndDate or Physician becomes the bare word NULL. Patient, CreatedBy, LastModifiedBy
+				// and Physician are integers, so they go in unquoted.
 				var sql = @"INSERT INTO [Appointment]
            ([Patient],[StartDate],[EndDate],[Type],[Status],[PatientStatus]
            ,[CreatedBy],[CreateDate],[LastModifiedBy],[LastModifiedDate],[Physician],[ExternalId])
@@ -37,7 +37,7 @@ namespace Dradelor.CloudPAT.Utils.ObjectActions
 @"           , " + string.Format("{0:\\'yyyy-MM-dd HH:mm:ss\\'}", appointment.CreateDate) +
 @"           , " + appointment.LastModifiedBy +
 @"           , " + string.Format("{0:\\'yyyy-MM-dd HH:mm:ss\\'}", appointment.LastModifiedDate) +
-@"           , " + appointment.Physician +
+@"           , " + (appointment.Physician?.ToString() ?? "NULL") +
 @"           , " + CommonDb.PrepSQLNull(appointment.ExternalId) + ")";
 
 				// With an ExternalId, the insert is guarded so that a second call with the same id
