@@ -131,11 +131,11 @@ namespace Dradelor.CloudPAT.Utils.BrasaVikAvx
         public bool GetPatients(string orgId, int daysBack, out List<Guid> patients)
         {
             // A daysBack of 0 sends no filter and returns all patients. Any other value sends a
-            // start time measured from now; with 7, that is local time seven days ago, written
-            // with a literal "Z".
+            // start time measured from now; with 7, that is UTC time seven days ago, written with
+            // a literal "Z".
             string parameters = daysBack == 0
                                     ? string.Empty
-                                    : string.Format("fromDate={0}", DateTime.Now.AddDays(-daysBack).ToString("yyyy-MM-ddTHH:mm:ssZ"));
+                                    : string.Format("fromDate={0}", DateTime.UtcNow.AddDays(-daysBack).ToString("yyyy-MM-ddTHH:mm:ssZ"));
             this.CallApi(string.Format("orgs/{0}/patients", orgId), parameters);
             patients = LastResponse.Patients;
 

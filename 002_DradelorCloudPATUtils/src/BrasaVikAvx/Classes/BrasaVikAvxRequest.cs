@@ -32,12 +32,11 @@ namespace Dradelor.CloudPAT.Utils.BrasaVikAvx.Classes
         public string ECN
         {
             // Accepts only "patients/{ecn}/data/sessions" and returns the ecn segment as text,
-            // without parsing it as a Guid. A null Resource makes parts null, so Length throws
-            // NullReferenceException instead of the message below.
+            // without parsing it as a Guid. A null Resource gets the message below too.
             get
             {
                 var parts = Resource?.Split('/');
-                if ((parts.Length != 4) || (parts[0] != "patients") || (parts[2] != "data") || (parts[3] != "sessions"))
+                if ((parts?.Length != 4) || (parts[0] != "patients") || (parts[2] != "data") || (parts[3] != "sessions"))
                 {
                     // The doubled braces print as the literal text {ecn} in the interpolated
                     // string.
