@@ -243,8 +243,8 @@ namespace Server.Tests
 
         /// <summary>
         /// New AVX patients of the last days set are found: the one matching a patient by birth
-        /// date and name is linked and marked complete, the one with a serial number is recorded,
-        /// and the check ends as a success with no mail.
+        /// date and name is linked, marked complete and recorded, and only the one without a serial
+        /// number is mailed.
         /// </summary>
         [Fact]
         public void NewPatientsAreFoundAndLinked()
@@ -269,14 +269,16 @@ namespace Server.Tests
 
             var result = (string)fixture.Run(CheckForNewPatients);
 
-            Assert.Equal("True 2 new patients were processed successfully.", result);
+            Assert.StartsWith("False 2 new patients were processed, but not all could be added.", result);
             var log = fixture.DbLog();
             Assert.Contains("DELETE FROM PatientCompliance WHERE Patient = '501'", log);
             Assert.Contains("UPDATE Patient SET IsDMEActive = 1, DMEDevicePatientId = '" + Jane + "', DMEDeviceManufacturer = 2, DMEDeviceLastConnectionDate = GETDATE(), DMEDeviceSerialNumber = '2233' WHERE Patient='501'", log);
             Assert.Contains("EXEC sp_UpsertBrasaVikPatient '" + Jane + "' , 'North Sleep' , 'Jane' , 'Doe' , NULL , '1970-05-06' , '" + DateTime.Now.AddDays(-10).ToString("yyyy-MM-dd") + "' , '2233' , 1", log);
             Assert.DoesNotContain("sp_UpsertBrasaVikPatient '" + NoSerial, log);
             Assert.Equal(Jane + " cloudpat {\"integrator\":{\"status\":\"complete\"}}", Assert.Single(fixture.Received("brasavik/integrators.txt")));
-            Assert.Empty(fixture.Mails());
+            var mail = Assert.Single(fixture.Mails());
+            Assert.DoesNotContain("Patient associated with ECN " + Jane, mail);
+            Assert.Contains("No serial number included in AVX for ECN " + NoSerial, mail);
         }
 
         /// <summary>

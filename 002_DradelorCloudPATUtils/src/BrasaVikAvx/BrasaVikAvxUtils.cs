@@ -111,13 +111,13 @@ namespace Dradelor.CloudPAT.Utils.BrasaVikAvx
                     // get the patient's details and try to find a match
                     // if found, associate a resmedavx ID with the patient, and set the module serial number
                     // output ret value
-                    if (!FindPatientToAssociateEcn(brasaVikAvxPatient, out message))
+                    if (!FindPatientToAssociateEcn(brasaVikAvxPatient, out message) || !string.IsNullOrEmpty(message))
                     {
                         sbNotificationMessage.AppendLine(message + "<br/>");
                     }
                 }
 
-                // send email messages for new patients that could not be processed
+                // send email messages for new patients that could not be matched
                 if ((newPatients.Count > 0) && (sbNotificationMessage.Length > 0))
                 {
                     SendEmailToAdmins(sbNotificationMessage.ToString());
@@ -323,8 +323,8 @@ namespace Dradelor.CloudPAT.Utils.BrasaVikAvx
             if (string.IsNullOrEmpty(serialNo))
             {
                 message = $"No serial number included in AVX for ECN {ecn} - not imported into CloudPAT";
-                // Returning true means the patient is not counted as a failure; no local row is
-                // created for it.
+                // Returning true means the patient is only reported, not counted as a failure; no
+                // local row is created for it.
                 return true;
             }
 
@@ -358,6 +358,8 @@ namespace Dradelor.CloudPAT.Utils.BrasaVikAvx
                     {
                         return false;
                     }
+                    // A linked patient leaves no line for the batch's mail.
+                    message = string.Empty;
                 }
                 else if (string.IsNullOrEmpty(matchedPatient))
                 {
