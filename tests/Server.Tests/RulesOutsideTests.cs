@@ -51,7 +51,7 @@ namespace Server.Tests
             fixture.Reset("> FROM BrasaVikPatient R\n| P:int | BrasaVikPatient:int | LastName | FirstName | DOB:datetime | Email\n| 0 | 3 | Doe | Jane | 1970-05-06 | jane@example.com\n");
             BrasaVikPatient();
 
-            Assert.Equal("Continue wafForm.aspx?_act=New&_tab=Patient&_fky=3&_ln=Doe&_fn=Jane&_dob=1970-05-06&_email=jane@example.com ", fixture.Run(SearchByEcn));
+            Assert.Equal("Continue wafForm.aspx?_act=New&_tab=Patient&_fky=3&_ln=Doe&_fn=Jane&_dob=1970-05-06&_email=jane%40example.com ", fixture.Run(SearchByEcn));
             var log = fixture.DbLog();
             Assert.Contains("EXEC sp_UpsertBrasaVikPatient '" + Jane + "' , 'North Sleep' , 'Jane' , 'Doe' , 'jane@example.com' , '1970-05-06' , '2026-01-02' , '2233' , 7", log);
             Assert.Contains("LEFT JOIN Patient P ON P.DMEDevicePatientId = R.ECN AND P.DMEDeviceManufacturer=2 WHERE ECN = '" + Jane + "'", log);

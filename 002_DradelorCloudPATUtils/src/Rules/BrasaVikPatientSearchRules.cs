@@ -1,4 +1,5 @@
 using System;
+using System.Web;
 using WAFdbComponents;
 using System.Data;
 using CommonObjects.Data;
@@ -148,12 +149,12 @@ namespace Dradelor.CloudPAT.Utils.Rules
                     if (ppky == 0)
                     {
                         Find.ResultNavigateURL += string.Format("&_fky={0}", NullSafeGetter.GetValueOrDefault<int>(reader, 1));
-                        Find.ResultNavigateURL += "&_ln=" + NullSafeGetter.GetValueOrDefault<string>(reader, 2);
-                        Find.ResultNavigateURL += "&_fn=" + NullSafeGetter.GetValueOrDefault<string>(reader, 3);
+                        Find.ResultNavigateURL += "&_ln=" + HttpUtility.UrlEncode(NullSafeGetter.GetValueOrDefault<string>(reader, 2));
+                        Find.ResultNavigateURL += "&_fn=" + HttpUtility.UrlEncode(NullSafeGetter.GetValueOrDefault<string>(reader, 3));
                         // A null DOB yields an empty _dob value, since the null-conditional skips
                         // formatting.
                         Find.ResultNavigateURL += "&_dob=" + NullSafeGetter.GetValueOrDefault<DateTime?>(reader, 4)?.ToString("yyyy-MM-dd");
-                        Find.ResultNavigateURL += "&_email=" + NullSafeGetter.GetValueOrDefault<string>(reader, 5);
+                        Find.ResultNavigateURL += "&_email=" + HttpUtility.UrlEncode(NullSafeGetter.GetValueOrDefault<string>(reader, 5));
                     }
                     else
                     {
