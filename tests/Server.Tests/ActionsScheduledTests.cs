@@ -17,6 +17,7 @@ namespace Server.Tests
         /// <summary>
         /// Office 21's expired patient and studies move to office 91 in one transaction; office
         /// 22's unreadable answer is mailed to the administrators and does not stop office 21.
+        /// A second run's study keys of office 23 fail partway, so none of them is sent.
         /// </summary>
         [Fact]
         public void ExpiredStudiesMoveToTheExpiryOfficeInOneTransaction()
@@ -30,6 +31,9 @@ namespace Server.Tests
             var mail = Mails("admin1@cloudpat.test").Single();
             Assert.Contains("Subject: Office Expiry Error", mail);
             Assert.Contains("Exception: Specified cast is not valid.", mail);
+
+            new DailyProcess().CheckForExpiredStudies();
+            Assert.DoesNotContain("WHERE Study in (6031)", Log());
         }
 
         /// <summary>

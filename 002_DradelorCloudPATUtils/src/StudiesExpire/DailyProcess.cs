@@ -252,9 +252,9 @@ WHERE Patient in (" + patientClause + ")";
                 string emailMessage;
                 var errorHelper = new ErrorReportingHelper(connectionString);
                 errorHelper.WriteExceptionToTraceAndEmailAdmins(ex, EmailSubject, out emailMessage);
+                studyKeys.Clear();
             }
-            // After an error, this returns whatever keys were read before it happened, which may
-            // be none.
+            // After an error, this returns no keys, even if some were read before it happened.
             return string.Join(",", studyKeys);
 
         }
