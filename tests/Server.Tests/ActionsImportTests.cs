@@ -1,8 +1,14 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Threading;
+using Dradelor.CloudPAT.Utils.BrasaVikAvx;
+using Dradelor.CloudPAT.Utils.BrasaVikAvx.Classes;
 using Dradelor.CloudPAT.Utils.CSVLoaders;
+using Dradelor.CloudPAT.Utils.Wp.Files;
+using Newtonsoft.Json;
 using WAFdbComponents;
 using Xunit;
 
@@ -107,6 +113,46 @@ namespace Server.Tests
             loader.TryLoad(Csv("IPFrom,IPTo,ISO2,Name\n16777216,16777471,AU,Australia\nfrom,16778239,AU,Australia\n"), out output);
             Assert.False(loader.InsertAll(ConnectionString, "7", out output));
             Assert.StartsWith("Inserted 1 of 2 rows. Stopped due to error on file row 3: ", output);
+        }
+
+        /// <summary>
+        /// On a server whose culture writes a comma, a BrasaVik session's decimals (JSON strings
+        /// with a dot) keep their value, and so do the rates stored for the patient.
+        /// </summary>
+        [Fact]
+        public void SessionDecimalsAreReadWhateverTheCulture()
+        {
+            var data = InGerman(() => JsonConvert.DeserializeObject<PatientData>("{\"sessionData\":[{\"sessionDate\":\"2024-05-09\",\"respEvents\":{\"AHI\":\"3.5\"},\"clinicalMetrics\":{\"SPO2\":{\"minutesBelow88percent\":\"12.5\"}}}]}"));
+            Assert.Equal(12.5, data.SessionData[0].ClinicalMetrics.Spo2.MinutesBelow88Percent);
+            InGerman(() => new BrasaVikAvxUtils().InsertBrasaVikPatientCompliance("501", ref data));
+            Assert.Contains("@AHI = 3.5" + Environment.NewLine, Log());
+        }
+
+        /// <summary>
+        /// On a server whose culture writes a comma, a patient.xml decimal with a dot keeps its value.
+        /// </summary>
+        [Fact]
+        public void PatientXmlDecimalsAreReadWhateverTheCulture()
+        {
+            var path = Path.Combine(ActionsFixture.Folder, "patient.xml");
+            File.WriteAllText(path, "<Patient><Weight>70.5</Weight></Patient>");
+            var xml = new PatientXml(path);
+            InGerman(() => { xml.Load(); return 0; });
+            Assert.Equal(70.5, xml.Data.Weight);
+        }
+
+        private static T InGerman<T>(Func<T> run)
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                return run();
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         private static string Csv(string text)

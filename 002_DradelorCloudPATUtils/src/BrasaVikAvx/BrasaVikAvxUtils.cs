@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using Dradelor.CloudPAT.Logging.Notification;
@@ -158,15 +159,15 @@ namespace Dradelor.CloudPAT.Utils.BrasaVikAvx
                 float? ahi = null;
                 if (!string.IsNullOrEmpty(sessionDatum.RespEvents?.Ahi))
                 {
-                    // float.Parse uses the current culture and throws on unparsable text; the
-                    // exception is not caught here.
-                    ahi = float.Parse(sessionDatum.RespEvents.Ahi);
+                    // The rate has a dot as decimal separator whatever the server's culture;
+                    // float.Parse throws on unparsable text, and the exception is not caught here.
+                    ahi = float.Parse(sessionDatum.RespEvents.Ahi, CultureInfo.InvariantCulture);
                 }
 
                 float? ai = null;
                 if (!string.IsNullOrEmpty(sessionDatum.RespEvents?.Ai))
                 {
-                    ai = float.Parse(sessionDatum.RespEvents.Ai);
+                    ai = float.Parse(sessionDatum.RespEvents.Ai, CultureInfo.InvariantCulture);
                 }
 
                 // Only AHI, AI and usage duration are stored; the other compliance columns get

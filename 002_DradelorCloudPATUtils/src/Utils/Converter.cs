@@ -68,9 +68,8 @@ namespace Dradelor.CloudPAT.Utils.Utils
             if (reader.TokenType == JsonToken.Null) return null;
             var value = serializer.Deserialize<string>(reader);
             double d;
-            // Double.TryParse uses the current culture. A decimal separator other than the
-            // server's either fails or is misread.
-            if (Double.TryParse(value, out d))
+            // JSON numbers use a dot as decimal separator whatever the server's culture.
+            if (Double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out d))
             {
                 return d;
             }
@@ -85,9 +84,8 @@ namespace Dradelor.CloudPAT.Utils.Utils
                 return;
             }
             var value = (double)untypedValue;
-            // Written with the current culture and default formatting, so it only round-trips with
-            // ReadJson on the same culture.
-            serializer.Serialize(writer, value.ToString());
+            // Written with default formatting and a dot as decimal separator, as ReadJson reads it.
+            serializer.Serialize(writer, value.ToString(CultureInfo.InvariantCulture));
             return;
         }
 

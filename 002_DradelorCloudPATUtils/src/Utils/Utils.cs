@@ -123,14 +123,14 @@ namespace Dradelor.CloudPAT.Utils.Utils
         }
 
         /// <summary>
-        /// Parsing uses the current culture. When acceptZero is false, zero and negative values
-        /// also give null.
+        /// The value has a dot as decimal separator whatever the server's culture. When acceptZero
+        /// is false, zero and negative values also give null.
         /// </summary>
         public static double? GetTagDoubleOrNull(this XmlDocument doc, string name, bool acceptZero = true)
         {
             string str = doc.GetTagStringOrNull(name);
             double result;
-            if (double.TryParse(str, out result) && (acceptZero || result > 0))
+            if (double.TryParse(str, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result) && (acceptZero || result > 0))
             {
                 return result;
             }
