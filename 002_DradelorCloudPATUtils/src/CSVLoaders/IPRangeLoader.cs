@@ -13,7 +13,7 @@ namespace Dradelor.CloudPAT.Utils.CSVLoaders
     /// </summary>
     public class IPRangeLoader : CSVLoader
     {
-        private Dictionary<string, int> countries = new Dictionary<string, int>();
+        private Dictionary<string, int> countries = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         private string connectionString;
         private string login;
 

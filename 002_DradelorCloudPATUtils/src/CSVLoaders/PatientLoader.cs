@@ -84,7 +84,7 @@ namespace Dradelor.CloudPAT.Utils.CSVLoaders
             //Properties offices, referringPhysicians, insurance_coverages, and statuses are maps from the CSV value to an integer key in the database.
             if (record.Profile["ROLE_NAME"].ToLower() != "administrator")
             {
-                allowedOffices = record.Profile["OFFICE"].Replace("\"", "").Split(',').ToList();
+                allowedOffices = record.Profile["OFFICE"].Replace("\"", "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
                 if (allowedOffices.Count == 0)
                 {
                     message = "You have no allowed offices defined.";

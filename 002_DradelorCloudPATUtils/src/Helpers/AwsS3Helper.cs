@@ -96,8 +96,11 @@ namespace Dradelor.CloudPAT.Utils.Helpers
                 // The served AWSSDK has no timeout on the upload request, so the client carries it.
                 var config = GetS3Config();
                 config.Timeout = new TimeSpan(100, 0, 0);
-                var tu = new TransferUtility(new AmazonS3Client(awsSetting.AWSAccessKey, awsSetting.AWSSecretKey, config));
-                tu.Upload(tuRequest);
+                using (var client = new AmazonS3Client(awsSetting.AWSAccessKey, awsSetting.AWSSecretKey, config))
+                using (var tu = new TransferUtility(client))
+                {
+                    tu.Upload(tuRequest);
+                }
 
             }
             catch (Exception ex)
