@@ -73,9 +73,9 @@ namespace Dradelor.CloudPAT.Utils.Wp
 			processHelper.CommandInfo = dI;
 			processHelper.RunCommand();
 
-            // The serial is read without the drive letter given here, so with several drives the
-            // tool picks the device on its own.
-            return GetDeviceSerialNumber();
+            // The serial is read from the same drive letter, so with several drives it is the
+            // serial of the device just written.
+            return GetDeviceSerialNumber(letter);
 		}
 
 		public string SetPatientInfoToDevice(PatientDat patientDat, bool synchronizeWithPcClock = false, char letter = '\0')
@@ -119,7 +119,7 @@ namespace Dradelor.CloudPAT.Utils.Wp
 			processHelper.CommandInfo = dI;
 		    processHelper.RunCommand();
 
-            return GetDeviceSerialNumber();
+            return GetDeviceSerialNumber(letter);
 		}
 
 		public void GetStudyFromDevice(string outputPath, char letter = '\0', bool unlockDevice = false)
