@@ -81,10 +81,10 @@ namespace Dradelor.CloudPAT.Utils.Wp
 		public string SetPatientInfoToDevice(PatientDat patientDat, bool synchronizeWithPcClock = false, char letter = '\0')
 		{			
 			DateTime birthDate;
-			// The result of TryParseExact is ignored; on a parse failure birthDate stays
-			// DateTime.MinValue and the birth date argument is then skipped by the 1851 cutoff
-			// below.
-			DateTime.TryParseExact(patientDat.BirthDate, "MM/dd/yyyy hh:mm:ss tt", CultureInfo.InvariantCulture, DateTimeStyles.None, out birthDate);
+			// BirthDate is parsed day first, as PatientDat builds it. The result of TryParseExact
+			// is ignored; on a parse failure birthDate stays DateTime.MinValue and the birth date
+			// argument is then skipped by the 1851 cutoff below.
+			DateTime.TryParseExact(patientDat.BirthDate, "d/M/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out birthDate);
 
 			// The order number is sent as the unique patient id, and the casts to int drop any
 			// fractional or out-of-range part.

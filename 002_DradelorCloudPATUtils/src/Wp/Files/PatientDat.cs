@@ -170,11 +170,11 @@ namespace Dradelor.CloudPAT.Utils.Wp.Files
 
             #region Numeric fields' range validation
 
-            // If TryParse fails, it resets days to DateTime.MinValue instead of keeping 1800. That
-            // age far exceeds 43800 days, so an empty or unparsable BirthDate is rejected as out
-            // of range.
+            // BirthDate is parsed day first, as FillFieldsByFile builds it. If TryParseExact fails,
+            // it resets days to DateTime.MinValue instead of keeping 1800. That age far exceeds
+            // 43800 days, so an empty or unparsable BirthDate is rejected as out of range.
             var days = new DateTime(1800, 1, 1);
-            DateTime.TryParse(BirthDate, out days);
+            DateTime.TryParseExact(BirthDate, "d/M/yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out days);
             // 43800 days is 120 × 365, and 730 days is 2 × 365. Leap days are ignored, so the age
             // bounds can drift by about a month.
             if (((DateTime.Now - days).Days > 43800) || ((DateTime.Now - days).Days < 730)) ThrowEx("BirthDate", "Age range 2-120");
@@ -229,8 +229,9 @@ namespace Dradelor.CloudPAT.Utils.Wp.Files
             // file layout exactly, or all later fields shift.
             var decodeBinary = new DecodeBinary();
 
-            // Any read failure, including a short or null buffer, is swallowed. Fields read before
-            // the failure keep their new values, and the rest keep their old ones.
+            // Any read failure, including a short or null buffer, is thrown on to the caller.
+            // Fields read before the failure keep their new values, and the rest keep their old
+            // ones.
             try
             {
                 System.IO.Stream memoryStream = null;
@@ -328,6 +329,7 @@ namespace Dradelor.CloudPAT.Utils.Wp.Files
             }
             catch (Exception)
             {
+                throw;
             }
         }
         #endregion
@@ -365,9 +367,9 @@ namespace Dradelor.CloudPAT.Utils.Wp.Files
                     var yy = decode.EncTran(PatientDat.SubArray(76, 5));
                     var dd = decode.EncTran(PatientDat.SubArray(84, 3));
                     var mm = decode.EncTran(PatientDat.SubArray(81, 3));
-                    // Parsed as mm/dd/yyyy using the current culture. If parsing fails, BirthDate
-                    // becomes DateTime.MinValue.
-                    DateTime.TryParse((mm + "/" + dd + "/" + yy), out dtPatientBirthDate);
+                    // Parsed as mm/dd/yyyy whatever the current culture. If parsing fails,
+                    // BirthDate becomes DateTime.MinValue.
+                    DateTime.TryParseExact((mm + "/" + dd + "/" + yy), "M/d/yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dtPatientBirthDate);
                     BirthDate = dtPatientBirthDate;
                 }
             }
