@@ -522,18 +522,21 @@ namespace Dradelor.CloudPAT.Utils.Wp.ProcessHelpers
             try
             {
                 // Display the command output.
-                Process p = new Process();
-                // Each argument except tempFolder goes through QuoteArgument. tempFolder is
-                // wrapped in quotes as-is, so a trailing backslash would escape the closing quote.
-                p.StartInfo.FileName = RPatSettings.RPatAnalyzerPath() + "RPatAnalyser.exe";
-                p.StartInfo.Arguments = "\"" + tempFolder + "\" " + QuoteArgument(study) + " " + QuoteArgument(analysisCallAction) + " " + QuoteArgument(newPatient) + " " + QuoteArgument(ahiDesat) + " " + QuoteArgument(login);
-                p.Start();
-                // When noWait is true, reading ExitCode before the process exits throws, and the
-                // catch then returns -999.
-                if (!noWait)
-                    p.WaitForExit();
+                using (Process p = new Process())
+                {
+                    // Each argument except tempFolder goes through QuoteArgument. tempFolder is
+                    // wrapped in quotes as-is, so a trailing backslash would escape the closing
+                    // quote.
+                    p.StartInfo.FileName = RPatSettings.RPatAnalyzerPath() + "RPatAnalyser.exe";
+                    p.StartInfo.Arguments = "\"" + tempFolder + "\" " + QuoteArgument(study) + " " + QuoteArgument(analysisCallAction) + " " + QuoteArgument(newPatient) + " " + QuoteArgument(ahiDesat) + " " + QuoteArgument(login);
+                    p.Start();
+                    // When noWait is true, reading ExitCode before the process exits throws, and
+                    // the catch then returns -999.
+                    if (!noWait)
+                        p.WaitForExit();
 
-                return p.ExitCode;
+                    return p.ExitCode;
+                }
 
             }
             catch (Exception x)
@@ -559,11 +562,13 @@ namespace Dradelor.CloudPAT.Utils.Wp.ProcessHelpers
         /// <summary>
         /// Follows the Windows command-line parsing rules. Backslashes are doubled only before a
         /// quote or the closing quote. For example, a"b\ becomes "a\"b\\". Empty and null values
-        /// are returned unchanged.
+        /// become "" so that they keep their place among the arguments.
         /// </summary>
         private static string QuoteArgument(string value)
         {
-            if (string.IsNullOrEmpty(value) || value.IndexOfAny(new[] { ' ', '\t', '\n', '\v', '"' }) < 0)
+            if (string.IsNullOrEmpty(value))
+                return "\"\"";
+            if (value.IndexOfAny(new[] { ' ', '\t', '\n', '\v', '"' }) < 0)
                 return value;
 
             StringBuilder sb = new StringBuilder("\"");
