@@ -1,5 +1,10 @@
+using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using Dradelor.CloudPAT.Utils.Wp;
+using Dradelor.CloudPAT.Utils.Wp.Files;
 using Dradelor.Utils;
 using Ionic.Zip;
 using Xunit;
@@ -94,6 +99,53 @@ namespace Client.Tests
 
             // On a server without the analyzerPath setting the tool can't be started at all.
             Assert.Throws<System.ComponentModel.Win32Exception>(() => new Dradelor.CloudPAT.Utils.Wp.DeviceApi(true).SetPatientInfoToDevice("Patient.xml", 2));
+        }
+
+        [Fact]
+        public void SerialComesFromTheDeviceAtTheGivenDriveLetter()
+        {
+            var second = Directory.CreateDirectory(Path.Combine(server.Data, "deviceE", ".device")).Parent.FullName;
+            File.WriteAllText(Path.Combine(second, ".device/serial"), "7");
+            Environment.SetEnvironmentVariable("DEVICE_FOLDER_E", second);
+            try
+            {
+                Assert.Equal("7", new DeviceApi().SetPatientInfoToDevice(server.Put("p.xml", "<Patient />"), 2, false, 'E'));
+                Assert.Equal("7", new DeviceApi().SetPatientInfoToDevice(0, "P7", null, null, DateTime.MinValue, 2, false, 'E'));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("DEVICE_FOLDER_E", null);
+            }
+        }
+
+        [Fact]
+        public void TruncatedPatientFileFailsToParse()
+        {
+            Assert.Throws<EndOfStreamException>(() => new PatientDat().FillFieldsByFile(new byte[100]));
+        }
+
+        [Fact]
+        public void PatientFileBornAfterThe12thIsValidOnAMonthFirstCultureAndSentToTheDevice()
+        {
+            var bytes = new byte[4916];
+            System.Text.Encoding.ASCII.GetBytes("P7").CopyTo(bytes, 8);
+            System.Text.Encoding.ASCII.GetBytes("1960\015\003").CopyTo(bytes, 76);
+            BitConverter.GetBytes(5).CopyTo(bytes, 376);
+            bytes[4901] = 2;
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
+            try
+            {
+                var patient = new PatientDat();
+                patient.FillFieldsByFile(bytes);
+                Assert.True(patient.Validate());
+                new DeviceApi().SetPatientInfoToDevice(patient);
+                Assert.Contains("-dob 03/15/1960", File.ReadAllText(Path.Combine(server.Device, "Patient.xml")));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
     }
 }

@@ -50,6 +50,19 @@ namespace Server.Tests
         }
 
         /// <summary>
+        /// A site with no AHI desat gives RPatAnalyser an empty argument in its place.
+        /// </summary>
+        [Fact]
+        public void EmptyAhiDesatKeepsItsPlaceAmongTheArguments()
+        {
+            var study = Study("76");
+            string message;
+
+            Assert.True(new RPATAnalyserHelper().PrepareAndCallAnalysis(study, "5", "76", "501", null, true, null, null, out message), message);
+            Assert.Contains("<AHIDesat></AHIDesat><AnalysedBy>5</AnalysedBy>", XElement.Load(Path.Combine(study, "Results", "statistics.xml")).ToString(SaveOptions.DisableFormatting));
+        }
+
+        /// <summary>
         /// A new study whose patient cannot be read fails with RPatAnalyser's message and is not
         /// reset first.
         /// </summary>
