@@ -73,18 +73,18 @@ namespace Dradelor.CloudPAT.Utils.Wp
 			processHelper.CommandInfo = dI;
 			processHelper.RunCommand();
 
-            // The serial is read without the drive letter given here, so with several drives the
-            // tool picks the device on its own.
-            return GetDeviceSerialNumber();
+            // The serial is read from the same drive letter, so with several drives it is the
+            // serial of the device just written.
+            return GetDeviceSerialNumber(letter);
 		}
 
 		public string SetPatientInfoToDevice(PatientDat patientDat, bool synchronizeWithPcClock = false, char letter = '\0')
 		{			
 			DateTime birthDate;
-			// The result of TryParseExact is ignored; on a parse failure birthDate stays
-			// DateTime.MinValue and the birth date argument is then skipped by the 1851 cutoff
-			// below.
-			DateTime.TryParseExact(patientDat.BirthDate, "MM/dd/yyyy hh:mm:ss tt", CultureInfo.InvariantCulture, DateTimeStyles.None, out birthDate);
+			// BirthDate is parsed day first, as PatientDat builds it. The result of TryParseExact
+			// is ignored; on a parse failure birthDate stays DateTime.MinValue and the birth date
+			// argument is then skipped by the 1851 cutoff below.
+			DateTime.TryParseExact(patientDat.BirthDate, "d/M/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out birthDate);
 
 			// The order number is sent as the unique patient id, and the casts to int drop any
 			// fractional or out-of-range part.
@@ -119,7 +119,7 @@ namespace Dradelor.CloudPAT.Utils.Wp
 			processHelper.CommandInfo = dI;
 		    processHelper.RunCommand();
 
-            return GetDeviceSerialNumber();
+            return GetDeviceSerialNumber(letter);
 		}
 
 		public void GetStudyFromDevice(string outputPath, char letter = '\0', bool unlockDevice = false)
