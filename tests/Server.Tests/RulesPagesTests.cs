@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Web;
@@ -400,8 +401,20 @@ namespace Server.Tests
             Assert.Equal("<form TITLE=\"Patient(e)\"><field LABEL=\"Date de naissance\" LABEL_RESOURCEID=\"lbl_dob\" /><field LABEL=\"Notes\" /></form>", translated.OuterXml);
             Assert.Equal("<form TITLE=\"Patient\"><field LABEL=\"Date de naissance\" LABEL_RESOURCEID=\"lbl_dob\" /><field LABEL=\"Notes\" /></form>", page.OuterXml);
             Assert.Equal("Enregistrer|Patient|Enregistrer", modifier.LocalizeString("save") + "|" + modifier.LocalizeString("Patient") + "|" + modifier.LocalizeString("Enregistrer"));
-            Assert.Null(modifier.Apply(page, "English"));
+            Assert.Equal(page.OuterXml, modifier.Apply(page, "English").OuterXml);
+            Assert.Equal(page.OuterXml, modifier.Apply(page, "German").OuterXml);
             Assert.Equal("Save", modifier.LocalizeString("Save", null, new srvProfile { Language = "English" }));
+        }
+
+        [Fact]
+        public void NoProfileOrTheDefaultLanguageOrABusyLogLeaveTheTextAsItIs()
+        {
+            Assert.Equal("Save", new ResourceModifier().LocalizeString("Save"));
+            Assert.Equal(CultureInfo.InvariantCulture, new ResourceModifier(new srvProfile { Language = "English" }, "Study").Culture);
+            using (File.Open(Path.GetFullPath("C:\\Temp\\cp-missing-resources.xml"), FileMode.Append, FileAccess.Write, FileShare.None))
+            {
+                Assert.Equal("Save", new ResourceModifier("Study").LocalizeString("Save"));
+            }
         }
 
         [Fact]

@@ -73,7 +73,14 @@ namespace Dradelor.CloudPAT.Utils.Localization
         {
             // Missing-resource entries are appended as XML fragments, one per line, so a language
             // file entry can be copied from this log.
-            System.IO.File.AppendAllText("C:\\Temp\\cp-missing-resources.xml", text + Environment.NewLine);
+            // A log that cannot be written (no folder, or another request writing) is skipped.
+            try
+            {
+                System.IO.File.AppendAllText("C:\\Temp\\cp-missing-resources.xml", text + Environment.NewLine);
+            }
+            catch (IOException)
+            {
+            }
         }
         #endregion Internal
 
@@ -89,8 +96,8 @@ namespace Dradelor.CloudPAT.Utils.Localization
                 {
                     var profile = getProfile();
                     // Cached on first use; a later change of the profile's language does not
-                    // change this culture.
-                    _culture = new System.Globalization.CultureInfo(profile.Language);
+                    // change this culture. The default language takes the invariant culture.
+                    _culture = IsDefaultLanguage(profile?.Language) ? System.Globalization.CultureInfo.InvariantCulture : new System.Globalization.CultureInfo(profile.Language);
                 }
                 return _culture;
             }
@@ -117,7 +124,7 @@ namespace Dradelor.CloudPAT.Utils.Localization
                 xmlClone = (XmlDocument)xmlDocument.Clone();
                 //First - load resources for the required language:
                 if (!LoadResources(language))
-                    return null;
+                    return xmlClone;
 
                 // Any exception leaves the clone partly translated and it is still returned, not
                 // null.
@@ -194,9 +201,8 @@ namespace Dradelor.CloudPAT.Utils.Localization
             //Used for dbFinds to overlay profiles;
             if( profile != null)
                 this._profile = profile;
-            // With no profile passed and none set by the constructor this throws, since the
-            // profile is dereferenced.
-            var lang = getProfile().Language;
+            // With no profile passed and none set by the constructor the default language is used.
+            var lang = getProfile()?.Language;
 
             if (IsDefaultLanguage(lang))
                 return text;
@@ -307,8 +313,9 @@ namespace Dradelor.CloudPAT.Utils.Localization
             if (string.IsNullOrEmpty(fileContent))
                 return false;
 
-            // The old dictionary is replaced before parsing; if parsing throws, _loadedLanguage
-            // keeps the old name, but the dictionary is now partly filled with the new language.
+            // The old dictionary is replaced before parsing, so no language counts as loaded until
+            // the new one is.
+            _loadedLanguage = null;
             _resources = new Dictionary<string, string>();
             IEnumerable<XElement> elements = XElement.Parse(fileContent).Elements();
             foreach (var element in elements)
@@ -346,8 +353,7 @@ namespace Dradelor.CloudPAT.Utils.Localization
                 }
             }
 
-            // An empty file leaves _loadedLanguage unchanged, so the next call tries to load it
-            // again.
+            // An empty file leaves no language loaded, so the next call tries to load it again.
             if (_resources.Count == 0)
                 return false;
 
