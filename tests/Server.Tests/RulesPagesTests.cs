@@ -73,7 +73,7 @@ namespace Server.Tests
             Assert.Contains("('Specialist',167838211)", queue.Fields["IsAllowPtInfoForIp"].DBColumnName);
             Assert.Contains("InterpreterPoolLogin.InterpreterPool = 4 AND InterpreterPoolLogin.Login = 7", Flat(record.Fields["IsManagerOrAdmin"].DBColumnName));
 
-            Assert.Equal("/" + Row + "_pky=31&_msg=", Display(context, record));
+            Assert.Equal("/" + Row + "_pky=31&_msg=" + M("INFO_ASSIGN_RESULT_LOGIN_SUCCESS"), Display(context, record));
         }
 
         [Fact]
@@ -98,7 +98,8 @@ namespace Server.Tests
             var manager = PoolLogin(Waf.Db(), "Specialist");
             var other = PoolLogin(Waf.Db(), "Specialist");
             new InterpreterPoolLoginDetailsRules().CanRead(ref admin);
-            manager.Fields["IsManagerOrAdmin"].Value = admin.Fields["IsManagerOrAdmin"].Value = "1";
+            admin.Fields["IsManagerOrAdmin"].Value = Convert.ToString(CommonDb.ExecuteScalar(Waf.Db("> SELECT", "| IsManagerOrAdmin:decimal", "| 1.0"), "SELECT " + admin.Fields["IsManagerOrAdmin"].DBColumnName));
+            manager.Fields["IsManagerOrAdmin"].Value = "1";
             other.Fields["IsManagerOrAdmin"].Value = "0";
 
             Assert.Equal("(SELECT 1.0)", admin.Fields["IsManagerOrAdmin"].DBColumnName);

@@ -127,7 +127,7 @@ namespace Dradelor.CloudPAT.Utils.Rules
                         "_fcl=InterpreterPool&" +
                         "_fky=" + Record.ForeignKeyValue + "&" +
                         "_pky=" + Record.PrimaryKeyValue + "&" +
-                        "_msg=" + Record.ErrorText
+                        "_msg=" + Record.ErrorText + Record.Instruction
                         );
                     break;
             }
@@ -142,7 +142,9 @@ namespace Dradelor.CloudPAT.Utils.Rules
 
             // yet it is not possible to access other InterpreterPoolLogin than through IPPd
             // Only Interpreter-pool managers can read this table
-            if (Record.Fields["IsManagerOrAdmin"].Value != "1")
+            // The flag is read as a number: administrators get the decimal 1.0, managers a count.
+            decimal isManagerOrAdmin;
+            if (!Decimal.TryParse(Record.Fields["IsManagerOrAdmin"].Value, out isManagerOrAdmin) || isManagerOrAdmin != 1)
             {
                 Record.ErrorText = "You are not authorized to display this record";
                 return CanDisplayEnum.No;
