@@ -52,7 +52,9 @@ namespace Dradelor.CloudPAT.Utils.Rules
                     break;
             }
 
-            PatientWidgetFilterEnum patientFilter = (PatientWidgetFilterEnum)Enum.Parse(typeof(PatientWidgetFilterEnum), CommonWeb.RequestItemAll("_filter"));
+            // A missing or unknown filter leaves All, which offers no non-compliance mail.
+            PatientWidgetFilterEnum patientFilter;
+            Enum.TryParse(CommonWeb.RequestItemAll("_filter"), out patientFilter);
             switch (patientFilter)
             {
                 case PatientWidgetFilterEnum.PatientsNotInCompliance:
