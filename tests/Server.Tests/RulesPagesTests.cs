@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Web;
@@ -72,7 +73,7 @@ namespace Server.Tests
             Assert.Contains("('Specialist',167838211)", queue.Fields["IsAllowPtInfoForIp"].DBColumnName);
             Assert.Contains("InterpreterPoolLogin.InterpreterPool = 4 AND InterpreterPoolLogin.Login = 7", Flat(record.Fields["IsManagerOrAdmin"].DBColumnName));
 
-            Assert.Equal("/" + Row + "_pky=31&_msg=", Display(context, record));
+            Assert.Equal("/" + Row + "_pky=31&_msg=" + M("INFO_ASSIGN_RESULT_LOGIN_SUCCESS"), Display(context, record));
         }
 
         [Fact]
@@ -97,7 +98,8 @@ namespace Server.Tests
             var manager = PoolLogin(Waf.Db(), "Specialist");
             var other = PoolLogin(Waf.Db(), "Specialist");
             new InterpreterPoolLoginDetailsRules().CanRead(ref admin);
-            manager.Fields["IsManagerOrAdmin"].Value = admin.Fields["IsManagerOrAdmin"].Value = "1";
+            admin.Fields["IsManagerOrAdmin"].Value = Convert.ToString(CommonDb.ExecuteScalar(Waf.Db("> SELECT", "| IsManagerOrAdmin:decimal", "| 1.0"), "SELECT " + admin.Fields["IsManagerOrAdmin"].DBColumnName));
+            manager.Fields["IsManagerOrAdmin"].Value = "1";
             other.Fields["IsManagerOrAdmin"].Value = "0";
 
             Assert.Equal("(SELECT 1.0)", admin.Fields["IsManagerOrAdmin"].DBColumnName);
@@ -400,8 +402,20 @@ namespace Server.Tests
             Assert.Equal("<form TITLE=\"Patient(e)\"><field LABEL=\"Date de naissance\" LABEL_RESOURCEID=\"lbl_dob\" /><field LABEL=\"Notes\" /></form>", translated.OuterXml);
             Assert.Equal("<form TITLE=\"Patient\"><field LABEL=\"Date de naissance\" LABEL_RESOURCEID=\"lbl_dob\" /><field LABEL=\"Notes\" /></form>", page.OuterXml);
             Assert.Equal("Enregistrer|Patient|Enregistrer", modifier.LocalizeString("save") + "|" + modifier.LocalizeString("Patient") + "|" + modifier.LocalizeString("Enregistrer"));
-            Assert.Null(modifier.Apply(page, "English"));
+            Assert.Equal(page.OuterXml, modifier.Apply(page, "English").OuterXml);
+            Assert.Equal(page.OuterXml, modifier.Apply(page, "German").OuterXml);
             Assert.Equal("Save", modifier.LocalizeString("Save", null, new srvProfile { Language = "English" }));
+        }
+
+        [Fact]
+        public void NoProfileOrTheDefaultLanguageOrABusyLogLeaveTheTextAsItIs()
+        {
+            Assert.Equal("Save", new ResourceModifier().LocalizeString("Save"));
+            Assert.Equal(CultureInfo.InvariantCulture, new ResourceModifier(new srvProfile { Language = "English" }, "Study").Culture);
+            using (File.Open(Path.GetFullPath("C:\\Temp\\cp-missing-resources.xml"), FileMode.Append, FileAccess.Write, FileShare.None))
+            {
+                Assert.Equal("Save", new ResourceModifier("Study").LocalizeString("Save"));
+            }
         }
 
         [Fact]
