@@ -282,12 +282,13 @@ namespace Server.Tests
         }
 
         /// <summary>
-        /// A batch whose new patients are all linked ends as a success, with no mail.
+        /// A batch whose new patients are all linked ends as a success, with no mail; a patient
+        /// sharing last name and birth date under another first name is no second candidate.
         /// </summary>
         [Fact]
         public void LinkingAllNewPatientsSucceeds()
         {
-            Reset("> BrasaVikAvxNewPatientDays\n| ItemValue\n| 0\n> SELECT Count\\(1\\) FROM Patient\n| n:int\n| 0\n> WHERE DOB = '1970-05-06'\n| Patient:int | FirstName\n| 501 | JANE\n");
+            Reset("> BrasaVikAvxNewPatientDays\n| ItemValue\n| 0\n> SELECT Count\\(1\\) FROM Patient\n| n:int\n| 0\n> WHERE DOB = '1970-05-06'\n| Patient:int | FirstName\n| 501 | JANE\n| 502 | JOHN\n");
             Assert.Equal("True 1 new patients were processed successfully.", fixture.Run(CheckForNewPatients));
             Assert.Empty(fixture.Mails());
         }

@@ -342,16 +342,16 @@ namespace Dradelor.CloudPAT.Utils.BrasaVikAvx
                 {
                     while (reader.Read())
                     {
-                        count++;
                         if (!reader.IsDBNull(1) && reader["FirstName"].ToString().ToLower().Trim() == brasaVikPatient.FirstName.ToLower().Trim())
                         {
+                            count++;
                             matchedPatient = reader["Patient"].ToString();
                         }
                     }
                 }
 
-                // Links only when exactly one row has that DOB and last name and its first name
-                // matches. Two rows with the same name and DOB, for example, fall into "multiple
+                // Links only when exactly one row with that DOB and last name has a matching first
+                // name. Two rows with the same full name and DOB, for example, fall into "multiple
                 // candidates".
                 if ((count == 1) && !string.IsNullOrEmpty(matchedPatient))
                 {
