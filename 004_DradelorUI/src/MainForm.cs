@@ -362,7 +362,7 @@ namespace Dradelor.UI
             {
                 SendFailureStatus();
             }
-            catch { throw; }
+            catch { }
            
             //Handle.
             SetControlPropertyThreadSafe(HeaderLbl, "Text", "Unexpected error");

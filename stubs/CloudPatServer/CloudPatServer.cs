@@ -9,6 +9,7 @@
 //   tokens/<token>/files/<name>                      files for getfile
 //   tokens/<token>/refuse_upload                     when present, putfile is refused with its text
 //   tokens/<token>/unauthorized                      when present, the viewer calls answer as unauthorized
+//   tokens/<token>/fail_<action>                     when present, that action answers with a server error
 //   results/<resultId>/study.zip, events/<night>.zpt the viewer's study and latest event files
 // What the client sends is kept under received/: requests.log (one line per request) and, per
 // token, the uploaded study files and event files.
@@ -99,6 +100,11 @@ namespace CloudPatServer
                 return;
             }
 
+            if (File.Exists(Path.Combine(tokenFolder, "fail_" + query["_act"])))
+            {
+                Send(context, 500, "text/plain", Encoding.UTF8.GetBytes("Server error"));
+                return;
+            }
             var unauthorized = File.Exists(Path.Combine(tokenFolder, "unauthorized"));
             var resultFolder = Path.Combine(dataFolder, "results", query["_pky"] ?? query["resultId"] ?? "");
             switch (query["_act"])

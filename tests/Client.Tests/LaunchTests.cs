@@ -1,5 +1,7 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Dradelor.Utils;
 using Xunit;
 
@@ -34,6 +36,28 @@ namespace Client.Tests
             Assert.Contains("GET /ServeFile.aspx?_act=getstudystatus&token=T1&studyAction=initialize", requests);
             Assert.Contains("GET /ServeFile.aspx?_act=initmidstatus&_tok=T1&_status=failed&_pv=5.2", File.ReadAllLines(Path.Combine(otherEnvironment, "received", "requests.log")));
             Assert.Contains("GET /ServeFile.aspx?_act=uplmidstatus&_tok=T1&_status=app%20opened&_pv=5.2", requests);
+        }
+
+        /// <summary>
+        /// The client started by its launch link, on the server of its own settings: the error is
+        /// shown once, so its failure status is sent once even when that call fails.
+        /// </summary>
+        [Fact]
+        public void ErrorIsShownWhenItsFailureStatusCannotBeSent()
+        {
+            var clientServer = new CloudPatServer.CloudPatServer("http://127.0.0.1:8780/", Path.Combine(server.Data, "client"));
+            clientServer.Start();
+            server.Put("client/versions.txt", Constants.ProductVersion + "|" + Constants.ProductVersion);
+            server.Put("client/tokens/T9/fail_initerr", "");
+            var log = Path.Combine(server.Data, "client", "received", "requests.log");
+            var client = Process.Start("mono", Path.GetFullPath(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "../../../../../004_DradelorUI/bin/Debug/net48/DradelorUI.exe"))
+                + " \"dradelor:?token=T9&action=Initialize&host=127.0.0.1:8780\"");
+            for (var i = 0; i < 300 && !(File.Exists(log) && File.ReadAllText(log).Contains("initerr")); i++) Thread.Sleep(100);
+            Thread.Sleep(2000);
+            client.Kill();
+            clientServer.Stop();
+
+            Assert.Single(File.ReadAllLines(log), r => r.StartsWith("GET /ServeFile.aspx?_act=initerr&_tok=T9&_rc=22222"));
         }
 
         [Fact]
