@@ -123,7 +123,7 @@ namespace Dradelor.UI
 
                 if (_options["action"] == "OpenInViewer")
                 {
-                    Text = "Dradelor Medical: zzzPAT Viewer Launcher";
+                    SetControlPropertyThreadSafe(this, "Text", "Dradelor Medical: zzzPAT Viewer Launcher");
                 }
 
                 try
@@ -144,6 +144,7 @@ namespace Dradelor.UI
                                     SetControlPropertyThreadSafe(InfoLbl, "Text", "The browser timed out waiting for the client to launch. Please close this window and retry the upload.\n\nPlease note that you can avoid future timeouts by checking the \"Remember my choice\" checkbox to allow the client to launch immediately.");
                                     break;
                             }
+                            FinishProcessing();
                             return;
                         }
                     }
