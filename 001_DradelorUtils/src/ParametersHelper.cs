@@ -14,8 +14,7 @@ namespace Dradelor.Utils
     {
         /// <summary>
         /// Joins all command-line arguments, including the executable path, and returns the text
-        /// after the first "?". The check always passes, because IndexOf returns -1 or more, so
-        /// with no "?" the whole joined string is returned.
+        /// after the first "?", or an empty string when there is no "?".
         /// </summary>
         public static string QueryString
         {
@@ -28,7 +27,7 @@ namespace Dradelor.Utils
                 {
                     var queryString = String.Join("", cmdArgs);
 
-                    if (queryString?.IndexOf("?") + 1 >= 0)
+                    if (queryString?.IndexOf("?") >= 0)
                     {
                         return queryString.Substring(queryString.IndexOf("?") + 1);
                     }
