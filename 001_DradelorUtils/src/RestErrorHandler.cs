@@ -3,6 +3,7 @@ using Spring.Http;
 using Spring.Http.Client;
 using Spring.Rest.Client;
 using System;
+using System.IO;
 using System.Text;
 
 namespace Dradelor.Utils
@@ -29,12 +30,12 @@ namespace Dradelor.Utils
         public void HandleError(Uri requestUri, HttpMethod requestMethod, IClientHttpResponse response)
         {
             response.Headers["Content-Type"] = "application/json;charset=utf-8";
-            // Requires a Content-Length header; a missing or chunked length makes the parse throw.
-            // A single Read call may return fewer bytes than the full length.
-            int contentLength = int.Parse(response.Headers["Content-Length"]);
-            byte[] responseByteArray = new byte[contentLength];
+            // The body is read to its end, whether it comes with a length or chunked.
+            var body = new MemoryStream();
+            response.Body.CopyTo(body);
+            byte[] responseByteArray = body.ToArray();
 
-            int retVal = response.Body.Read(responseByteArray, 0, contentLength);
+            int retVal = responseByteArray.Length;
             // If nothing could be read, no exception is thrown and the response passes through as
             // if it had no error.
             if (retVal > 0)
