@@ -24,34 +24,35 @@ namespace Dradelor.Utils
         /// <returns></returns>
         public Stream CreateZipArchive(List<string> fileNames, bool useStructure = true)
         {
-            // The ZipFile is never disposed here; the caller owns the returned stream.
-            ZipFile zipFile = new ZipFile();
-            zipFile.TempFileFolder = Path.GetTempPath();
-            // A threshold of -1 turns off parallel deflate, so every entry is compressed on a
-            // single thread.
-            zipFile.ParallelDeflateThreshold = -1;
-
-            foreach (String fileName in fileNames)
+            using (ZipFile zipFile = new ZipFile())
             {
-                if (useStructure)
-                {
-                    // Without a second argument the entry keeps the folder path of the source file
-                    // inside the archive.
-                    ZipEntry zipEntry = zipFile.AddFile(fileName);
-                }
-                else
-                {
-                    //save all files in a flat structure inside zip file
-                    zipFile.AddFile(fileName, "");
-                }
-            }
+                zipFile.TempFileFolder = Path.GetTempPath();
+                // A threshold of -1 turns off parallel deflate, so every entry is compressed on a
+                // single thread.
+                zipFile.ParallelDeflateThreshold = -1;
 
-            // The whole archive is held in memory, so a large study uses memory equal to the
-            // compressed size.
-            Stream zipStream = new MemoryStream();
-            zipFile.Save(zipStream);
-            // Position stays at the end after Save; a reader must seek to 0 before reading.
-            return zipStream;
+                foreach (String fileName in fileNames)
+                {
+                    if (useStructure)
+                    {
+                        // Without a second argument the entry keeps the folder path of the source file
+                        // inside the archive.
+                        ZipEntry zipEntry = zipFile.AddFile(fileName);
+                    }
+                    else
+                    {
+                        //save all files in a flat structure inside zip file
+                        zipFile.AddFile(fileName, "");
+                    }
+                }
+
+                // The whole archive is held in memory, so a large study uses memory equal to the
+                // compressed size.
+                Stream zipStream = new MemoryStream();
+                zipFile.Save(zipStream);
+                // Position stays at the end after Save; a reader must seek to 0 before reading.
+                return zipStream;
+            }
         }
 
         /// <summary>
@@ -61,17 +62,19 @@ namespace Dradelor.Utils
         /// <param name="fileToSave"></param>
         public void SaveZipArchive(List<string> fileNames, string fileToSave)
         {
-            ZipFile zipFile = new ZipFile();
-            zipFile.TempFileFolder = Path.GetTempPath();
-            zipFile.ParallelDeflateThreshold = -1;
-
-            foreach (String fileName in fileNames)
+            using (ZipFile zipFile = new ZipFile())
             {
-                ZipEntry zipEntry = zipFile.AddFile(fileName);
-            }
+                zipFile.TempFileFolder = Path.GetTempPath();
+                zipFile.ParallelDeflateThreshold = -1;
 
-            // Always keeps the folder structure; an existing file at fileToSave is overwritten.
-            zipFile.Save(fileToSave);
+                foreach (String fileName in fileNames)
+                {
+                    ZipEntry zipEntry = zipFile.AddFile(fileName);
+                }
+
+                // Always keeps the folder structure; an existing file at fileToSave is overwritten.
+                zipFile.Save(fileToSave);
+            }
         }
 
         /// <summary>
