@@ -314,9 +314,9 @@ namespace Dradelor.Utils
     }
 
         /// <summary>
-        /// Returns the server's error description, or "" on success. Exceptions are swallowed, so
-        /// an empty result does not always mean success: a failure that carries no errorResult also
-        /// gives "".
+        /// Returns the server's error description, or "" on success. Exceptions are swallowed: a
+        /// failure that carries no errorResult gives its message, or "" when the server answered
+        /// unauthorized.
         /// </summary>
         public static string GenerateNewReport(string resultId, string loginId, string token, out bool isUnauthorized)
         {
@@ -359,7 +359,7 @@ namespace Dradelor.Utils
             catch (Exception ex)
         {
                     // Only exceptions raised by RestErrorHandler carry errorResult, so their
-                    // description is used. Other failures leave the response empty.
+                    // description is used. Other failures give their message.
                     if (ex.Data.Count > 0)
                     {
                         HttpErrorResult errorResult = (HttpErrorResult)ex.Data["errorResult"];
@@ -368,6 +368,10 @@ namespace Dradelor.Utils
                         {
                             response = errorResult.ErrorDescription;
                         }
+                    }
+                    else if (!isUnauthorized)
+                    {
+                        response = ex.Message;
                     }
                 }
             return response;
