@@ -270,7 +270,7 @@ namespace Dradelor.CloudPAT.Utils.CPWS
             {
                 while (dr.Read())
                 {
-                    if (dr[0] != null)
+                    if (dr[0] != DBNull.Value)
                     {
                         emails.Add(dr[0].ToString());
                     }
