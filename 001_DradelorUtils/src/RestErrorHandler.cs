@@ -35,10 +35,9 @@ namespace Dradelor.Utils
             response.Body.CopyTo(body);
             byte[] responseByteArray = body.ToArray();
 
-            int retVal = responseByteArray.Length;
             // If nothing could be read, no exception is thrown and the response passes through as
             // if it had no error.
-            if (retVal > 0)
+            if (responseByteArray.Length > 0)
             {
                 string responseString = Encoding.UTF8.GetString(responseByteArray);
                 HttpErrorResult errResult = JsonConvert.DeserializeObject<HttpErrorResult>(responseString);
