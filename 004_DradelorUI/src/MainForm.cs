@@ -160,12 +160,12 @@ namespace Dradelor.UI
                     var productVersion = Constants.ProductVersion;
                     if (!compatibleUiVersions.Contains(productVersion))
                     {
-                        var msg = "";
+                        var installerPath = "";
                         if (MessageBox.Show("New version available. Please update the application.", "Software update", MessageBoxButtons.OK) == DialogResult.OK)
                         {
                             controller_VersionUpdate("Product update", "Downloading files...");
-                            msg = mc.DownloadLatestInstaller();
-                            if (!string.IsNullOrEmpty(msg))
+                            installerPath = mc.DownloadLatestInstaller();
+                            if (!string.IsNullOrEmpty(installerPath))
                             {
                                 if (!string.IsNullOrEmpty(token))
                                 {
@@ -182,11 +182,11 @@ namespace Dradelor.UI
                             }
                         }
 
-                        if (!string.IsNullOrEmpty(msg))
+                        if (!string.IsNullOrEmpty(installerPath))
                         {
                             Process process = new Process();
                             process.StartInfo.CreateNoWindow = true;
-                            process.StartInfo.FileName = msg;
+                            process.StartInfo.FileName = installerPath;
                             process.Start();
                         }
 
