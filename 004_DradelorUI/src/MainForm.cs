@@ -476,16 +476,16 @@ namespace Dradelor.UI
 
             // Start a new thread of type STA, because the browse folder dialog requires it.
             var browseFolderThread = new Thread(new ParameterizedThreadStart(
-                (thread) =>
+                (state) =>
                 {
-                    var choosenFolder = thread as StringBuilder;
+                    var chosenFolder = state as StringBuilder;
                     using (FolderBrowserDialog dlg = new FolderBrowserDialog())
                     {
                         dlg.Description = "Please locate local directory";
                         dlg.RootFolder = Environment.SpecialFolder.Desktop;
                         if (dlg.ShowDialog() == DialogResult.OK)
                         {
-                            choosenFolder.Append(dlg.SelectedPath);
+                            chosenFolder.Append(dlg.SelectedPath);
                         }
                     }
                 }));
