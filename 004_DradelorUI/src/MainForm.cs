@@ -373,7 +373,7 @@ namespace Dradelor.UI
             SetControlPropertyThreadSafe(WaitPictureBox, "Visible", false);
         }
 
-        private void controller_InitializationCopleted(object sender, System.EventArgs e)
+        private void controller_InitializationCompleted(object sender, System.EventArgs e)
         {
             SetControlPropertyThreadSafe(HeaderLbl, "Text", "Initialization Copleted");
         }
