@@ -30,13 +30,13 @@ namespace Dradelor.CloudPAT.Utils.Rules
                 if (string.IsNullOrEmpty(companyAccessKey) == false && CommonWeb.RequestItemAll("_ean").ToLower() == "refresh")
                 {
                     //Get the list of offices in Philips vendor for the company selected and update database accordingly
-                    OfficeListResponse official = PhilipsRespironicsAPI.GetOfficeAccessList(companyAccessKey);
-                    if (official != null && official.Result.ToLower() == "success")
+                    OfficeListResponse officeResponse = PhilipsRespironicsAPI.GetOfficeAccessList(companyAccessKey);
+                    if (officeResponse != null && officeResponse.Result.ToLower() == "success")
                     {
                         //Clear existing offices and insert new offices into PhilipsOffice
                         sql = string.Format("DELETE FROM PhilipsOffice WHERE PhilipsCompany = {0}", companyNumber);
 
-                        foreach (Office currOffice in official.Offices)
+                        foreach (Office currOffice in officeResponse.Offices)
                         {
                             sql += string.Format(" INSERT INTO PhilipsOffice(Name, Address1, Address2, City, State, PostalCode, ContactName, GUID, PhilipsCompany) " +
                                                                           "VALUES({0}, {1}, {2}, {3}, {4}, {5}, {6}, {7}, {8})",
