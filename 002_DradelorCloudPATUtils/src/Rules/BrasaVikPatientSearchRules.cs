@@ -183,14 +183,14 @@ namespace Dradelor.CloudPAT.Utils.Rules
 
         private void SetSearchFieldByPky( ref dbFind Find, string fieldName )
         {
-            string rmPky = CommonWeb.RequestItemAll( "_pky" );
-            if ( ( string.IsNullOrEmpty( rmPky ) ) || ( !Find.Fields.Contains( fieldName ) ) )
+            string pky = CommonWeb.RequestItemAll( "_pky" );
+            if ( ( string.IsNullOrEmpty( pky ) ) || ( !Find.Fields.Contains( fieldName ) ) )
                 return;
 
             // Returns null into the field when no BrasaVikPatient row has this key.
             Find.Fields[fieldName].Value = (string)CommonDb.ExecuteScalar( Find.ConnectionString,
                                                                            "SELECT ECN " +
-                                                                           " FROM BrasaVikPatient WHERE BrasaVikPatient = " + CommonDb.PrepSQLIntNull( rmPky ) );
+                                                                           " FROM BrasaVikPatient WHERE BrasaVikPatient = " + CommonDb.PrepSQLIntNull( pky ) );
         }
 
         #endregion
