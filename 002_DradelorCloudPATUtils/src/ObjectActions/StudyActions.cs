@@ -106,9 +106,9 @@ namespace Dradelor.CloudPAT.Utils.ObjectActions
         {
             try
             {
-                int rt = 0;
-                int st = 0;
-                int rv = 0;
+                int returnCode = 0;
+                int studyKey = 0;
+                int reviewerKey = 0;
 
                 // The procedure returns rows of return code, study key and reviewer key. If
                 // several rows come back, only the last one is kept.
@@ -116,25 +116,25 @@ namespace Dradelor.CloudPAT.Utils.ObjectActions
                 {
                     while (rdr.Read())
                     {
-                        rt = NullSafeGetter.GetValueOrDefault<int>(rdr, 0);
-                        st = NullSafeGetter.GetValueOrDefault<int>(rdr, 1);
-                        rv = NullSafeGetter.GetValueOrDefault<int>(rdr, 2);
+                        returnCode = NullSafeGetter.GetValueOrDefault<int>(rdr, 0);
+                        studyKey = NullSafeGetter.GetValueOrDefault<int>(rdr, 1);
+                        reviewerKey = NullSafeGetter.GetValueOrDefault<int>(rdr, 2);
                     }
                 }
 
-                // If no row comes back, rt stays zero and the call counts as success. Mail is then
+                // If no row comes back, returnCode stays zero and the call counts as success. Mail is then
                 // attempted for study 0 and login 0.
-                if (rt == 0)
+                if (returnCode == 0)
                 {
                     //send email notification only if the assignment is valid
-                    SendStudyMailToUser(connectionString, st.ToString(), rv.ToString(), StringsAssignedSubject, StringsAssignedBody);
+                    SendStudyMailToUser(connectionString, studyKey.ToString(), reviewerKey.ToString(), StringsAssignedSubject, StringsAssignedBody);
                     message = MetastoreStrings.GetMetastoreString("INFO_ASSIGN_RESULT_LOGIN_SUCCESS");
                     return true;
                 }
 
                 // A non-zero code maps to the key "ERR_ASSIGN_RESULT_LOGIN" followed by the code,
                 // the same pattern PullResult uses.
-                message = MetastoreStrings.GetMetastoreString(string.Format("ERR_ASSIGN_RESULT_LOGIN{0}", rt));
+                message = MetastoreStrings.GetMetastoreString(string.Format("ERR_ASSIGN_RESULT_LOGIN{0}", returnCode));
                 return false;
             }
             catch (Exception ex)
@@ -430,12 +430,12 @@ namespace Dradelor.CloudPAT.Utils.ObjectActions
             const string sqlStr = "SELECT * FROM  [ufn_NotifyEmailsForStudy] ({0})";
             // The function decides who in the pool gets mail. Each row returned gets its own
             // message.
-            using (IDataReader rdrHeart = CommonDb.ExecuteReader(connectionString, string.Format(sqlStr, studyId)))
+            using (IDataReader rdr = CommonDb.ExecuteReader(connectionString, string.Format(sqlStr, studyId)))
             {
-                while (rdrHeart.Read())
+                while (rdr.Read())
                 {
-                    email = rdrHeart["Email"].ToString();
-                    fullName = rdrHeart["FullName"].ToString();
+                    email = rdr["Email"].ToString();
+                    fullName = rdr["FullName"].ToString();
 
                     StudyEmail.Send(connectionString, studyKey, email, fullName, MetastoreStrings.GetMetastoreString(MS_Subject), MetastoreStrings.GetMetastoreString(MS_Body), MetastoreStrings.GetMetastoreString("CLOUDPAT_TEAM_SIGNATURE"));
                 }
@@ -467,12 +467,12 @@ namespace Dradelor.CloudPAT.Utils.ObjectActions
             // Logins with Notify turned off match no row, so their email stays empty and nothing
             // is sent.
             const string sqlStr = "SELECT FullName,Email FROM Login Where Login = {0} AND Notify = 1";
-            using (IDataReader rdrHeart = CommonDb.ExecuteReader(connectionString, string.Format(sqlStr, loginId)))
+            using (IDataReader rdr = CommonDb.ExecuteReader(connectionString, string.Format(sqlStr, loginId)))
             {
-                if (rdrHeart.Read())
+                if (rdr.Read())
                 {
-                    email = rdrHeart["Email"].ToString();
-                    fullname = rdrHeart["FullName"].ToString();
+                    email = rdr["Email"].ToString();
+                    fullname = rdr["FullName"].ToString();
                 }
             }
 
@@ -483,10 +483,10 @@ namespace Dradelor.CloudPAT.Utils.ObjectActions
         /// <summary>
         /// Indicates if a study has been successfully analyzed.
         /// </summary>
-        /// <param name="connectionstring">The connection string.</param>
+        /// <param name="connectionString">The connection string.</param>
         /// <param name="studyKey">The study key.</param>
         /// <returns>True if the study has an analysis file (not null), otherwise false.</returns>
-        private static bool StudyHasSuccessfulAnalysis(string connectionstring, string studyKey)
+        private static bool StudyHasSuccessfulAnalysis(string connectionString, string studyKey)
         {
             int studyId;
             if (!int.TryParse(studyKey, out studyId)) return false;
@@ -494,7 +494,7 @@ namespace Dradelor.CloudPAT.Utils.ObjectActions
             // This counts Study rows, so the result is above zero only when this study exists and
             // has an analysis file set.
             string sql = "SELECT COUNT(Study) FROM Study WHERE Study.Study=" + studyId + " AND Study.AnalysisFile IS NOT NULL";
-            return Convert.ToInt32(CommonDb.ExecuteScalar(connectionstring, sql).ToString()) != 0;
+            return Convert.ToInt32(CommonDb.ExecuteScalar(connectionString, sql).ToString()) != 0;
         }
         #endregion
     }
