@@ -28,8 +28,8 @@ namespace Dradelor.CloudPAT.Utils.ObjectActions
            ([Patient],[StartDate],[EndDate],[Type],[Status],[PatientStatus]
            ,[CreatedBy],[CreateDate],[LastModifiedBy],[LastModifiedDate],[Physician],[ExternalId])
      VALUES (" + appointment.Patient +
-@"           , " + ((String)(appointment.StartDate?.ToString("\\'yyyy-MM-dd HH:mm:ss\\'") ?? "NULL")) +
-		   @"           , " + ((String)(appointment.EndDate?.ToString("\\'yyyy-MM-dd HH:mm:ss\\'") ?? "NULL")) +
+@"           , " + (appointment.StartDate?.ToString("\\'yyyy-MM-dd HH:mm:ss\\'") ?? "NULL") +
+		   @"           , " + (appointment.EndDate?.ToString("\\'yyyy-MM-dd HH:mm:ss\\'") ?? "NULL") +
 @"           , " + CommonDb.PrepSQLNull(appointment.Type) +
 @"           , " + CommonDb.PrepSQLNull(appointment.Status) +
 @"           , " + CommonDb.PrepSQLNull(appointment.PatientStatus) +
