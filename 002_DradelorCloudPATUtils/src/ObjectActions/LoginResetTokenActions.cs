@@ -30,7 +30,7 @@ namespace Dradelor.CloudPAT.Utils.ObjectActions
 		/// </summary>
 		public static bool GenerateAndSendNewToken(string connectionString, string loginId)
 		{
-			var login = false;
+			var loginFound = false;
 			string sql = MetastoreStrings.GetMetastoreStringFormat("GET_LOGIN_AND_EMAIL_SQL", CommonDb.PrepSQL(loginId.ToUpper()));
 			var loginInt = -1;
 			var loginEmail = string.Empty;
@@ -39,13 +39,13 @@ namespace Dradelor.CloudPAT.Utils.ObjectActions
 			{
 				if (reader.Read())
 				{
-					login = true;
+					loginFound = true;
 					loginInt = reader.GetValueOrDefault<int>("Login");
 					loginEmail = reader.GetValueOrDefault<string>("Email");
 				}
 			}
 
-			if (!login)
+			if (!loginFound)
 			{
 				// For example, NextDouble() = 0.4 gives a wait of 2400 ms.
 				var randomWaitTime = 2000 + (int) (new Random().NextDouble()*1000);
