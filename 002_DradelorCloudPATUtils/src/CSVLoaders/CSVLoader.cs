@@ -44,7 +44,7 @@ namespace Dradelor.CloudPAT.Utils.CSVLoaders
                 {
                     if (rowNumber < headerRowIndex)
                     {
-                        var line = parser.ReadLine();
+                        parser.ReadLine();
                     }
                     else if (rowNumber == headerRowIndex)
                     {
