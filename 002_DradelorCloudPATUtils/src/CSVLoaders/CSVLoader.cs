@@ -261,18 +261,18 @@ namespace Dradelor.CloudPAT.Utils.CSVLoaders
             return (string.IsNullOrEmpty(value) && !string.IsNullOrEmpty(DefaultValue)) ? DefaultValue : value;
         }
 
-        public bool IsValid(string value, out string requiredFormat)
+        public bool IsValid(string value, out string message)
         {
             // Check Mandatory first
             if (string.IsNullOrEmpty(value))
             {
                 if (IsMandatory)
                 {
-                    requiredFormat = "No value was provided for mandatory field " + Name + ".";
+                    message = "No value was provided for mandatory field " + Name + ".";
                     return false;
                 }
 
-                requiredFormat = string.Empty;
+                message = string.Empty;
                 return true;
             }
 
@@ -281,21 +281,21 @@ namespace Dradelor.CloudPAT.Utils.CSVLoaders
                 DateTime outputValue;
                 if (DateTime.TryParseExact(value, GetSystemString("FIELD_DISPLAYFORMAT_DATE"), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out outputValue))
                 {
-                    requiredFormat = string.Empty;
+                    message = string.Empty;
                     return true;
                 }
 
-                requiredFormat = "Accepted value for " + Name + " is date in format "
+                message = "Accepted value for " + Name + " is date in format "
                       + GetSystemString("FIELD_DISPLAYFORMAT_DATE") + ".";
                 return false;
             }
 
             if (!string.IsNullOrEmpty(regex) && !Regex.IsMatch(value, regex))
             {
-                requiredFormat = "Accepted value for " + Name + " is " + this.requiredFormat + ".";
+                message = "Accepted value for " + Name + " is " + this.requiredFormat + ".";
                 return false;
             }
-            requiredFormat = string.Empty;
+            message = string.Empty;
             return true;
         }
     }
