@@ -93,7 +93,7 @@ namespace Dradelor.CloudPAT.Utils.CSVLoaders
                     {
                         var firstName = reader.GetValueOrDefault<string>("FirstName");
 
-                        if ((firstName != null) && (firstName.ToString().ToLower().Trim() == GetFirstName(GetCell(i, "Name")).ToLower().Trim()))
+                        if ((firstName != null) && (firstName.ToLower().Trim() == GetFirstName(GetCell(i, "Name")).ToLower().Trim()))
                         {
                             counter++;
                             uid = reader.GetValueOrDefault<int>("Patient").ToString();
