@@ -31,11 +31,11 @@ namespace Dradelor.CloudPAT.Utils.IPAddress
 			{
 				// The address goes into the SQL as a plain number from IP2Long, so it needs no
 				// quoting.
-				string IPAddress = Dradelor.CloudPAT.Utils.Utils.IPAddress.IP2Long(Dradelor.CloudPAT.Utils.Utils.IPAddress.GetIPv4Address()).ToString();
+				string clientIPAddress = Dradelor.CloudPAT.Utils.Utils.IPAddress.IP2Long(Dradelor.CloudPAT.Utils.Utils.IPAddress.GetIPv4Address()).ToString();
 				string roleName = CommonDb.PrepSQL(find.Profile["ROLE_NAME"]);
 				// The allowed-office list depends on both role and address, so the same office can
 				// be visible to one role and masked for another.
-				find.Fields[fieldName].DBColumnName = "IIF(Patient.Office IN (SELECT Office FROM [dbo].[ufn_GetAllowedOfficesForIp](" + roleName + "," + IPAddress + ")),"
+				find.Fields[fieldName].DBColumnName = "IIF(Patient.Office IN (SELECT Office FROM [dbo].[ufn_GetAllowedOfficesForIp](" + roleName + "," + clientIPAddress + ")),"
 					+ (string.IsNullOrEmpty(normalValue) ? "Patient." + fieldName : normalValue)
 					+ "," + restrictedValue + ")";
 			}
