@@ -351,22 +351,22 @@ namespace Dradelor.CloudPAT.Utils.Wp.Files
             /// A null buffer leaves all properties unchanged. UniquePatientId and NumberOfNights
             /// are never set here.
             /// </summary>
-            public void FillFieldsByFile(byte[] PatientDat)
+            public void FillFieldsByFile(byte[] patientDat)
             {
-                if (PatientDat != null)
+                if (patientDat != null)
                 {
                     var decode = new DecodeBinary();
                     // The offsets match the layout read by the full parser. The ID starts at 8,
                     // after four 2-byte header WORDs, and 8 + 17 = 25 starts FirstName.
-                    Id = decode.EncTran(PatientDat.SubArray(8, 17));
-                    FirstName = decode.EncTran(PatientDat.SubArray(25, 16));
-                    LastName = decode.EncTran(PatientDat.SubArray(41, 16));
+                    Id = decode.EncTran(patientDat.SubArray(8, 17));
+                    FirstName = decode.EncTran(patientDat.SubArray(25, 16));
+                    LastName = decode.EncTran(patientDat.SubArray(41, 16));
                     var dtPatientBirthDate = new DateTime();
                     // The year is at 76, the month at 81 and the day at 84, which is the same
                     // year/day/month byte order as the full reader once 76 + 5 = 81 is counted.
-                    var yy = decode.EncTran(PatientDat.SubArray(76, 5));
-                    var dd = decode.EncTran(PatientDat.SubArray(84, 3));
-                    var mm = decode.EncTran(PatientDat.SubArray(81, 3));
+                    var yy = decode.EncTran(patientDat.SubArray(76, 5));
+                    var dd = decode.EncTran(patientDat.SubArray(84, 3));
+                    var mm = decode.EncTran(patientDat.SubArray(81, 3));
                     // Parsed as mm/dd/yyyy whatever the current culture. If parsing fails,
                     // BirthDate becomes DateTime.MinValue.
                     DateTime.TryParseExact((mm + "/" + dd + "/" + yy), "M/d/yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dtPatientBirthDate);
