@@ -234,8 +234,7 @@ namespace Dradelor.CloudPAT.Utils.Wp.Files
             // ones.
             try
             {
-                System.IO.Stream memoryStream = null;
-                memoryStream = new System.IO.MemoryStream(patientDat);
+                System.IO.Stream memoryStream = new System.IO.MemoryStream(patientDat);
 
                 var binaryReader = new System.IO.BinaryReader(memoryStream);
 

@@ -355,8 +355,7 @@ namespace Dradelor.CloudPAT.Utils.Wp.ProcessHelpers
 
             if (!File.Exists(filePath))
             {
-                string s3fileName;
-                s3fileName = "SleepReport/" + fileName;
+                string s3fileName = "SleepReport/" + fileName;
                 AWSClient aws = new AWSClient();
                 aws.CopyFileFromS3(s3fileName, ref filePath);
             }
@@ -373,8 +372,7 @@ namespace Dradelor.CloudPAT.Utils.Wp.ProcessHelpers
 
             if (!File.Exists(filePath))
             {
-                string s3fileName;
-                s3fileName = "SleepReport/" + fileName;
+                string s3fileName = "SleepReport/" + fileName;
                 AWSClient aws = new AWSClient();
                 aws.CopyFileFromS3(s3fileName, ref filePath);
             }
@@ -472,8 +470,7 @@ namespace Dradelor.CloudPAT.Utils.Wp.ProcessHelpers
                         // If there is no backslash, LastIndexOf returns -1, so pos is 0 and the
                         // whole path is used as the key.
                         int pos = sigPath.LastIndexOf(@"\") + 1;
-                        string s3fileName;
-                        s3fileName = "Signature/" + sigPath.Substring(pos);
+                        string s3fileName = "Signature/" + sigPath.Substring(pos);
                         AWSClient aws = new AWSClient();
                         aws.CopyFileFromS3(s3fileName, ref sigPath);
                     }
