@@ -119,10 +119,10 @@ namespace Dradelor.CloudPAT.Utils.ExportRequests
             }
             catch (Exception ex)
             {
-                var logFileName = string.Empty;
-                // The log file name produced by the report is not stored here because no single
+                var errorMessage = string.Empty;
+                // The error message produced by the report is not stored here because no single
                 // request is known at this point.
-                new ErrorReportingHelper(GetConnectionString()).WriteExceptionToTraceAndEmailAdmins(ex, EmailSubject, out logFileName);
+                new ErrorReportingHelper(GetConnectionString()).WriteExceptionToTraceAndEmailAdmins(ex, EmailSubject, out errorMessage);
             }
         }
 
@@ -210,12 +210,12 @@ namespace Dradelor.CloudPAT.Utils.ExportRequests
             }
             catch (Exception ex)
             {
-                var logFileName = string.Empty;
-                new ErrorReportingHelper(GetConnectionString()).WriteExceptionToTraceAndEmailAdmins(ex, EmailSubject, out logFileName);
+                var errorMessage = string.Empty;
+                new ErrorReportingHelper(GetConnectionString()).WriteExceptionToTraceAndEmailAdmins(ex, EmailSubject, out errorMessage);
                 // An exception here can happen after a helper already moved the status to 'Error'.
                 // In that case this conditional update finds no 'Processing' row and only reports
                 // the mismatch.
-                UpdateStatus(requestInfo, "Processing", "Error", logFileName);
+                UpdateStatus(requestInfo, "Processing", "Error", errorMessage);
             }
         }
 
@@ -479,9 +479,9 @@ namespace Dradelor.CloudPAT.Utils.ExportRequests
             }
             catch (Exception ex)
             {
-                var logFileName = string.Empty;
-                new ErrorReportingHelper(GetConnectionString()).WriteExceptionToTraceAndEmailAdmins(ex, EmailSubject, out logFileName);
-                UpdateStatus(requestInfo, "Processing", "Error", logFileName);
+                var errorMessage = string.Empty;
+                new ErrorReportingHelper(GetConnectionString()).WriteExceptionToTraceAndEmailAdmins(ex, EmailSubject, out errorMessage);
+                UpdateStatus(requestInfo, "Processing", "Error", errorMessage);
                 return false;
             }
         }
@@ -555,9 +555,9 @@ namespace Dradelor.CloudPAT.Utils.ExportRequests
             }
             catch (Exception ex)
             {
-                var logFileName = string.Empty;
-                new ErrorReportingHelper(GetConnectionString()).WriteExceptionToTraceAndEmailAdmins(ex, EmailSubject, out logFileName);
-                UpdateStatus(requestInfo, "Processing", "Error", logFileName);
+                var errorMessage = string.Empty;
+                new ErrorReportingHelper(GetConnectionString()).WriteExceptionToTraceAndEmailAdmins(ex, EmailSubject, out errorMessage);
+                UpdateStatus(requestInfo, "Processing", "Error", errorMessage);
                 return false;
             }
         }
@@ -658,9 +658,9 @@ namespace Dradelor.CloudPAT.Utils.ExportRequests
             }
             catch (Exception ex)
             {
-                var logFileName = string.Empty;
-                new ErrorReportingHelper(GetConnectionString()).WriteExceptionToTraceAndEmailAdmins(ex, EmailSubject, out logFileName);
-                UpdateStatus(requestInfo, "Processing", "Error", logFileName);
+                var errorMessage = string.Empty;
+                new ErrorReportingHelper(GetConnectionString()).WriteExceptionToTraceAndEmailAdmins(ex, EmailSubject, out errorMessage);
+                UpdateStatus(requestInfo, "Processing", "Error", errorMessage);
                 return false;
             }
         }
@@ -707,9 +707,9 @@ namespace Dradelor.CloudPAT.Utils.ExportRequests
             }
             catch (Exception ex)
             {
-                var logFileName = string.Empty;
-                new ErrorReportingHelper(GetConnectionString()).WriteExceptionToTraceAndEmailAdmins(ex, EmailSubject, out logFileName);
-                UpdateStatus(requestInfo, "Processing", "Error", logFileName);
+                var errorMessage = string.Empty;
+                new ErrorReportingHelper(GetConnectionString()).WriteExceptionToTraceAndEmailAdmins(ex, EmailSubject, out errorMessage);
+                UpdateStatus(requestInfo, "Processing", "Error", errorMessage);
                 return false;
             }
         }
@@ -742,8 +742,8 @@ namespace Dradelor.CloudPAT.Utils.ExportRequests
             }
             catch (Exception ex)
             {
-                var logFileName = string.Empty;
-                new ErrorReportingHelper(GetConnectionString()).WriteExceptionToTraceAndEmailAdmins(ex, EmailSubject, out logFileName);
+                var errorMessage = string.Empty;
+                new ErrorReportingHelper(GetConnectionString()).WriteExceptionToTraceAndEmailAdmins(ex, EmailSubject, out errorMessage);
                 return false;
             }   
         }
@@ -755,7 +755,7 @@ namespace Dradelor.CloudPAT.Utils.ExportRequests
             try
             {
                 // A null error leaves ErrorMessage untouched. Any other value, including an empty
-                // log file name, overwrites it.
+                // error message, overwrites it.
                 var errorClause = (error == null) ? string.Empty : ", [ErrorMessage] = " + CommonDb.PrepSQL(error);
                 var updateQuery =
                     "UPDATE [ExportRequest]"
@@ -780,8 +780,8 @@ namespace Dradelor.CloudPAT.Utils.ExportRequests
             }
             catch (Exception ex)
             {
-                var logFileName = string.Empty;
-                new ErrorReportingHelper(GetConnectionString()).WriteExceptionToTraceAndEmailAdmins(ex, EmailSubject, out logFileName);
+                var errorMessage = string.Empty;
+                new ErrorReportingHelper(GetConnectionString()).WriteExceptionToTraceAndEmailAdmins(ex, EmailSubject, out errorMessage);
                 return false;
             }
         }
