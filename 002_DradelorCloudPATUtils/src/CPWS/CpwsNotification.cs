@@ -80,7 +80,7 @@ namespace Dradelor.CloudPAT.Utils.CPWS
                     {
                         resultsFromDb.Add(new Subscription
                         {
-                            Subscription1 = (int)dr["Subscription"],
+                            SubscriptionId = (int)dr["Subscription"],
                             Patient = (int)dr["Patient"],
                             ChannelHeader = dr["ChannelHeader"].ToString(),
                             ChannelUrl = dr["ChannelUrl"].ToString(),
@@ -185,7 +185,7 @@ namespace Dradelor.CloudPAT.Utils.CPWS
                         sql = $@"UPDATE Subscription
                                 SET FailedAttempts = {subscription.FailedAttempts}
                                   , NextAttempt = '{nextProcessTime:yyyy-MM-dd HH:mm:ss.fff}'
-                              WHERE Subscription = {subscription.Subscription1}";
+                              WHERE Subscription = {subscription.SubscriptionId}";
                     }
                     else
                     {
@@ -193,7 +193,7 @@ namespace Dradelor.CloudPAT.Utils.CPWS
                                     SET Status = 'Error', Error = {CommonDb.PrepSQL(subscription.Error)}
                                       , FailedAttempts = {subscription.FailedAttempts}
                                       , NextAttempt = NULL
-                                  WHERE Subscription = {subscription.Subscription1}";
+                                  WHERE Subscription = {subscription.SubscriptionId}";
                         analyzeCriticalError = true;
                     }
                 }
@@ -204,7 +204,7 @@ namespace Dradelor.CloudPAT.Utils.CPWS
                                 SET LastNotified = '{subscription.LastNotified:yyyy-MM-dd HH:mm:ss.fff}'
                                   , FailedAttempts = 0
                                   , NextAttempt = NULL
-                              WHERE Subscription = {subscription.Subscription1}";
+                              WHERE Subscription = {subscription.SubscriptionId}";
                 }
 
                 CommonDb.ExecuteNonQuery(_connectionString, sql);
@@ -289,7 +289,7 @@ namespace Dradelor.CloudPAT.Utils.CPWS
 
     public class Subscription
     {
-        public int Subscription1 { get; set; }
+        public int SubscriptionId { get; set; }
         public int Patient { get; set; }
         public string ChannelUrl { get; set; }
         public string ChannelHeader { get; set; }
