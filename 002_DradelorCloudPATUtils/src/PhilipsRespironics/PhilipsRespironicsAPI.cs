@@ -89,7 +89,7 @@ namespace Dradelor.CloudPAT.Utils.PhilipsRespironics
             var appId = GetAppId();
             var appKey = GetAppKey();
             var appHost = GetAppHost();
-            var fullApiREquestURL = string.Format("{0}/{1}", appHost, apiRequestURL);
+            var fullApiRequestURL = string.Format("{0}/{1}", appHost, apiRequestURL);
 
             string timestamp = DateTime.UtcNow.ToString("yyyyMMddHHmmss");
             // The key is the app key converted by CommonEncryption as hexadecimal, not the raw
@@ -97,7 +97,7 @@ namespace Dradelor.CloudPAT.Utils.PhilipsRespironics
             HMACSHA256 hmacsha256 = new HMACSHA256();
             hmacsha256.Key = WAFdbComponents.CommonEncryption.EncodeString(appKey, WAFdbComponents.CommonEncryption.StringType.Hexadecimal);
 
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(fullApiREquestURL);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(fullApiRequestURL);
             // The signed text is RequestUri.AbsolutePath plus the timestamp, so the query string
             // is not part of the signature. For
             // "{host}/PayerIntegrationExternal.v002/Patient?LastName=X", only
@@ -234,17 +234,17 @@ namespace Dradelor.CloudPAT.Utils.PhilipsRespironics
                     var errorResponse = ((WebException)ex).Response;
                     if (errorResponse != null)
                     {
-                        using (HttpWebResponse httpRespose = (HttpWebResponse)errorResponse)
+                        using (HttpWebResponse httpResponse = (HttpWebResponse)errorResponse)
                         {
                             // 300 (several matches) and 404 (no match) are expected outcomes. They
                             // get a user-facing message and no admin e-mail.
-                            if (httpRespose.StatusCode == HttpStatusCode.MultipleChoices)
+                            if (httpResponse.StatusCode == HttpStatusCode.MultipleChoices)
                             {
                                 report = false;
                                 result.ErrorMessage = "Multiple patients have been found. Please refine the search fields.";
                             }
 
-                            if (httpRespose.StatusCode == HttpStatusCode.NotFound)
+                            if (httpResponse.StatusCode == HttpStatusCode.NotFound)
                             {
                                 report = false;
                                 // RunPatientComplianceBatch matches part of this text with
@@ -420,11 +420,11 @@ namespace Dradelor.CloudPAT.Utils.PhilipsRespironics
                     var errorResponse = ((WebException)ex).Response;
                     if (errorResponse != null)
                     {
-                        using (HttpWebResponse httpRespose = (HttpWebResponse)errorResponse)
+                        using (HttpWebResponse httpResponse = (HttpWebResponse)errorResponse)
                         {
                             // A 404 returns null with no admin e-mail. The batch treats null as
                             // nothing to store.
-                            if (httpRespose.StatusCode == HttpStatusCode.NotFound)
+                            if (httpResponse.StatusCode == HttpStatusCode.NotFound)
                             {
                                 report = false;
                                 result = null;
